@@ -1,0 +1,20 @@
+using PeltaRio.Core.Models;
+using System;
+
+namespace PeltaRio.Core.Events
+{
+    /// <summary>
+    /// For Removed, Child is the folder taken out; Parent may not apply when adding at root.
+    /// </summary>
+    public class ScanTreeUpdatedEventArgs : EventArgs
+    {
+        public TreeFolder Parent { get; set; }
+        public Actions Action  { get; set; }
+        public TreeFolder Child { get; set; }
+
+        public enum Actions
+        {
+            AddAsIncluded, AddAtRoot, Removed
+        }
+    }
+}

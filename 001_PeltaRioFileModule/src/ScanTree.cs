@@ -428,7 +428,7 @@ namespace PeltaRio.FileModule
             return null;
         }
 
-        public async Task<TreeFolder> AddTopLevelParent(string folderName, string fullPath, long topLevelFolderId, List<TreeFolder> distantChild = null)
+        public async Task<TreeFolder> AddTopLevelParent(string folderName, string fullPath, long? topLevelFolderId = null, List<TreeFolder> distantChild = null)
         {
            
             await Task.Delay(1);

@@ -14,7 +14,8 @@ namespace PeltaRio.Core.Events
 
         public enum Actions
         {
-            AddAsIncluded, AddAtRoot, Removed
+            AddAsIncluded, AddAtRoot, Removed,
+            AddChild = AddAsIncluded, AddNode = AddAtRoot, DeleteNode = Removed
         }
     }
 }

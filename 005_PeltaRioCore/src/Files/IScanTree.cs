@@ -62,10 +62,10 @@ namespace PeltaRio.Core.Files
         /// </summary>
         /// <param name="folderName">Folder name.</param>
         /// <param name="fullPath">Full path.</param>
-        /// <param name="topLevelFolderId">Top level folder id.</param>
+        /// <param name="topLevelFolderId">Top level folder id; none while onboarding.</param>
         /// <param name="distantChild">Optional distant children.</param>
         /// <returns>The added node.</returns>
-        Task<TreeFolder> AddTopLevelParent(string folderName, string fullPath, long topLevelFolderId, List<TreeFolder> distantChild = null);
+        Task<TreeFolder> AddTopLevelParent(string folderName, string fullPath, long? topLevelFolderId = null, List<TreeFolder> distantChild = null);
 
         /// <summary>
         /// Adds a folder to the tree.

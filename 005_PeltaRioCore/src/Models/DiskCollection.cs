@@ -204,7 +204,8 @@ namespace PeltaRio.Core.Models
 
         public enum DriveActions
         {
-            Add, Remove
+            Add, Remove,
+            Added = Add, Removed = Remove
         }
     }
 }

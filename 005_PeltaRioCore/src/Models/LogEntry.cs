@@ -44,7 +44,22 @@ namespace PeltaRio.Core.Models
 			/// <summary>
 			/// Log some hardcore detail
 			/// </summary>
-			Diagnostics = 4
+			Diagnostics = 4,
+
+			/// <summary>
+			/// Other names the callers use for the levels above.
+			/// </summary>
+			Error = Errors,
+			Info = Normal,
+			Information = Normal,
+			Debug = Diagnostics,
+			DEBUG = Diagnostics,
+
+			/// <summary>
+			/// Warnings and usage statistics, logged in their own levels
+			/// </summary>
+			Warning = 5,
+			Statistics = 6
 		};
 		#endregion
 	}

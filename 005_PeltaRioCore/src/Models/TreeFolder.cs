@@ -859,7 +859,18 @@ namespace PeltaRio.Core.Models
 			Uploading,
 			Completed,
 			Warning,
-			Ignored
+			Ignored,
+			/// <summary>
+			/// Still holds files to upload.
+			/// </summary>
+			Toadd,
+
+			/// <summary>
+			/// Other names the callers use for the states above.
+			/// </summary>
+			Hidden = Ignored,
+			None = New,
+			Complete = Completed
 		};
 	}
 }

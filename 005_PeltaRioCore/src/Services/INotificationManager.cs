@@ -13,7 +13,14 @@ namespace PeltaRio.Core.Services
         FileWatcher,
         DriveAdded,
         UserAddedNewFolder,
-        UserRemovedIgnoredFolder
+        UserRemovedIgnoredFolder,
+
+        /// <summary>
+        /// Other names the callers use for the kinds above.
+        /// </summary>
+        Incremental = FileWatcher,
+        PreferencesFolder = UserAddedNewFolder,
+        PreferencesIncludeFolder = UserRemovedIgnoredFolder
     }
 
     /// <summary>

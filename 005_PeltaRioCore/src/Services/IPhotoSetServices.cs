@@ -56,6 +56,6 @@ namespace PeltaRio.Core.Services
         /// Gets one page of the photos in an album. Page is passed straight through, so callers
         /// must step it themselves until the response runs out of photos.
         /// </summary>
-        Task<GetListResponse.PhotSetPhotosListResponse> GetPhotoListForSetAsync(string photosetId, int page);
+        Task<Models.PhotoSets.GetListResponse.PhotSetPhotosListResponse> GetPhotoListForSetAsync(string photosetId, int page);
     }
 }

@@ -12,7 +12,17 @@ namespace PeltaRio.Core.Services
             InvalidSOI,
             IvalidSegementSize,
             NoSOSMarker,
-            Unknown
+            Unknown,
+            NoEndOfImage,
+
+            /// <summary>
+            /// Other names the JPEG reader uses for the values above.
+            /// </summary>
+            Sucess = None,
+            EndOfStream = ReadPastEOF,
+            InvaildStream = InvalidSOI,
+            InvalidLength = IvalidSegementSize,
+            NoImageData = NoSOSMarker
         }
 
         public ParseExceptions ParseException { get; set; }

@@ -451,7 +451,7 @@ namespace PeltaRio.Core.Storage
         /// <summary>
         /// Caches the photos listed for one album; called once per page fetched from the service.
         /// </summary>
-        Task AddPhotosetFiles(string photoSetId, List<GetListResponse.Photo> photos);
+        Task AddPhotosetFiles(string photoSetId, List<Models.PhotoSets.GetListResponse.Photo> photos);
         #endregion
 
         #region UploadrFolder

@@ -11,7 +11,13 @@ namespace PeltaRio.Core.Storage
         New,
         Authenticated,
         TopLevelFoldersSelected,
-        OnboardingCompleted
+        OnboardingCompleted,
+
+        /// <summary>
+        /// Other names the callers use for New.
+        /// </summary>
+        Startup = New,
+        Initialising = New
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using PeltaRio.Core;
 using PeltaRio.Core.Files;
-using PeltaRio.Core.Utils;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Models.People;
 using PeltaRio.Core.Services;

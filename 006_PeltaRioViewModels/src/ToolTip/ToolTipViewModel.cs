@@ -1,6 +1,5 @@
 using System;
 using PeltaRio.Core.Storage;
-using PeltaRio.Core.Utils;
 
 namespace PeltaRio.ViewModels.ToolTip
 {

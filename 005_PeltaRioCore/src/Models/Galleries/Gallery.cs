@@ -34,4 +34,8 @@ namespace PeltaRio.Core.Models.Galleries
         public Title title { get; set; }
         public Description description { get; set; }
     }
+
+    public class Galleries
+    {
+    }
 }

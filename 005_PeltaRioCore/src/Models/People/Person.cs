@@ -61,6 +61,15 @@ namespace PeltaRio.Core.Models.People
         public string _content { get; set; }
     }
 
+    public class Iconurls
+    {
+        public string medium { get; set; }
+    }
+
+    public class Cover
+    {
+    }
+
     public class Photosurl
     {
         public string _content { get; set; }

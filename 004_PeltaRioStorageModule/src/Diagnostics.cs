@@ -8,17 +8,17 @@ namespace PeltaRio.StorageModule {
     public class Diagnostics : IDiagnostics {
         public Task<string> CompressDatabaseAndMessage(string compressDBName, string message) {
             var taskcompletion = new TaskCompletionSource<string>();
-            // Any failure, such as a missing db.sqlite, reaches the caller as a faulted task
+            // Any failure, such as a missing database file, reaches the caller as a faulted task
             // instead of being thrown here; the message argument is not used.
             Task.Run(() => {
                 try {
-                    var appdata = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                    var uploadrdir = string.Format("{0}\\Dranorel\\PeltaRio", appdata);
-                    var dbfile = string.Format("{0}\\Dranorel\\PeltaRio\\db.sqlite", appdata);
+                    var dbfile = Repository.dbPath;
+                    var uploadrdir = Path.GetDirectoryName(dbfile);
                     // The archive sits beside the database; an existing file of the same name is
                     // overwritten.
-                    var compressedfile = string.Format("{0}\\{1}.gz", uploadrdir, compressDBName);
-                    using (FileStream originalstream=File.OpenRead(dbfile)) {
+                    var compressedfile = Path.Combine(uploadrdir, compressDBName + ".gz");
+                    // The database stays open in the repository, so it is read with write sharing.
+                    using (FileStream originalstream=new FileStream(dbfile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                         var dbbytes = new byte[originalstream.Length];
                         originalstream.Read(dbbytes, 0, dbbytes.Length);
                         using (FileStream compressedstream=File.Create(compressedfile)) {

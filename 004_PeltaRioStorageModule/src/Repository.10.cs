@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using SQLite.Net;
-using PeltaRio.Core.ConfigurationManager;
 using SQLite.Net.Async;
-using SQLite.Net.Attributes;
 using SQLite.Net.Interop;
 using System.Diagnostics;
 
-using PeltaRio.Core.ErrorManager;
-using PeltaRio.Core.Logging;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
 
@@ -135,10 +131,8 @@ namespace PeltaRio.StorageModule
 
         public async Task LogException(ExceptionEntry exceptionEntry)
         {
-            var conn = await GetConnection();
-
-            string sql = "insert into ExceptionLog (Timestamp, Source, CallStack, Message, Data, InnerException) values (?, ?, ?, ?, ?, ?)";
-            await conn.ExecuteAsync(sql, new object[] { DateTime.Now, exceptionEntry.Source, exceptionEntry.StackTrace, exceptionEntry.Message, exceptionEntry.Data, exceptionEntry.InnerException});
+            // The Exceptions table holds the entries; AddException writes them there.
+            await AddException(exceptionEntry);
         }
     }
 }

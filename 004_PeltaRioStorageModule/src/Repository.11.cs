@@ -1,7 +1,6 @@
 using PeltaRio.Core;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
-using PeltaRio.Core.UploadModule;
 using SQLite.Net;
 using SQLite.Net.Async;
 using System;

@@ -17,10 +17,8 @@ namespace PeltaRio.StorageModule
         {
             var conn = await GetConnection();
 
-            // Rows whose status equals the name of FileScanState.Completed are excluded,
-            // case-insensitively; the enum name is built into the SQL text, so renaming that
-            // member changes which rows match.
-            var results =  await conn.QueryAsync<UploadrFolder>($"select * from Folder where not status = '{nameof(FileScanState.Completed)}' collate nocase");
+            // Rows whose status is "Completed" are excluded, case-insensitively.
+            var results =  await conn.QueryAsync<UploadrFolder>($"select * from Folder where not status = '{"Completed"}' collate nocase");
 
            return results;
 

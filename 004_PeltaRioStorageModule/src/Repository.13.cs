@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using PeltaRio.Core;
 using PeltaRio.Core.Exceptions;
-using PeltaRio.Core.Generic;
 using PeltaRio.Core.Misc;
 using PeltaRio.Core.Storage;
 using PeltaRio.StorageModule;
@@ -61,10 +60,10 @@ namespace PeltaRio.StorageModule
                 long pausedUntil = 0;
                 var pauseUntilTicks = await GetSettingAsync("PAUSED_UNTIL", "");
                 // A missing or non-numeric PAUSED_UNTIL leaves pausedUntil at 0, which is read as
-                // not paused (DateTime.MinValue); any positive value is turned back into a
-                // DateTime with FromBinary.
+                // not paused (DateTime.MinValue); any other value, negative for a local time, is
+                // turned back into a DateTime with FromBinary.
                 Int64.TryParse(pauseUntilTicks, out pausedUntil);
-                returnObject.PausedUntil = pausedUntil > 0 ? DateTime.FromBinary(pausedUntil) : DateTime.MinValue;
+                returnObject.PausedUntil = pausedUntil != 0 ? DateTime.FromBinary(pausedUntil) : DateTime.MinValue;
 
                 return returnObject;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using PeltaRio.Core;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
-using PeltaRio.Core.UploadQueue;
 using SQLite.Net;
 using SQLite.Net.Async;
 using SQLite.Net.Interop;

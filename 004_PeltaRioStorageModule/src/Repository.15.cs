@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PeltaRio.Core;
-using PeltaRio.Core.Helpers;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
 using SQLite.Net;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using PeltaRio.Core.Constants;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
 using SQLite.Net;

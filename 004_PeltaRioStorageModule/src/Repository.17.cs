@@ -8,7 +8,6 @@ using System.Threading;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
 using PeltaRio.Core.Extensions;
-using PeltaRio.Core.Helpers;
 
 namespace PeltaRio.StorageModule
 {
@@ -59,10 +58,6 @@ namespace PeltaRio.StorageModule
         }
 
 
-        List<ScanCacheItem> _fileChecksumCache;
-
-        List<ScanCacheItem> _fileExistsCache;
-
         public async Task RefreshScanCaches()
         {
             var db = await GetConnection();
@@ -73,7 +68,6 @@ namespace PeltaRio.StorageModule
             _fileChecksumCache = await db.QueryAsync<ScanCacheItem>(@"select SampleHash Checksum, DriveSerialNumber, FullPath, Status from Files where not FromServer = 0", "FromServer");
         }
 
-        List<UploadrFile> _addFileCache = new List<UploadrFile>();
         public async Task EndAddFileTransaction()
         {
             List<UploadrFile> files;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using PeltaRio.Core;
-using PeltaRio.Core.Data;
 using PeltaRio.Core.Exceptions;
 using PeltaRio.Core.Storage;
 using SQLite.Net;

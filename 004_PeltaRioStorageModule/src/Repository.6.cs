@@ -101,9 +101,9 @@ namespace PeltaRio.StorageModule
             return count > 0;
         }
 
-        public async Task<bool> FileExistsAsync(string fullPath, string driveSerialNumber)
+        public async Task<bool> FileExistsAsync(string driveSerialNumber, string fullPath)
         {
-            if (_useCache)
+            if (UseCache)
             {
                 // Cache entries with an empty path or drive serial never match, even if the
                 // arguments are empty too.
@@ -126,7 +126,7 @@ namespace PeltaRio.StorageModule
         {
             // The cache is keyed on the combined sample hash, so without one the query falls back
             // to matching the two 64-bit halves in the database.
-            if (file.SampleHash != null && _useCache)
+            if (file.SampleHash != null && UseCache)
             {
                 return _fileChecksumCache.Where(fldr => fldr.Checksum == file.SampleHash.Value)
                                                               .Any();

@@ -1,4 +1,3 @@
-using PeltaRio.Core.Logger;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
 
@@ -9,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using SQLite.Net;
 using SQLite.Net.Async;
-using SQLite.Net.Attributes;
 using SQLite.Net.Interop;
 using SQLite.Net.Platform.Win32;
 

@@ -39,15 +39,6 @@ namespace PeltaRio.StorageModule
         private SQLiteAsyncConnection _asyncConnection;
         private object TX_LOCKER = new object();
 
-        /// <summary>
-        /// Holds a path and whether its ignore rule also covers subfolders.
-        /// </summary>
-        private struct PathIgnoredInfo
-        {
-            public string Path;
-            public bool IsRecursive;
-        }
-
         public Repository(IEncryption encrytion)
         {
             this._encrytion = encrytion;
@@ -56,7 +47,7 @@ namespace PeltaRio.StorageModule
         public static void CreateConnection()
         {
             var storagePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var folderPath = $@"{storagePath}\Dranorel\PeltaRio";
+            var folderPath = System.IO.Path.Combine(storagePath, "Dranorel", "PeltaRio");
             
             // The folder is created under the local application data folder on first run. It is
             // checked again afterwards so a failed creation surfaces as DB001 instead of a later
@@ -67,7 +58,7 @@ namespace PeltaRio.StorageModule
             if (!Directory.Exists(folderPath))
                 throw new Exception(Resources.Error_ErrorMsg_DB001);
 
-            var cn = $@"{storagePath}\Dranorel\PeltaRio\20150429a.sqlite";
+            var cn = dbPath;
 
             try
             {
@@ -89,12 +80,15 @@ namespace PeltaRio.StorageModule
             }
         }
 
-        private static string dbPath
+        /// <summary>
+        /// The database file the connection opens; Uninstall and Diagnostics use the same file.
+        /// </summary>
+        internal static string dbPath
         {
             get
             {
                 var storagePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                return $@"{storagePath}\Dranorel\PeltaRio\20150422.sqlite";                
+                return System.IO.Path.Combine(storagePath, "Dranorel", "PeltaRio", "20150429a.sqlite");
             }  
         }
 
@@ -162,17 +156,8 @@ namespace PeltaRio.StorageModule
         /// <returns></returns>
         public async Task CreateDatabaseStorageAsync()
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                // StoragePatchClear marks the schema as absent, so Patch returns the full creation
-                // script. The script runs under the connection lock.
-                var patcher = new FolderStorage(_encrytion);
-
-                // tell patcher system that the table does not exist
-                patcher.StoragePatchClear();
-                location.Execute(patcher.Patch());
-            }
+            // The schema is created by CreateTables, which leaves existing tables as they are.
+            await CreateTables();
         }
 
         /// <summary>
@@ -180,40 +165,7 @@ namespace PeltaRio.StorageModule
         /// </summary>
         public async Task DropAllTablesAsync()
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                try
-                {
-                    // Mapped tables are dropped through the ORM, and unmapped ones by name with
-                    // "if exists" so absent tables don't fail.
-                    var result = location.DropTable<DbPending>();
-                    result = location.DropTable<UploadrFile>();
-                    result = location.DropTable<UploadrFolder>();
-                    result = location.DropTable<TopLevelFolder>();
-                    result = location.DropTable<IgnoredFolder>();
-                    result = location.DropTable<UploadrScanQueue>();
-                    result = location.DropTable<StoragePatch>();
-
-                    // many tables
-                    result = location.Execute("drop table if exists _storage_setting");
-                    result = location.Execute("drop table if exists _storage_lock");
-                    result = location.Execute("drop table if exists _storage_backup");
-                    result = location.Execute("drop table if exists _storage_setting_changes");
-
-                    result = location.Execute("drop table if exists _user");
-                    result = location.Execute("drop table if exists _user_setting");
-
-                    result = location.Execute("drop table if exists logentry");
-                    result = location.Execute("drop table if exists logmessage");
-                    result = location.Execute("drop table if exists logtag");
-                    result = location.Execute("drop table if exists logtags_applied");
-                }
-                catch (Exception ex)
-                {
-                    throw new UploadrException("DBXXX", "Error dropping all tables. This should not happen.", ex);
-                }
-            }
+            await DropTables();
         }
 
         /// <summary>
@@ -221,20 +173,7 @@ namespace PeltaRio.StorageModule
         /// </summary>
         public async Task TruncateAsync()
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                try
-                {
-                    // Runs while holding the connection lock, so no other repository call can
-                    // interleave with the truncation.
-                    await FolderStorage.Truncate(location);
-                }
-                catch (Exception ex)
-                {
-                    throw new UploadrException("DBXXX", "Error truncating tables. This should not happen.", ex);
-                }
-            }
+            await DeleteAllData();
         }
         #endregion
 
@@ -294,24 +233,8 @@ namespace PeltaRio.StorageModule
         /// <returns></returns>
         public async Task<int> GetUnfinishedFileCount(long folderId)
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                // Counts a file if it is still waiting ('new', 'readytoupload', 'modified') or it
-                // was created locally and already has a photo id. It belongs to the folder itself,
-                // a direct child, or anything whose root parent is that folder. The WHERE filters
-                // on fo columns, so files with no matching folder row drop out despite the left
-                // join.
-                var query = @"
-                      select  
-	                        count(*) as qc
-                        from files f
-                            left join Folders fo on fo.Id = f.FolderId
-                        where (f.Status in ( 'new', 'readytoupload', 'modified' ) or (f.FromServer = 0 and f.DranorelPhotoId is not null))
-                            and (fo.Id = ? or fo.ParentFolderId = ? or fo.RootParentFolderId = ?)";
-                // The same id fills all three placeholders, in the order they appear in the query.
-                return location.ExecuteScalar<int>(query, folderId, folderId, folderId);
-            }
+            // Counts the folder's files that are still Ready or Pending Upload.
+            return await FileCountIgnoreReadyAndPendingUpload(folderId);
         }
 
         /// <summary>
@@ -322,13 +245,7 @@ namespace PeltaRio.StorageModule
         /// <returns></returns>
         public async Task<List<UploadrFile>> GetFilesAsync(string driveSerialNumber, string path)
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                const string query = @"Select * from Files where Path = ? and DriveSerialNumber = ?";
-                var results = location.Query<UploadrFile>(query, path, driveSerialNumber);
-                return results;
-            }
+            return await GetUploadrFilesAsync(driveSerialNumber, path);
         }
 
         /// <summary>
@@ -366,23 +283,8 @@ namespace PeltaRio.StorageModule
         /// <returns></returns>
         public async Task<List<UploadrFolder>> GetMatchingFoldersAsync(UploadrFile file)
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                var queryGuid = @"
-                SELECT 
-                    * 
-                FROM Folders f 
-                WHERE  
-                    (FullLow64 = ? and FullHigh64 = ?) 
-                    or 
-                    (SampleLow64 = ? and SampleHigh64 = ?)";
-
-                // Same matching rule as GetMatchingFilesAsync, run against the Folders table using
-                // the file's hash values.
-                var results = location.Query<UploadrFolder>(queryGuid, file.FullLow64 ?? 0, file.FullHigh64 ?? 0, file.SampleLow64 ?? 0, file.SampleHigh64 ?? 0);
-                return results;
-            }
+            // Folders holding a file with the same sample hash.
+            return await GetUploadrFoldersBySampleAsync(file);
         }
 
         /// <summary>
@@ -393,11 +295,7 @@ namespace PeltaRio.StorageModule
         /// <returns></returns>
         public async Task<UploadrFile> GetFileAsync(long rowId, IDBConnection cn = null)
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                return location.Get<UploadrFile>(rowId);
-            }
+            return await GetFileByIdAsync(rowId);
         }
 
         public Task AddPhotosetFiles(string photoSetId, List<Photo> photos)
@@ -451,11 +349,12 @@ namespace PeltaRio.StorageModule
 
         public async Task ClearPhotosetFiles()
         {
+            await DeleteAllPhotosetFilesAsync();
         }
 
         public async Task<bool> DoesPhotosetHaveMatch(long folderId)
         {
-            return false;
+            return await SamePhotosetExists(folderId);
         }
 
         /// <summary>
@@ -628,35 +527,9 @@ namespace PeltaRio.StorageModule
         /// <param name="cn"></param>
         public async Task UpdateFileAsync(UploadrFile file, IDBConnection cn = null)
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                var query = @"UPDATE files set FolderId = ?, DranorelPhotoId = ?, FullHash = ?, FullLow64 = ?, FullHigh64 = ?, SampleHash = ?, SampleLow64 = ?, SampleHigh64 = ?, Status = ?, ModDate = ?, RetryCount = ?, DateTaken = ? where Id = ?";
-                // Rows are matched by Id only, so the file must already have been read from or
-                // written to the table. With storeDateTimeAsTicks false, the DateTime arguments
-                // are stored as text, keeping them comparable with rows written by AddFilesAsync.
-                location.Execute(query, file.FolderId, file.DranorelPhotoId, file.FullHash, file.FullLow64, file.FullHigh64, file.SampleHash, file.SampleLow64, file.SampleHigh64, file.Status, file.ModDate, file.RetryCount, file.DateTaken, file.Id);
-            }
+            await UpdateUploadrFileAsync(file);
         }
 
-        /// <summary>
-        /// Returns True if the file already exists. Used for faster updates
-        /// </summary>
-        /// <param name="driveSerialNumber"></param>
-        /// <param name="fullPath"></param>
-        /// <returns></returns>
-        public async Task<bool> FileExistsAsync(string driveSerialNumber, string fullPath)
-        {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                var query = "select count(*) as q from Files where DriveSerialNumber = ? and FullPath = ?";
-                // A count above zero means at least one row has this drive and path pair.
-                // Duplicates are not distinguished.
-                var result = location.ExecuteScalar<int>(query, driveSerialNumber, fullPath);
-                return (result > 0);
-            }
-        }
         
         /// <summary>
         /// Returns whether or not a file has a match based on the guid field
@@ -670,64 +543,25 @@ namespace PeltaRio.StorageModule
         public async Task<bool> CheckIfPreviouslyUploaded(UploadrFile file)
         {
             var results = await GetMatchingFilesAsync(file);
-            // An empty result gives false. Any match whose Status is not exactly "New" counts as
-            // previously uploaded. The C# comparison is case-sensitive, so the stored casing of
-            // the status matters.
-            return (results != null && results.Any(p => p.Status != "New"));
+            // An empty result gives false. A match that already has a photo on the service, one
+            // pulled from the server or one uploaded before, counts as previously uploaded; the
+            // file itself, still waiting for its upload, has none.
+            return (results != null && results.Any(p => p.DranorelPhotoId != null));
         }
 
         public async Task RenameFile(string oldFullPath, string newFullPath, string newFileName)
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                var query = @"select * from Files where FullPath = ?";
-                // Only the first row with the old path is taken. The path alone is matched,
-                // without the drive serial number.
-                var results = location.Query<UploadrFile>(query, oldFullPath);
-                if (results != null && results.Count > 0)
-                {
-                    var file = results.First();
-                    file.FullPath = newFullPath;
-                    file.Name = newFileName;
-                    await UpdateFileAsync(file);
-                }
-            }
+            await RenameFilePath(oldFullPath, newFullPath, newFileName);
         }
 
         public async Task<UploadrFile> GetNextToUploadAsync()
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            { 
-                // Only rows in 'readytoupload' with a non-empty DateTaken are eligible. They come
-                // oldest-taken first, because the dates are stored as "yyyy-MM-dd HH:mm:ss" text,
-                // which sorts in time order. LIMIT 0,1 returns at most one row, so SingleOrDefault
-                // gives null when nothing is waiting instead of throwing.
-                var query = @"Select * from Files where status in ('readytoupload') and DateTaken IS NOT NULL and DateTaken <> '' ORDER BY DateTaken LIMIT 0,1";
-
-                try
-                {
-                    // Any failure is rethrown with the query text attached, to show which
-                    // statement failed.
-                    return location.Query<UploadrFile>(query).SingleOrDefault();
-                }
-                catch (Exception ex)
-                {
-                    throw new UploadrDatabaseException("XXX", $"Error in action query: {query}", ex);
-                }
-            }
+            return await GetNextReadyForUpload();
         }
 
         public async Task DeleteFileAsync(UploadrFile file)
         {
-            var location = GetLocalConnection();
-            using (location.Lock())
-            {
-                var query = @"delete from Files where id = ?";
-                // Deletes by primary key, so at most one row goes.
-                location.Execute(query, file.Id);
-            }
+            await DeleteFile(file);
         }
 
         public async Task DeleteFileAsync(string driveSerialNumber, string fullPath)

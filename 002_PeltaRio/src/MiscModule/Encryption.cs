@@ -61,7 +61,11 @@ namespace PeltaRio.MiscModule
                             using (var cryptoStreamEncrypt = new CryptoStream(memoryStream, symmetricKey, CryptoStreamMode.Read))
                             {
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                                var plainTextSize = cryptoStreamEncrypt.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                // A single Read may return only part of the text, so read until the stream ends.
+                                var plainTextSize = 0;
+                                int read;
+                                while ((read = cryptoStreamEncrypt.Read(plainTextBytes, plainTextSize, plainTextBytes.Length - plainTextSize)) > 0)
+                                    plainTextSize += read;
                                 return Encoding.UTF8.GetString(plainTextBytes, 0, plainTextSize);
                             }
                         }

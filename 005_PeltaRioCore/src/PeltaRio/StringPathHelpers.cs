@@ -8,7 +8,7 @@ namespace PeltaRio
     {
         
         /// <summary>
-        /// Both sides get a trailing backslash, so "C:\Photos" does not contain "C:\Photo" but does
+        /// Both sides get a trailing separator, so "C:\Photos" does not contain "C:\Photo" but does
         /// contain "C:\Photos\2014". The match ignores case.
         /// </summary>
         public static bool ContainsPath(this string fullPath, string partialPath)
@@ -59,13 +59,14 @@ namespace PeltaRio
         }
 
         /// <summary>
-        /// Adds a single backslash only when one is missing; "C:\" stays as it is.
+        /// Adds a single separator (a backslash on Windows) only when one is missing; "C:\" stays as
+        /// it is.
         /// </summary>
         public static string EnsureBS(this string fullPath)
         {
-            if (!fullPath.EndsWith(@"\"))
+            if (!fullPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                return fullPath = fullPath + @"\";
+                return fullPath = fullPath + Path.DirectorySeparatorChar;
 
             }
 
@@ -75,11 +76,11 @@ namespace PeltaRio
 
         public static string TrimEndingBS(this string path)
         {
-            return path.TrimEnd(new[] { '\\' });
+            return path.TrimEnd(new[] { Path.DirectorySeparatorChar });
         }
 
         /// <summary>
-        /// Compares after removing backslashes at both ends and ignoring case, so "\Photos\" equals
+        /// Compares after removing separators at both ends and ignoring case, so "\Photos\" equals
         /// "photos". Null on either side returns false.
         /// </summary>
         public static bool EqualsDirectoryName(this string thisDirName, string thisCompareName)
@@ -90,8 +91,8 @@ namespace PeltaRio
                 return false;
             }
 
-            thisDirName = thisDirName.TrimStart(new[] { '\\' }).TrimEnd(new[] { '\\' }).ToLower();
-            thisCompareName = thisCompareName.TrimStart(new[] { '\\' }).TrimEnd(new[] { '\\' }).ToLower();
+            thisDirName = thisDirName.TrimStart(new[] { Path.DirectorySeparatorChar }).TrimEnd(new[] { Path.DirectorySeparatorChar }).ToLower();
+            thisCompareName = thisCompareName.TrimStart(new[] { Path.DirectorySeparatorChar }).TrimEnd(new[] { Path.DirectorySeparatorChar }).ToLower();
 
 
             return thisDirName == thisCompareName;
@@ -105,7 +106,7 @@ namespace PeltaRio
         /// <returns></returns>
         public static string LikeablePath(this string fullPath)
         {
-            // With the trailing backslash, "C:\Pics" becomes "C:\Pics\%", which matches contents
+            // With the trailing separator, "C:\Pics" becomes "C:\Pics\%", which matches contents
             // but not the sibling "C:\Pics2".
             return string.Format("{0}%", fullPath.EnsureBS());
         }

@@ -499,7 +499,7 @@ namespace PeltaRio.Core.Storage
         /// Queues a path from the file watcher for later scanning; isDeleted marks removals so the
         /// scan drops that path instead of adding it.
         /// </summary>
-        Task<ScanQueue> AddScanQueueAsync(string path, bool isDirectory, bool isDeleted);
+        Task<ScanQueue> AddScanQueueAsync(string path, bool isDirectory, bool isDeleted = false);
 
         /// <summary>
         /// Takes the next queued scan entry, or nothing once the queue is empty.

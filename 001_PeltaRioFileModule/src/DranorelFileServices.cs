@@ -57,9 +57,9 @@ namespace PeltaRio.FileModule
 
         public async Task<string> GetDriveSerialNumber(string folderPath)
         {
-            // Takes the text before the first backslash, upper-cased, as the drive key; for
-            // "c:\Photos\2020" that is "C:". A path with no backslash is used as is.
-            var logicalPath = (folderPath.Contains("\\")) ? folderPath.Substring(0, folderPath.IndexOf("\\")).ToUpper() : folderPath;
+            // Takes the path's root less a trailing backslash, upper-cased, as the drive key; for
+            // "c:\Photos\2020" that is "C:", for "/home/photos" it is "/".
+            var logicalPath = Path.GetPathRoot(folderPath)?.TrimEnd('\\').ToUpper();
             if (String.IsNullOrEmpty(logicalPath))
             {
                 await _logger.AddExceptionAsync("ScanFolder", new Exception("Invalid Folder Path"), folderPath);
@@ -227,10 +227,11 @@ namespace PeltaRio.FileModule
                     if (ufolder.FileCount == folderPictures.Count() && ufolder.FileSizeHash == lFileLength && ufolder.FileNameHash == (strFileNames.Length > 0 ? _hasher.CalculateChecksum(strFileNames.ToString()).ToString() : string.Empty))
                         folderHasChanged = false;
                 }
-                else
+                if (folderHasChanged)
                 {
-                    // A folder with no LastScanDate is treated as never fully scanned, so its
-                    // fingerprint is refreshed here and every picture in it is processed below.
+                    // A changed folder, or one with no LastScanDate, which is treated as never
+                    // fully scanned, gets its fingerprint refreshed here and every picture in it
+                    // is processed below.
                     if (ufolder != null)
                     {
                         ufolder.FileCount = cFileCount;
@@ -413,13 +414,14 @@ namespace PeltaRio.FileModule
                     {
                         // The node is marked for rescanning along with its children before the
                         // folder is scanned again.
-                        thisFolder.RescanNode(recurseChildren: true);
+                        thisFolder.RescanNode(recursive: true);
 
                         // The parent directory's record is used as the parent folder for the
-                        // rescanned directory.
+                        // rescanned directory; a top level folder's parent has none, so the
+                        // tree node names the top level folder.
                         UploadrFolder thisUploadrFolder = await _repo.GetUploadrFolder(driveSerialNumber, directoryInfo.Parent.FullName);
 
-                        var topLevelFolder = await _repo.GetTopLevelFolderAsync(thisUploadrFolder.TopLevelFolderId);
+                        var topLevelFolder = await _repo.GetTopLevelFolderAsync(thisUploadrFolder?.TopLevelFolderId ?? thisFolder.TopLevelFolderId.Value);
 
                         await ScanFolder(topLevelFolder, thisUploadrFolder, thisFolder, action);
                         queueItem.Status = "Processed";
@@ -526,7 +528,7 @@ namespace PeltaRio.FileModule
                             UploadrFolder thisUploadrFolder = await _repo.GetUploadrFolder(driveSerialNumber, info.Parent.FullName);
 
                             // rescan the children but not this file info
-                            thisFolder.RescanNode(recurseChildren: true, children: null, rescanFiles: false);
+                            thisFolder.RescanNode(recursive: true, distantChildren: null, refreshFileCounts: false);
 
                             if (thisFolder.TopLevelFolderId == null)
                                 throw new Exception("Tree node better have top level folder id.");

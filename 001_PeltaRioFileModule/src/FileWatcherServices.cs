@@ -304,8 +304,8 @@ namespace PeltaRio.FileModule
 
                 // e.Name is relative to the watched root and may include subfolders. Only the last
                 // segment is kept, so "sub\trip\a.jpg" becomes "a.jpg".
-                if (newfile.Contains(@"\"))
-                    newfile = newfile.Substring(newfile.LastIndexOf(@"\") + 1);
+                if (newfile.Contains(Path.DirectorySeparatorChar))
+                    newfile = newfile.Substring(newfile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
                 await _repository.RenameFile(e.OldFullPath, e.FullPath, newfile);
             }
@@ -327,8 +327,8 @@ namespace PeltaRio.FileModule
             {
                 string newfile = e.Name;
 
-                if (newfile.Contains(@"\"))
-                    newfile = newfile.Substring(newfile.LastIndexOf(@"\") + 1);
+                if (newfile.Contains(Path.DirectorySeparatorChar))
+                    newfile = newfile.Substring(newfile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
                 // The in-memory scan tree is updated before the stored folder record, using the
                 // same old path, new path and last segment.

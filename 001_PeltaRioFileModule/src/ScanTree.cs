@@ -52,9 +52,9 @@ namespace PeltaRio.FileModule
 
         private string GetDriveSerialNumber(string folderPath)
         {
-            // The drive key is everything before the first backslash, upper-cased, for example
-            // "C:" from "c:\Users". A path without a backslash is used whole as the key.
-            var drive = folderPath.Contains("\\") ? folderPath.Substring(0, folderPath.IndexOf("\\")).ToUpper() : folderPath;
+            // The drive key is the path's root less a trailing backslash, upper-cased, for example
+            // "C:" from "c:\Users" or "/" from "/home/photos".
+            var drive = Path.GetPathRoot(folderPath)?.TrimEnd('\\').ToUpper();
             if (string.IsNullOrEmpty(drive))
             {
                 return "?";
@@ -313,7 +313,7 @@ namespace PeltaRio.FileModule
                     string db_path = "";
                     if (!Directory.Exists(db_path))
                     {
-                        db_path = string.Format(@"{0}\{1}",
+                        db_path = Path.Combine(
                             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                             "Dropbox");
                     }
@@ -441,9 +441,9 @@ namespace PeltaRio.FileModule
             TreeFolder newParent = GetParentFolderTree(folderName,
                 fullPath,
                 rowColor, topLevelFolderId, null, true, distantChild);
-            // GetParentFolderTree can return null when the path is missing or hidden, and this
-            // adds the result without checking it.
-            base.Add(newParent);
+            // GetParentFolderTree can return null when the path is missing or hidden; only a
+            // folder that was found is added.
+            AddTreeFolderIfNotNull(newParent);
 
             return newParent;
         }
@@ -580,10 +580,10 @@ namespace PeltaRio.FileModule
 
             // Leading and trailing separators are trimmed so that Split does not produce empty
             // folder names at either end.
-            string p1 = lastDir.TrimStart(new char[] { '\\' });
-            lastDir = p1.TrimEnd(new char[] { '\\' });
+            string p1 = lastDir.TrimStart(new char[] { Path.DirectorySeparatorChar });
+            lastDir = p1.TrimEnd(new char[] { Path.DirectorySeparatorChar });
 
-            string[] parts = lastDir.Split(new char[] { '\\' });
+            string[] parts = lastDir.Split(new char[] { Path.DirectorySeparatorChar });
             if (parts == null)
                 throw new Exception("parts is null");
 
@@ -608,7 +608,7 @@ namespace PeltaRio.FileModule
                             Status = TreeFolder.NodeStatus.None,
                             TopLevelFolderId = root.TopLevelFolderId,
                             FolderName = parts[t],
-                            FullPath = xp.FullPath + string.Format(@"\{0}", parts[t]),
+                            FullPath = xp.FullPath + Path.DirectorySeparatorChar + parts[t],
                             ScanTree = this
                         };
                     }
@@ -783,8 +783,8 @@ namespace PeltaRio.FileModule
                 else
                 {
                     // A folder path above this one was renamed
-                    var replaceWith = newFullPath.TrimEnd(new char[] { '\\' });
-                    var pathToReplace = oldFullPath.TrimEnd(new char[] { '\\' });
+                    var replaceWith = newFullPath.TrimEnd(new char[] { Path.DirectorySeparatorChar });
+                    var pathToReplace = oldFullPath.TrimEnd(new char[] { Path.DirectorySeparatorChar });
                     // The replacement is plain substring replacement on the whole path, so it
                     // applies to any occurrence of the old path text, not only at the start.
                     folder.FullPath = folder.FullPath.Replace(pathToReplace, replaceWith);

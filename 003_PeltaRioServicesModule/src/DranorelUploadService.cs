@@ -403,9 +403,9 @@ namespace PeltaRio.ServicesModule
                 
                 if (topFolder != null)
                 {
-                    if (!topFolder.EndsWith("\\"))
+                    if (!topFolder.EndsWith(Path.DirectorySeparatorChar))
                     {
-                        topFolder += "\\";
+                        topFolder += Path.DirectorySeparatorChar;
                     }
                     filePathRelative = filePathRelative.Replace(topFolder, "");
                 }

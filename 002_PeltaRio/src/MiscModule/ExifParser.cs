@@ -31,14 +31,14 @@ namespace PeltaRio.MiscModule
             return Convert.ToUInt16((buffer[offset + 1] << 8) | (buffer[offset]));
         }
 
-        private ushort ConvertUInt32(byte[] buffer, byte offset = 0)
+        private uint ConvertUInt32(byte[] buffer, byte offset = 0)
         {
             if (_bigEndian)
-                return Convert.ToUInt16((buffer[offset] << 24) | (buffer[offset + 1] << 16) | (buffer[offset + 2] << 8) |
-                                        (buffer[offset + 3]));
+                return unchecked((uint)((buffer[offset] << 24) | (buffer[offset + 1] << 16) | (buffer[offset + 2] << 8) |
+                                        (buffer[offset + 3])));
             return
-                Convert.ToUInt16((buffer[offset + 3] << 24) | (buffer[offset + 2] << 16) | (buffer[offset + 1] << 8) |
-                                 (buffer[offset]));
+                unchecked((uint)((buffer[offset + 3] << 24) | (buffer[offset + 2] << 16) | (buffer[offset + 1] << 8) |
+                                 (buffer[offset])));
         }
 
         #endregion
@@ -76,7 +76,8 @@ namespace PeltaRio.MiscModule
                 {
                     if (file.Read(buffer, 0, 2) != 2)
                         return result;
-                    ushort length = ConvertUInt16(buffer, 0);
+                    // Segment lengths are big-endian whatever the byte order of the TIFF data.
+                    ushort length = Convert.ToUInt16((buffer[0] << 8) | buffer[1]);
 
                     if (length < 2)
                         return null;
@@ -159,10 +160,11 @@ namespace PeltaRio.MiscModule
                             byte[] idf = new byte[12];
                             if (file.Read(idf, 0, 12) != 12)
                                 return null;
-                            var tag = Convert.ToUInt16((idf[0] << 8) | idf[1]);
-                            var format = Convert.ToUInt16((idf[2] << 8) | idf[3]);
-                            var components = Convert.ToInt32((idf[4] << 24) | idf[5] << 16 | idf[6] << 8 | idf[7]);
-                            var offset = Convert.ToInt32((idf[8] << 24) | idf[9] << 16 | idf[10] << 8 | idf[11]);
+                            // Entries follow the byte order of the TIFF header.
+                            var tag = ConvertUInt16(idf, 0);
+                            var format = ConvertUInt16(idf, 2);
+                            var components = (int)ConvertUInt32(idf, 4);
+                            var offset = (int)ConvertUInt32(idf, 8);
 
                             if (components == 0)
                                 continue;

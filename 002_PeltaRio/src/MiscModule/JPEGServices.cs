@@ -84,13 +84,14 @@ namespace PeltaRio.MiscModule
             var repeat = 0;
             //max length of termination is a byte of 0 frequency plus
             //a true end of image marker. So go backwards for one byte and look for ff d9
-            while (buffer[0] != 0xff && buffer[1] != 0xd9 && repeat < 1024)
+            //bytes after the marker are stepped over one at a time
+            while (!(buffer[0] == 0xff && buffer[1] == 0xd9) && repeat < 1024)
             {
+                stream.Seek(-(3 + repeat++), SeekOrigin.End);
                 if (stream.Read(buffer, 0, 2) != 2)
                 {
                     return new Core.Services.JPEGInfo {IsValid = false, ParseException = Core.Services.JPEGInfo.ParseExceptions.EndOfStream};
                 }
-                stream.Seek(-(2 + repeat++), SeekOrigin.End);
             }
 
             if (repeat < 1024)

@@ -49,9 +49,9 @@ namespace PeltaRio.Core.Services
             }
 
             //Since its per drive, just take the volume letter
-            var drive = folderPath.Contains("\\") ? folderPath.Substring(0, folderPath.IndexOf("\\")).ToUpper() : folderPath;
+            var drive = System.IO.Path.GetPathRoot(folderPath)?.TrimEnd('\\').ToUpper();
 
-            // Null is returned only when the path starts with a backslash or is empty.
+            // Null is returned only when the path has no root or is empty.
             if (String.IsNullOrEmpty(drive))
             {
                 return null;

@@ -11,12 +11,11 @@ namespace PeltaRio.ServicesModule
 {
     public class DranorelOAuthServices : ServiceBase, PeltaRio.Core.Services.IDranorelOAuthServices
     {
-        private const string TOKEN_URL = "https://www.dranorel.com/services/oauth/request_token";
-        private const string ACCESS_TOKEN_URL = "https://www.dranorel.com/services/oauth/access_token";
-        private const string AUTH_URL = "https://www.dranorel.com/services/oauth/authorize";
-        private const string CREATE_USER_URL = "https://www.dranorel.com/services/oauth/authorize";
+        private static string TOKEN_URL => ServiceUrl("https://www.dranorel.com/services/oauth/request_token");
+        private static string ACCESS_TOKEN_URL => ServiceUrl("https://www.dranorel.com/services/oauth/access_token");
+        private static string AUTH_URL => ServiceUrl("https://www.dranorel.com/services/oauth/authorize");
+        private static string CREATE_USER_URL => ServiceUrl("https://www.dranorel.com/services/oauth/authorize");
         private const string CALLBACK_URL = "https://mobileexchange.yahoo.com/auth";
-        private const string DRANOREL_REST_URL = "https://api.dranorel.com/services/rest";
         private const string TOKEN_REGEX = "<PRE>(.+?)</PRE>";
         private const string OAUTH_TOKEN = "oauth_token";
         private const string OAUTH_TOKEN_SECRET = "oauth_token_secret";

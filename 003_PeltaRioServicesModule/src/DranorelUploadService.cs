@@ -20,13 +20,13 @@ using System.Threading.Tasks;
 using PeltaRio.Core;
 using System.Threading;
 using System.Globalization;
-using PeltaRio.Core.Models.LogEntry;
+using static PeltaRio.Core.Models.LogEntry;
 
 namespace PeltaRio.ServicesModule
 {
     public class DranorelUploadService : ServiceBase, IDranorelUploadService
     {
-        private const string UPLOAD_URL = "https://bup.dranorel.com/services/upload";
+        private static string UPLOAD_URL => ServiceUrl("https://bup.dranorel.com/services/upload");
 
         public event EventHandler<UploadProgressEventArgs> UploadProgess;
 
@@ -668,6 +668,11 @@ namespace PeltaRio.ServicesModule
                             var result = await _photosetServices.CreateAsync(folderNameNormalized
                                 , string.Format(Resources.DefaultGalleryDescription, folder.FullPath, Environment.MachineName));
 
+                            if (result == null)
+                            {
+                                throw new Exception("Could not create album");
+                            }
+
                             folder.DranorelPhotosetId = result.DranorelPhotosetId;
                         }
 
@@ -776,6 +781,10 @@ namespace PeltaRio.ServicesModule
                         }
                         else
                         {
+                            // Setting the tickets to null makes only the file itself, with the
+                            // status the reply gives it, get saved below.
+                            dranorelUploadTickets = null;
+
                             //Task.Delay mostly for 429 response (rate limiting) but really any other error that we trap.
                             await Task.Delay(5000);
 
@@ -815,9 +824,6 @@ namespace PeltaRio.ServicesModule
                                 }
                                 else
                                 {
-                                    // Setting the tickets to null makes only the file itself get
-                                    // saved below.
-                                    dranorelUploadTickets = null;
                                     file.Status = "UploadError: " + iCode + ": " + errorMessage + " ";
                                     file.RetryCount++;
                                 }
@@ -839,11 +845,11 @@ namespace PeltaRio.ServicesModule
                     }
                 }
 
-                // The log entry and FileCompleted run after any response that did not throw,
-                // including a non-ok stat.
+                // The log entry runs after any response that did not throw, including a non-ok
+                // stat; FileCompleted only after an accepted upload, a refused one raised FileFailed.
                 await _logger.AddEntryAsync(LogLevel.Info, "File Uploaded", "ID: " + file.FileId + " Path: " + file.Name);
 
-                if (FileCompleted != null)
+                if (FileCompleted != null && dranorelUploadTickets != null)
                 {
                     FileCompleted(this, UploadProgressEventArgs.Create(file, 100));
                 }
@@ -853,7 +859,7 @@ namespace PeltaRio.ServicesModule
                 dranorelUploadTickets = null;
                 file.Status = "UploadError: " + ex.GetType().ToString();
 
-                await _logger.AddException("DranorelUplaodService", ex, string.Format("FileID: {0}", file.FileId));
+                await _logger.AddExceptionAsync("DranorelUplaodService", ex, string.Format("FileID: {0}", file.FileId));
 
                 LastError = new UploadrException("UploadAsync", string.Format("FileID: {0}", file.FileId), ex);
 

@@ -7,7 +7,6 @@ using PeltaRio.Core.Exceptions;
 using PeltaRio.Core.Models;
 using PeltaRio.Core.Models.PhotoSets;
 using PeltaRio.Core.Models.PhotoSets.GetListResponse;
-using PeltaRio.Core.Selectors;
 using PeltaRio.Core.Services;
 using PeltaRio.Core.Storage;
 using System.Xml.Linq;
@@ -80,41 +79,50 @@ namespace PeltaRio.ServicesModule.PhotoSets
             var t = new TaskCompletionSource<List<string>>();
             Task.Run(() =>
             {
-                var resultXML = PostRestServiceAsync("dranorel.photosets.find",
-                      new KeyValuePair<string, string>("set_name", title),
-                      new KeyValuePair<string, string>("create_if_not_exists", "0"),
-                      new KeyValuePair<string, string>("set_description", (description == null) ? string.Empty : description),
-                      new KeyValuePair<string, string>("user_id", Settings.UserNSID));
-
-                // No response text completes the task with null. This is different from the empty
-                // list returned when the service reports "fail".
-                if (string.IsNullOrEmpty(resultXML))
+                try
                 {
-                    t.SetResult(null);
-                    return;
-                }
+                    var resultXML = PostRestServiceAsync("dranorel.photosets.find",
+                          new KeyValuePair<string, string>("set_name", title),
+                          new KeyValuePair<string, string>("create_if_not_exists", "0"),
+                          new KeyValuePair<string, string>("set_description", (description == null) ? string.Empty : description),
+                          new KeyValuePair<string, string>("user_id", Settings.UserNSID));
 
-                using (var sr = new StringReader(resultXML))
-                {
-                    XDocument doc = XDocument.Load(sr);
-                    var status = doc.Descendants().Where(ele => ele.Name == "rsp").Select(ele => ele.Attributes().Where(attr => attr.Name == "stat").FirstOrDefault().Value).FirstOrDefault();
-
-                    // A "fail" status gives an empty list, which callers can read as no matching
-                    // album. Null means the call itself produced nothing.
-                    if (status == "fail")
+                    // No response text completes the task with null. This is different from the empty
+                    // list returned when the service reports "fail".
+                    if (string.IsNullOrEmpty(resultXML))
                     {
-                        t.SetResult(new List<string>());
+                        t.SetResult(null);
                         return;
                     }
 
-                    // Every set_ids element found contributes one id, so a title shared by several
-                    // albums returns several ids.
-                    var ids = doc.Descendants().Where(ele => ele.Name == "set_ids").Select(ele => ele.Attributes().First(attr => attr.Name == "id").Value);
+                    using (var sr = new StringReader(resultXML))
+                    {
+                        XDocument doc = XDocument.Load(sr);
+                        var status = doc.Descendants().Where(ele => ele.Name == "rsp").Select(ele => ele.Attributes().Where(attr => attr.Name == "stat").FirstOrDefault().Value).FirstOrDefault();
 
-                    t.SetResult(ids.ToList());
-                    return;
+                        // A "fail" status gives an empty list, which callers can read as no matching
+                        // album. Null means the call itself produced nothing.
+                        if (status == "fail")
+                        {
+                            t.SetResult(new List<string>());
+                            return;
+                        }
+
+                        // Every set_ids element found contributes one id, so a title shared by several
+                        // albums returns several ids.
+                        var ids = doc.Descendants().Where(ele => ele.Name == "set_ids").Select(ele => ele.Attributes().First(attr => attr.Name == "id").Value);
+
+                        t.SetResult(ids.ToList());
+                        return;
+                    }
+
                 }
-
+                catch (Exception ex)
+                {
+                    // Any error completes the task with null, so no caller waits forever.
+                    _logger.AddException("ExistsAsync", ex, title);
+                    t.SetResult(null);
+                }
             });
             return t.Task;
         }
@@ -125,46 +133,55 @@ namespace PeltaRio.ServicesModule.PhotoSets
             var t = new TaskCompletionSource<DranorelAlbum>();
             Task.Run(() =>
             {
-                var resultXML = PostRestServiceAsync("dranorel.photosets.find",
-                      new KeyValuePair<string, string>("set_name", title),
-                      new KeyValuePair<string, string>("create_if_not_exists", "true"),
-                      new KeyValuePair<string, string>("set_description", description),
-                      new KeyValuePair<string, string>("user_id", Settings.UserNSID));
-
-                if (string.IsNullOrEmpty(resultXML))
+                try
                 {
-                    t.SetResult(null);
-                    return;
+                    var resultXML = PostRestServiceAsync("dranorel.photosets.find",
+                          new KeyValuePair<string, string>("set_name", title),
+                          new KeyValuePair<string, string>("create_if_not_exists", "true"),
+                          new KeyValuePair<string, string>("set_description", description),
+                          new KeyValuePair<string, string>("user_id", Settings.UserNSID));
+
+                    if (string.IsNullOrEmpty(resultXML))
+                    {
+                        t.SetResult(null);
+                        return;
+                    }
+
+                    using (var sr = new StringReader(resultXML))
+                    {
+                        XDocument doc = XDocument.Load(sr);
+                        var status = doc.Descendants().Where(ele => ele.Name == "rsp").Select(ele => ele.Attributes().Where(attr => attr.Name == "stat").FirstOrDefault().Value).FirstOrDefault();
+
+                        if (status == "fail")
+                        {
+                            t.SetResult(null);
+                            return;
+                        }
+                        var album = new DranorelAlbum();
+                        album.Title = title;
+                        // Only the first set_ids id is kept, even if the title matches several albums.
+                        album.DranorelPhotosetId = doc.Descendants().Where(ele => ele.Name == "set_ids").Select(ele => ele.Attributes().First(attr => attr.Name == "id").Value).FirstOrDefault();
+
+                        // A status other than "fail" but with no id is logged as ALB001 and completes
+                        // with null.
+                        if (string.IsNullOrEmpty(album.DranorelPhotosetId))
+                        {
+                            _logger.AddException("CreateAlbum", new UploadrException("ALB001", "Could not create album:" + resultXML, null),"");
+                            t.SetResult(null);
+                            return;
+                        }
+                        else
+                        {
+                            t.SetResult(album);
+                            return;
+                        }
+                    }
                 }
-
-                using (var sr = new StringReader(resultXML))
+                catch (Exception ex)
                 {
-                    XDocument doc = XDocument.Load(sr);
-                    var status = doc.Descendants().Where(ele => ele.Name == "rsp").Select(ele => ele.Attributes().Where(attr => attr.Name == "stat").FirstOrDefault().Value).FirstOrDefault();
-
-                    if (status == "fail")
-                    {
-                        t.SetResult(null);
-                        return;
-                    }
-                    var album = new DranorelAlbum();
-                    album.Title = title;
-                    // Only the first set_ids id is kept, even if the title matches several albums.
-                    album.DranorelPhotosetId = doc.Descendants().Where(ele => ele.Name == "set_ids").Select(ele => ele.Attributes().First(attr => attr.Name == "id").Value).FirstOrDefault();
-
-                    // A status other than "fail" but with no id is logged as ALB001 and completes
-                    // with null.
-                    if (string.IsNullOrEmpty(album.DranorelPhotosetId))
-                    {
-                        _logger.AddException("CreateAlbum", new UploadrException("ALB001", "Could not create album:" + resultXML, null),"");
-                        t.SetResult(null);
-                        return;
-                    }
-                    else
-                    {
-                        t.SetResult(album);
-                        return;
-                    }
+                    // Any error completes the task with null, so no caller waits forever.
+                    _logger.AddException("CreateAsync", ex, title);
+                    t.SetResult(null);
                 }
             });
             return t.Task;
@@ -177,52 +194,61 @@ namespace PeltaRio.ServicesModule.PhotoSets
             var t = new TaskCompletionSource<DranorelAlbum>();
             Task.Run(() =>
             {
-                string resultXML = string.Empty;
-
-                // A cover photo is optional. The primary_photo_id parameter is sent only when a
-                // file is given, and it uses that file's uploaded photo id.
-                if (primaryPhoto != null)
+                try
                 {
-                    resultXML = PostRestServiceAsync("dranorel.photosets.create",
-                                     new KeyValuePair<string, string>("title", title),
-                                     new KeyValuePair<string, string>("description", description),
-                                     new KeyValuePair<string, string>("primary_photo_id", primaryPhoto.DranorelPhotoId.ToString()));
-                }
-                else
-                {
-                    resultXML = PostRestServiceAsync("dranorel.photosets.create",
-                                     new KeyValuePair<string, string>("title", title),
-                                     new KeyValuePair<string, string>("description", description));
+                    string resultXML = string.Empty;
 
-                }
-
-                if (string.IsNullOrEmpty(resultXML))
-                {
-                    t.SetResult(null);
-                    return;
-                }
-
-                using (var sr = new StringReader(resultXML))
-                {
-                    XDocument doc = XDocument.Load(sr);
-                    var album = new DranorelAlbum();
-                    album.Title = title;
-                    // The create call returns the new id on the photoset element's id attribute,
-                    // not on set_ids.
-                    album.DranorelPhotosetId = doc.Descendants().Where(ele => ele.Name == "photoset").Select(ele => ele.Attributes().FirstOrDefault(attr => attr.Name == "id").Value).FirstOrDefault();
-
-                    // A missing id is logged with the full response text, and the task completes
-                    // with null instead of a half-filled album.
-                    if (string.IsNullOrEmpty(album.DranorelPhotosetId))
+                    // A cover photo is optional. The primary_photo_id parameter is sent only when a
+                    // file is given, and it uses that file's uploaded photo id.
+                    if (primaryPhoto != null)
                     {
-                        _logger.AddException("CreateAlbum", new UploadrException("ALB001", "Could not create album:" + resultXML, null),"");
-                        t.SetResult(null);
+                        resultXML = PostRestServiceAsync("dranorel.photosets.create",
+                                         new KeyValuePair<string, string>("title", title),
+                                         new KeyValuePair<string, string>("description", description),
+                                         new KeyValuePair<string, string>("primary_photo_id", primaryPhoto.DranorelPhotoId.ToString()));
                     }
                     else
                     {
-                        t.SetResult(album);
+                        resultXML = PostRestServiceAsync("dranorel.photosets.create",
+                                         new KeyValuePair<string, string>("title", title),
+                                         new KeyValuePair<string, string>("description", description));
+
                     }
 
+                    if (string.IsNullOrEmpty(resultXML))
+                    {
+                        t.SetResult(null);
+                        return;
+                    }
+
+                    using (var sr = new StringReader(resultXML))
+                    {
+                        XDocument doc = XDocument.Load(sr);
+                        var album = new DranorelAlbum();
+                        album.Title = title;
+                        // The create call returns the new id on the photoset element's id attribute,
+                        // not on set_ids.
+                        album.DranorelPhotosetId = doc.Descendants().Where(ele => ele.Name == "photoset").Select(ele => ele.Attributes().FirstOrDefault(attr => attr.Name == "id").Value).FirstOrDefault();
+
+                        // A missing id is logged with the full response text, and the task completes
+                        // with null instead of a half-filled album.
+                        if (string.IsNullOrEmpty(album.DranorelPhotosetId))
+                        {
+                            _logger.AddException("CreateAlbum", new UploadrException("ALB001", "Could not create album:" + resultXML, null),"");
+                            t.SetResult(null);
+                        }
+                        else
+                        {
+                            t.SetResult(album);
+                        }
+
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Any error completes the task with null, so no caller waits forever.
+                    _logger.AddException("CreateAlbum", ex, title);
+                    t.SetResult(null);
                 }
             });
             return t.Task;

@@ -46,8 +46,7 @@ namespace PeltaRio.StorageModule
 
         public static void CreateConnection()
         {
-            var storagePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var folderPath = System.IO.Path.Combine(storagePath, "Dranorel", "PeltaRio");
+            var folderPath = System.IO.Path.GetDirectoryName(dbPath);
             
             // The folder is created under the local application data folder on first run. It is
             // checked again afterwards so a failed creation surfaces as DB001 instead of a later
@@ -87,7 +86,9 @@ namespace PeltaRio.StorageModule
         {
             get
             {
-                var storagePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                // Create makes the local application data folder where the system has none yet,
+                // rather than giving an empty path.
+                var storagePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
                 return System.IO.Path.Combine(storagePath, "Dranorel", "PeltaRio", "20150429a.sqlite");
             }  
         }

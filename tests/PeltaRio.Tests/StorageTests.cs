@@ -14,7 +14,7 @@ namespace PeltaRio.Tests
 {
     public class StorageTests
     {
-        private readonly Repository _repo = TestDatabase.Repository;
+        private readonly Repository _repo = TestApp.Shared.Repository;
 
         [Fact]
         public async Task SettingsAreSavedAndReadBackWhole()
@@ -46,7 +46,7 @@ namespace PeltaRio.Tests
         [Fact]
         public async Task TopLevelAndIgnoredFoldersAreAddedAndRemoved()
         {
-            var path = TestDatabase.NewFolder("Photos");
+            var path = TestApp.NewFolder("Photos");
             var sub = Path.Combine(path, "Private");
             var topLevel = await _repo.AddTopLevelFolderAsync("Photos", "/", path);
             var ignored = await _repo.AddIgnoreFolderAsync(topLevel.TopLevelFolderId, "/", sub);
@@ -82,7 +82,7 @@ namespace PeltaRio.Tests
         [Fact]
         public async Task FilesAddedThroughTheWriteCacheAreFoundAgain()
         {
-            var path = Path.Combine(TestDatabase.NewFolder("Cache"), "a.jpg");
+            var path = Path.Combine(TestApp.NewFolder("Cache"), "a.jpg");
             var hash = Guid.NewGuid();
             await _repo.AddFileToWriteCacheAsync(NewFile(path, hash));
 
@@ -103,7 +103,7 @@ namespace PeltaRio.Tests
         [Fact]
         public async Task ScanQueueHandsOutEachQueuedPathOnce()
         {
-            var path = TestDatabase.NewFolder("Queued");
+            var path = TestApp.NewFolder("Queued");
             await _repo.AddScanQueueAsync(path, true);
             await _repo.AddScanQueueAsync(path, true);
 
@@ -121,7 +121,7 @@ namespace PeltaRio.Tests
         [Fact]
         public async Task UploadTicketIsAddedAndClosed()
         {
-            var file = NewFile(Path.Combine(TestDatabase.NewFolder("Ticket"), "t.jpg"), Guid.NewGuid());
+            var file = NewFile(Path.Combine(TestApp.NewFolder("Ticket"), "t.jpg"), Guid.NewGuid());
             file.FileId = 4242;
             var ticket = await _repo.AddDranorelUpoadTicketAsync(file);
             Assert.Contains(await _repo.GetOpenTicketsAsync(), t => t.DranorelTicketId == ticket.DranorelTicketId && t.Status == "New");

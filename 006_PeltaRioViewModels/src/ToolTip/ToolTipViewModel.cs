@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using PeltaRio.Core.Models;
 using PeltaRio.Core.Storage;
 
 namespace PeltaRio.ViewModels.ToolTip
@@ -58,8 +60,18 @@ namespace PeltaRio.ViewModels.ToolTip
         private bool _isSyncActivate;
         private Uri _userIcon = new Uri("pack://application:,,,/UserInterface;Component/Images/preferences/usericon.png");
 
-        public void UploadMostRecentUploads()
+        /// <summary>
+        /// Fills the slots with the ten most recent uploads, newest first; slots left over keep the
+        /// placeholder.
+        /// </summary>
+        public async void UploadMostRecentUploads()
         {
+            var files = await _repository.GetMostRecentUploads(_uris.Length) ?? new List<UploadrFile>();
+
+            for (var i = 0; i < _uris.Length; i++)
+                _uris[i] = i < files.Count ? new Uri(files[i].FullPath) : new Uri(DEFAULT_PIX_URI, UriKind.Relative);
+
+            RaisePhotosChanged();
         }
 
         public bool IsSyncIdle
@@ -111,13 +123,20 @@ namespace PeltaRio.ViewModels.ToolTip
 
         /// <summary>
         /// Replacing array entries raises no notification on its own, so each slot property is
-        /// raised explicitly. Any new slot needs its own raise here.
+        /// raised explicitly. Any new slot needs its own raise in RaisePhotosChanged.
         /// </summary>
         public void ClearPhotos()
         {
             for (var i = 0; i < 10; i++)
                 _uris[i] = new Uri(DEFAULT_PIX_URI, UriKind.Relative);
 
+            RaisePhotosChanged();
+            // "-" is the status text shown once the photos have been cleared.
+            CurrentStatus = "-";
+        }
+
+        private void RaisePhotosChanged()
+        {
             RaisePropertyChanged(() => Image0);
             RaisePropertyChanged(() => Image1);
             RaisePropertyChanged(() => Image2);
@@ -128,8 +147,6 @@ namespace PeltaRio.ViewModels.ToolTip
             RaisePropertyChanged(() => Image7);
             RaisePropertyChanged(() => Image8);
             RaisePropertyChanged(() => Image9);
-            // "-" is the status text shown once the photos have been cleared.
-            CurrentStatus = "-";
         }
     }
 }

@@ -422,7 +422,10 @@ namespace PeltaRio
             return path;
         }
 
-        private async Task FolderPickerCommand(string line)
+        /// <summary>
+        /// One command of the onboarding folder picker.
+        /// </summary>
+        public async Task FolderPickerCommand(string line)
         {
             Split(line, out var command, out var argument);
             TreeFolder node;
@@ -474,7 +477,10 @@ namespace PeltaRio
             }
         }
 
-        private async Task SignedInCommand(string line)
+        /// <summary>
+        /// One command of the signed-in windows.
+        /// </summary>
+        public async Task SignedInCommand(string line)
         {
             Split(line, out var command, out var argument);
             TreeFolder node;

@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using PeltaRio;
 using PeltaRio.Core;
+using PeltaRio.Core.Files;
 using PeltaRio.Core.Models;
 using PeltaRio.FileModule;
 using PeltaRio.MiscModule;
@@ -49,7 +50,7 @@ namespace DranorelService
         private readonly List<StoredPhoto> _photos = new List<StoredPhoto>();
         private readonly List<Album> _albums = new List<Album>();
         private readonly Dictionary<string, long> _tickets = new Dictionary<string, long>();
-        private readonly Hasher _hasher = new Hasher(new JPEGServices(), null);
+        private readonly IHasher _hasher = new Hasher(new JPEGServices(), null);
         private long _nextId = 5000;
 
         private readonly string _consumerSecret;

@@ -14,8 +14,7 @@ namespace PeltaRio.Tests
         private static async Task<TreeFolder> OnboardingFolder(App app, string path)
         {
             app.Onboarding.ShowFolderPicker();
-            Assert.True(app.Onboarding.AddNewFolder(Path.GetFileName(path), path));
-            Assert.True(await TestApp.Eventually(() => Task.FromResult(app.ScanTree.FindNode(path) != null)));
+            await app.FolderPickerCommand("add " + path);
             return app.ScanTree.FindNode(path);
         }
 
@@ -36,7 +35,7 @@ namespace PeltaRio.Tests
         }
 
         [Fact]
-        public async Task ExcludingASubfolderDropsItsPhotosFromTheCounts()
+        public async Task PickedFolderIsSavedWithoutItsExcludedSubfolder()
         {
             var app = await TestApp.NewAsync();
             var path = TestApp.NewFolder("Trips");
@@ -50,12 +49,15 @@ namespace PeltaRio.Tests
             Assert.Same(root, child.Parent);
             Assert.Equal(3, root.PictureCount);
 
-            child.Include = false;
-            app.Onboarding.DisableChild(child);
+            await app.FolderPickerCommand("exclude " + sub);
+            await app.Onboarding.SaveTopLevelFolders();
 
             Assert.Equal(1, root.PictureCount);
             Assert.Equal(TreeFolder.NodeStatus.Ignored, child.Status);
             Assert.Equal(Resources.Common_NotSelectdForUpload, child.Description);
+            var drive = DriveSerialNumber.Instance.GetSerialNumber(path);
+            Assert.True(await app.Repository.IsTopLevelFolder(drive, path));
+            Assert.Contains(await app.Repository.GetIgnoreFoldersAsync(), f => f.Path == sub && f.DriveSerialNumber == drive);
         }
 
         [Fact]

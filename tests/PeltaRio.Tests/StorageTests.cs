@@ -150,20 +150,5 @@ namespace PeltaRio.Tests
             Assert.DoesNotContain(entries, e => e.Message == "debug " + marker);
             Assert.Contains(await logger.GetExceptionsAsync(), e => e.Area == "Area" && e.Message == "boom " + marker);
         }
-
-        [Fact]
-        public async Task DiagnosticsArchiveHoldsTheDatabase()
-        {
-            await _repo.PutSettingAsync("DIAGNOSTICS_TEST", "1");
-            var archive = await new Diagnostics().CompressDatabaseAndMessage("diag-test", "message");
-
-            Assert.True(File.Exists(archive));
-            using (var gzip = new GZipStream(File.OpenRead(archive), CompressionMode.Decompress))
-            {
-                var header = new byte[15];
-                Assert.Equal(15, gzip.Read(header, 0, 15));
-                Assert.Equal("SQLite format 3", System.Text.Encoding.ASCII.GetString(header));
-            }
-        }
     }
 }

@@ -1,0 +1,157 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using PeltaRio.Core;
+using PeltaRio.Core.Models;
+using PeltaRio.Core.Services;
+using PeltaRio.Core.Storage;
+using PeltaRio.StorageModule;
+using Xunit;
+
+namespace PeltaRio.Tests
+{
+    public class ServiceTests
+    {
+        /// <summary>
+        /// Signs the app in through the stand-in: request token, the authorize redirect, the
+        /// callback address and the access token.
+        /// </summary>
+        public static async Task<bool> SignIn(App app)
+        {
+            TestService.Start();
+            if (!await app.OAuth.GetRequestTokenAsync())
+                return false;
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                var redirect = await client.GetAsync(app.OAuth.GenerateAuthURI());
+                return app.OAuth.HandleAuthURL(redirect.Headers.Location.ToString()) && await app.OAuth.GetAccessTokenAsync();
+            }
+        }
+
+        [Fact]
+        public async Task SignInStoresTheUser()
+        {
+            var app = await TestApp.NewAsync();
+
+            Assert.True(await SignIn(app));
+
+            var stored = await app.Repository.GetSettingsAsync();
+            Assert.Equal("peltario", stored.UserName);
+            Assert.Equal("PeltaRio User", stored.FullNameOrUserName);
+            Assert.Equal(app.Settings.OA_T, stored.OA_T);
+            Assert.Equal(SystemStates.Authenticated, stored.SystemState);
+        }
+
+        [Fact]
+        public async Task RefusedSignatureFailsSignIn()
+        {
+            var app = await TestApp.NewAsync();
+            ((Settings)app.Settings).SS = "not the consumer secret";
+
+            Assert.False(await SignIn(app));
+            Assert.Contains(await app.Logger.GetLogEntriesAsync(LogEntry.LogLevel.Error), e => e.Message == "Non success code in GetRequestTokenAsync");
+        }
+
+        [Fact]
+        public async Task PeopleGetInfoDescribesTheUser()
+        {
+            var app = await TestApp.NewAsync();
+            Assert.True(await SignIn(app));
+
+            var info = await app.People.GetUserInfoAsync();
+
+            Assert.Equal("ok", info.stat);
+            Assert.Equal("peltario", info.person.username._content);
+            Assert.Equal(1000000000000, info.person.storage.total._content);
+            Assert.False(info.person.ispro.IsTrue());
+        }
+
+        [Fact]
+        public async Task RefusedCallsGiveNoAlbums()
+        {
+            TestService.Start();
+            var app = await TestApp.NewAsync();
+            app.Settings.OA_T = "not issued";
+
+            Assert.Null(await app.PhotoSets.GetAllAlbums());
+            Assert.Null(await app.PhotoSets.CreateAsync("Refused", "none"));
+        }
+
+        /// <summary>
+        /// A top level folder with one photo, scanned as the program scans it.
+        /// </summary>
+        public static async Task<string> ScannedFolder(App app, string name, int seed)
+        {
+            var path = TestApp.NewFolder(name);
+            var photo = TestApp.Jpeg(path, "photo.jpg", seed);
+            var topLevel = await app.Repository.AddTopLevelFolderAsync(name, DriveSerialNumber.Instance.GetSerialNumber(path), path);
+            var node = await app.ScanTree.AddTopLevelParent(name, path, topLevel.TopLevelFolderId);
+            using (var scan = app.NotificationManager.Begin(ScanType.UserAddedNewFolder, 0))
+                await app.FileServices.Scan(node, scan);
+            return photo;
+        }
+
+        private static async Task<UploadrFile> StoredFile(App app, string photo)
+        {
+            var folder = Path.GetDirectoryName(photo);
+            return (await app.Repository.GetFilesAsync(DriveSerialNumber.Instance.GetSerialNumber(folder), folder)).Single();
+        }
+
+        [Fact]
+        public async Task ScannedPhotoIsUploadedIntoAnAlbumNamedAfterItsFolder()
+        {
+            var app = await TestApp.NewAsync();
+            Assert.True(await SignIn(app));
+            var name = "Album" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var photo = await ScannedFolder(app, name, 41);
+            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+
+            await app.RunEngineAsync();
+
+            var file = await StoredFile(app, photo);
+            Assert.Equal(Common.FileStates.Uploaded, file.Status);
+            Assert.NotNull(file.DranorelPhotoId);
+            Assert.DoesNotContain(await app.Repository.GetOpenTicketsAsync(), t => t.FileId == file.FileId);
+            var album = (await app.PhotoSets.GetAllAlbums()).Single(a => a.title._content == name);
+            var listed = await app.PhotoSets.GetPhotoListForSetAsync(album.id, 1);
+            Assert.Contains(listed.photoset.photo, p => p.id == file.DranorelPhotoId.ToString());
+        }
+
+        [Fact]
+        public async Task CopyOfAnUploadedPhotoIsNotSentAgain()
+        {
+            var app = await TestApp.NewAsync();
+            Assert.True(await SignIn(app));
+            await ScannedFolder(app, "First", 51);
+            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await app.RunEngineAsync();
+            var count = (await app.People.GetUserInfoAsync()).person.photos.count._content;
+
+            var copy = await ScannedFolder(app, "Second", 51);
+            Assert.Equal(Common.FileStates.PreviouslyUploaded, (await StoredFile(app, copy)).Status);
+            await app.RunEngineAsync();
+
+            Assert.Equal(count, (await app.People.GetUserInfoAsync()).person.photos.count._content);
+            Assert.Equal(Common.FileStates.PreviouslyUploaded, (await StoredFile(app, copy)).Status);
+        }
+
+        [Fact]
+        public async Task PhotoTheServiceAlreadyHoldsIsMarkedPreviouslyUploaded()
+        {
+            var app = await TestApp.NewAsync();
+            Assert.True(await SignIn(app));
+            var photo = await ScannedFolder(app, "Held", 61);
+            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await app.RunEngineAsync();
+
+            // Without its local record, as on a new computer, only the service's checksums know it.
+            await app.Repository.DeleteFileAsync(await StoredFile(app, photo));
+            Assert.True(await app.Dedup.UpdateChecksumsAsync(true));
+            var again = await ScannedFolder(app, "Again", 61);
+
+            Assert.Equal(Common.FileStates.PreviouslyUploaded, (await StoredFile(app, again)).Status);
+        }
+    }
+}

@@ -166,7 +166,14 @@ namespace PeltaRio.StorageModule
         /// </summary>
         public async Task DropAllTablesAsync()
         {
-            await DropTables();
+            try
+            {
+                await DropTables();
+            }
+            catch (Exception ex)
+            {
+                throw new UploadrException("DBXXX", "Error dropping all tables. This should not happen.", ex);
+            }
         }
 
         /// <summary>
@@ -174,7 +181,14 @@ namespace PeltaRio.StorageModule
         /// </summary>
         public async Task TruncateAsync()
         {
-            await DeleteAllData();
+            try
+            {
+                await DeleteAllData();
+            }
+            catch (Exception ex)
+            {
+                throw new UploadrException("DBXXX", "Error truncating tables. This should not happen.", ex);
+            }
         }
         #endregion
 
@@ -530,7 +544,6 @@ namespace PeltaRio.StorageModule
         {
             await UpdateUploadrFileAsync(file);
         }
-
         
         /// <summary>
         /// Returns whether or not a file has a match based on the guid field

@@ -110,6 +110,8 @@ namespace PeltaRio.Tests
         public async Task WatchedFolderQueuesNewAndDeletedPhotosForTheEngine()
         {
             var app = await TestApp.NewAsync();
+            // The passes the watcher starts only take in the changes; this app is not signed in.
+            app.Settings.PausedUntil = DateTime.MaxValue;
             var path = TestApp.NewFolder("Watched");
             var drive = DriveSerialNumber.Instance.GetSerialNumber(path);
             var topLevel = await app.Repository.AddTopLevelFolderAsync("Watched", drive, path);

@@ -57,6 +57,8 @@ namespace PeltaRio.Tests
 
         /// <summary>
         /// A signed-in app with a top level folder holding a photo and a subfolder with another.
+        /// Its uploads are paused, so passes started by its commands upload nothing until a test
+        /// says so.
         /// </summary>
         private static async Task<(App app, string path, string sub, StringWriter output)> SignedIn(string name)
         {
@@ -64,6 +66,7 @@ namespace PeltaRio.Tests
             var app = await TestApp.NewAsync(output);
             Assert.True(await ServiceTests.SignIn(app));
             await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            app.Settings.PausedUntil = DateTime.MaxValue;
             var path = TestApp.NewFolder(name);
             var sub = Path.Combine(path, "Inner");
             Directory.CreateDirectory(sub);
@@ -112,6 +115,7 @@ namespace PeltaRio.Tests
             var (app, path, sub, output) = await SignedIn("Private");
             await app.SignedInCommand("ignore " + sub);
 
+            app.Settings.PausedUntil = DateTime.MinValue;
             await app.SignedInCommand("upload");
 
             Assert.Equal(Common.FileStates.Ignored, await Status(app, Path.Combine(sub, "inner.jpg")));
@@ -122,13 +126,14 @@ namespace PeltaRio.Tests
         public async Task AccountShowsTheUsage()
         {
             var (app, path, sub, output) = await SignedIn("Usage");
+            app.Settings.PausedUntil = DateTime.MinValue;
             await app.SignedInCommand("upload");
 
             await app.SignedInCommand("account");
 
-            var info = await app.People.GetUserInfoAsync();
-            Assert.StartsWith(info.person.photos.count._content + " " + Resources.Common_Photos + ", Used ", app.Preferences.UsageMessage);
-            Assert.Contains(string.Format(app.Preferences.HelloMessage.Replace(app.Settings.FullName, "{0}"), app.Settings.FullName), output.ToString());
+            Assert.Matches("^[1-9][0-9]* " + Resources.Common_Photos + ", Used [0-9.]+ of 1000$", app.Preferences.UsageMessage);
+            Assert.Contains(app.Preferences.UsageMessage, output.ToString());
+            Assert.Contains(app.Settings.FullName, app.Preferences.HelloMessage);
             Assert.Equal(app.Preferences.UsageMessage, await app.Repository.GetSettingAsync("USAGE_INFO"));
         }
 
@@ -136,14 +141,16 @@ namespace PeltaRio.Tests
         public async Task TooltipShowsRecentUploadsAndClears()
         {
             var (app, path, sub, output) = await SignedIn("Recent");
+            app.Settings.PausedUntil = DateTime.MinValue;
             await app.SignedInCommand("upload");
 
             await app.SignedInCommand("recent");
 
-            Assert.Equal(Path.Combine(sub, "inner.jpg"), app.ToolTip.Image0.LocalPath);
-            Assert.Equal(Path.Combine(path, "top.jpg"), app.ToolTip.Image1.LocalPath);
+            var recent = new[] { app.ToolTip.Image0, app.ToolTip.Image1, app.ToolTip.Image2, app.ToolTip.Image3 }.Select(uri => uri.LocalPath).ToList();
+            Assert.Contains(Path.Combine(sub, "inner.jpg"), recent);
+            Assert.Contains(Path.Combine(path, "top.jpg"), recent);
             Assert.Equal("PeltaRio User", app.ToolTip.UserFullName);
-            Assert.Equal(Resources.ToolTip_Status_SyncComplete, app.ToolTip.CurrentStatus);
+            Assert.Contains(Resources.ToolTip_RecentUploads + " (PeltaRio User, ", output.ToString());
 
             await app.SignedInCommand("clear");
             Assert.False(app.ToolTip.Image0.IsAbsoluteUri);

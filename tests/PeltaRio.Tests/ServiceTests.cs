@@ -120,6 +120,25 @@ namespace PeltaRio.Tests
         }
 
         [Fact]
+        public async Task FoldersOfTheSameNameGetAlbumsOfTheirOwn()
+        {
+            var app = await TestApp.NewAsync();
+            Assert.True(await SignIn(app));
+            var name = "Same" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await ScannedFolder(app, name, 81);
+            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await app.RunEngineAsync();
+
+            var second = await ScannedFolder(app, name, 82);
+            await app.RunEngineAsync();
+
+            var file = await StoredFile(app, second);
+            Assert.Equal(Common.FileStates.Uploaded, file.Status);
+            var album = (await app.PhotoSets.GetAllAlbums()).Single(a => a.title._content == name + " (1)");
+            Assert.Contains((await app.PhotoSets.GetPhotoListForSetAsync(album.id, 1)).photoset.photo, p => p.id == file.DranorelPhotoId.ToString());
+        }
+
+        [Fact]
         public async Task CopyOfAnUploadedPhotoIsNotSentAgain()
         {
             var app = await TestApp.NewAsync();

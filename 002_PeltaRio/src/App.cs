@@ -626,11 +626,13 @@ namespace PeltaRio
                     await Preferences.EndFileUpload(file);
                 }
 
+                // Tickets still processing on the server are asked for again a second later.
                 for (var check = 0; check < 30 && (await Repository.GetOpenTicketsAsync()).Any(ticket => ticket.Ticket != null); check++)
                 {
-                    if (await Upload.ProcessTicketsAsync() == null)
+                    var finished = await Upload.ProcessTicketsAsync();
+                    if (finished == null)
                         break;
-                    if ((await Repository.GetOpenTicketsAsync()).Any(ticket => ticket.Ticket != null))
+                    if (finished == 0)
                         await Task.Delay(1000);
                 }
 

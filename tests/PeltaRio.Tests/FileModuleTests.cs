@@ -115,7 +115,7 @@ namespace PeltaRio.Tests
             var path = TestApp.NewFolder("Watched");
             var drive = DriveSerialNumber.Instance.GetSerialNumber(path);
             var topLevel = await app.Repository.AddTopLevelFolderAsync("Watched", drive, path);
-            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await TestApp.InitPreferences(app);
             Assert.NotNull(app.ScanTree.FindNode(path));
             app.FileWatcher.StartWatching(topLevel);
 

@@ -106,7 +106,7 @@ namespace PeltaRio.Tests
             Assert.True(await SignIn(app));
             var name = "Album" + Guid.NewGuid().ToString("N").Substring(0, 6);
             var photo = await ScannedFolder(app, name, 41);
-            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await TestApp.InitPreferences(app);
 
             await app.RunEngineAsync();
 
@@ -126,7 +126,7 @@ namespace PeltaRio.Tests
             Assert.True(await SignIn(app));
             var name = "Same" + Guid.NewGuid().ToString("N").Substring(0, 6);
             await ScannedFolder(app, name, 81);
-            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await TestApp.InitPreferences(app);
             await app.RunEngineAsync();
 
             var second = await ScannedFolder(app, name, 82);
@@ -144,7 +144,7 @@ namespace PeltaRio.Tests
             var app = await TestApp.NewAsync();
             Assert.True(await SignIn(app));
             await ScannedFolder(app, "First", 51);
-            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await TestApp.InitPreferences(app);
             await app.RunEngineAsync();
             var count = (await app.People.GetUserInfoAsync()).person.photos.count._content;
 
@@ -162,7 +162,7 @@ namespace PeltaRio.Tests
             var app = await TestApp.NewAsync();
             Assert.True(await SignIn(app));
             var photo = await ScannedFolder(app, "Held", 61);
-            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await TestApp.InitPreferences(app);
             await app.RunEngineAsync();
 
             // Without its local record, as on a new computer, only the service's checksums know it.

@@ -65,7 +65,7 @@ namespace PeltaRio.Tests
             var output = new StringWriter();
             var app = await TestApp.NewAsync(output);
             Assert.True(await ServiceTests.SignIn(app));
-            await app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+            await TestApp.InitPreferences(app);
             app.Settings.PausedUntil = DateTime.MaxValue;
             var path = TestApp.NewFolder(name);
             var sub = Path.Combine(path, "Inner");

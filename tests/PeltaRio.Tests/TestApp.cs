@@ -38,6 +38,14 @@ namespace PeltaRio.Tests
         }
 
         /// <summary>
+        /// The preferences window's start, as the program makes it once signed in.
+        /// </summary>
+        public static Task InitPreferences(App app)
+        {
+            return app.Preferences.Init(app.ScanTree, app.FileServices, app.FileWatcher, app.People, app.Logger, app.Repository, app.Settings, app.NotificationManager, App.AppVersion);
+        }
+
+        /// <summary>
         /// A new empty folder under the test root.
         /// </summary>
         public static string NewFolder(string name)

@@ -391,11 +391,8 @@ namespace PeltaRio
         /// </summary>
         private TreeFolder Node(string path)
         {
-            if (path.Length == 0)
-            {
-                Print(Resources.Onboarding_FolderPicker_PleaseSelectFolder);
+            if (Missing(path))
                 return null;
-            }
             var node = ScanTree.FindNode(Path.GetFullPath(path));
             if (node == null)
                 Print("Not in the folder list: " + path);
@@ -406,20 +403,29 @@ namespace PeltaRio
         /// A folder the user may add, as the folder browser offered only those; null after saying
         /// why not.
         /// </summary>
-        private string FolderToAdd(string path)
+        private string FolderToAdd(string path, out string name)
         {
-            if (path.Length == 0)
-            {
-                Print(Resources.Onboarding_FolderPicker_PleaseSelectFolder);
+            name = null;
+            if (Missing(path))
                 return null;
-            }
             path = Path.GetFullPath(path);
             if (!Common.ShouldIncludeFolder(path))
             {
                 Print("No folder to upload at " + path);
                 return null;
             }
+            name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar));
             return path;
+        }
+
+        /// <summary>
+        /// True after asking for the folder a command needs but was not given.
+        /// </summary>
+        private bool Missing(string path)
+        {
+            if (path.Length == 0)
+                Print(Resources.Onboarding_FolderPicker_PleaseSelectFolder);
+            return path.Length == 0;
         }
 
         /// <summary>
@@ -435,10 +441,10 @@ namespace PeltaRio
                     PrintFolders(Onboarding.FolderPickerList);
                     return;
                 case "add":
-                    var path = FolderToAdd(argument);
+                    var path = FolderToAdd(argument, out var name);
                     if (path == null)
                         return;
-                    if (!Onboarding.AddNewFolder(Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar)), path))
+                    if (!Onboarding.AddNewFolder(name, path))
                     {
                         Print("Already in the folder list: " + path);
                         return;
@@ -490,10 +496,10 @@ namespace PeltaRio
                     PrintFolders(Preferences.FolderPickerList);
                     return;
                 case "add":
-                    var path = FolderToAdd(argument);
+                    var path = FolderToAdd(argument, out var name);
                     if (path == null)
                         return;
-                    if (!await Preferences.AddNewFolder(Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar)), path))
+                    if (!await Preferences.AddNewFolder(name, path))
                     {
                         Print("Already a top level folder: " + path);
                         return;

@@ -312,24 +312,6 @@ namespace DranorelService
                         found.Add(NewAlbum(Value("set_name")));
                     return Xml(call, found.Select(a => new XElement("set_ids", new XAttribute("id", a.Id))));
 
-                case "dranorel.photosets.create":
-                    var created = NewAlbum(Value("title"));
-                    if (long.TryParse(Value("primary_photo_id"), out var primary) && _photos.Any(p => p.Id == primary))
-                        created.Photos.Add(primary);
-                    return Xml(call, new XElement("photoset", new XAttribute("id", created.Id)));
-
-                case "dranorel.photosets.addPhoto":
-                    var album = _albums.FirstOrDefault(a => a.Id == Value("photoset_id"));
-                    long.TryParse(Value("photo_id"), out var added);
-                    if (album == null)
-                        return Fail(call, json, 1, "Photoset not found");
-                    if (!_photos.Any(p => p.Id == added))
-                        return Fail(call, json, 2, "Photo not found");
-                    if (album.Photos.Contains(added))
-                        return Fail(call, json, 3, "Photo already in set");
-                    album.Photos.Add(added);
-                    return Xml(call);
-
                 default:
                     return Fail(call, json, 112, "Method \"" + method + "\" not found");
             }

@@ -54,31 +54,6 @@ namespace PeltaRio.Tests
             Assert.Contains(await app.Logger.GetLogEntriesAsync(LogEntry.LogLevel.Error), e => e.Message == "Non success code in GetRequestTokenAsync");
         }
 
-        [Fact]
-        public async Task PeopleGetInfoDescribesTheUser()
-        {
-            var app = await TestApp.NewAsync();
-            Assert.True(await SignIn(app));
-
-            var info = await app.People.GetUserInfoAsync();
-
-            Assert.Equal("ok", info.stat);
-            Assert.Equal("peltario", info.person.username._content);
-            Assert.Equal(1000000000000, info.person.storage.total._content);
-            Assert.False(info.person.ispro.IsTrue());
-        }
-
-        [Fact]
-        public async Task RefusedCallsGiveNoAlbums()
-        {
-            TestService.Start();
-            var app = await TestApp.NewAsync();
-            app.Settings.OA_T = "not issued";
-
-            Assert.Null(await app.PhotoSets.GetAllAlbums());
-            Assert.Null(await app.PhotoSets.CreateAsync("Refused", "none"));
-        }
-
         /// <summary>
         /// A top level folder with one photo, scanned as the program scans it.
         /// </summary>

@@ -93,6 +93,8 @@ namespace PeltaRio.Tests
 
             await app.SignedInCommand("ignore " + sub);
             Assert.True(await app.Repository.IsDirectoryIgnored(DriveSerialNumber.Instance.GetSerialNumber(sub), sub));
+            Assert.True(await app.Repository.IsDirectoryIgnored(DriveSerialNumber.Instance.GetSerialNumber(sub), Path.Combine(sub, "2020")));
+            Assert.False(await app.Repository.IsDirectoryIgnored(DriveSerialNumber.Instance.GetSerialNumber(sub), Path.Combine(path, "2020")));
             Assert.Equal(TreeFolder.NodeStatus.Ignored, app.ScanTree.FindNode(sub).Status);
 
             await app.SignedInCommand("include " + sub);
@@ -162,6 +164,7 @@ namespace PeltaRio.Tests
         {
             var app = await TestApp.NewAsync();
             await app.Logger.AddExceptionAsync("LogFileTest", new InvalidOperationException("logged failure"));
+            await app.Logger.AddEntryAsync(LogEntry.LogLevel.Debug, "debug entry left out");
             var file = Path.Combine(TestApp.NewFolder("Logs"), "log.txt");
 
             await app.SignedInCommand("log " + file);
@@ -171,6 +174,7 @@ namespace PeltaRio.Tests
             Assert.Contains("LogFileTest", text);
             Assert.Contains("logged failure", text);
             Assert.Contains("File Count Summary", text);
+            Assert.DoesNotContain("debug entry left out", text);
         }
 
         [Fact]

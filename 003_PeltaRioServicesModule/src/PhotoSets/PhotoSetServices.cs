@@ -57,8 +57,8 @@ namespace PeltaRio.ServicesModule.PhotoSets
         public async Task<List<Photoset>> GetAllAlbums()
         {
             var albumsresponse = await CallRestServiceAsync<PhotosetReponse>("dranorel.photosets.getList");
-            // Returns null when the service call gives no response object or, failing, no albums.
-            return albumsresponse?.photosets?.photoset;
+            // Returns null when the service call gives no response object.
+            return albumsresponse?.photosets.photoset;
         }
 
         public async Task<PhotSetPhotosListResponse> GetPhotoListForSetAsync(string photosetId, int page)

@@ -35,6 +35,8 @@ namespace PeltaRio
         private readonly TextWriter _out;
         private readonly SemaphoreSlim _engine = new SemaphoreSlim(1, 1);
         private readonly TaskCompletionSource<bool> _loginRequested = new TaskCompletionSource<bool>();
+        private bool _accountFull;
+        private int _backoffSeconds;
 
         public static readonly string AppVersion = typeof(App).Assembly.GetName().Version.ToString();
 
@@ -112,20 +114,30 @@ namespace PeltaRio
         {
             ScanTree.ScanTreeUpdatedEvent += OnScanTreeUpdated;
             NotificationManager.SendNotification += (s, message) => Print(message);
-            NotificationManager.StatusMessageUpdated += (s, message) =>
-            {
-                ToolTip.CurrentStatus = message;
-                Print("Status: " + message);
-            };
+            NotificationManager.StatusMessageUpdated += (s, message) => Status(message);
+            Dedup.HashDownloaded += (s, count) => Status(Resources.ToolTip_Status_RefreshPictureData_Dranorel);
             Upload.FileBegin += (s, e) =>
             {
                 ToolTip.CurrentStatus = Resources.ToolTip_Status_Uploading;
+                Preferences.ProgressPercent = 0;
                 Print(Resources.ToolTip_Status_Uploading + " " + e.File.FullPath);
+            };
+            Upload.UploadProgess += (s, e) =>
+            {
+                // A line each time the file passes a quarter; its end is the Done line.
+                if (e.Progress < 100 && (int)e.Progress / 25 > (int)Preferences.ProgressPercent / 25)
+                    Print(string.Format("{0} {1}: {2:0}%", Resources.ToolTip_Status_Uploading, e.File.FullPath, e.Progress));
+                Preferences.ProgressPercent = e.Progress;
             };
             Upload.FileCompleted += (s, e) => Print(Resources.Common_Done + " " + e.File.FullPath);
             Upload.FileFailed += (s, e) => Print("Failed " + e.File.FullPath + ": " + e.File.Status);
-            Upload.AccountFull += (s, e) => Print("The account is full.");
-            Upload.CapacityBackoffForSeconds += (s, seconds) => Print(Resources.ToolTip_Status_ServerBusy + " (" + seconds + " s)");
+            Upload.AccountFull += (s, e) => _accountFull = true;
+            Upload.CapacityBackoffForSeconds += (s, seconds) =>
+            {
+                _backoffSeconds = seconds;
+                Print(Resources.ToolTip_Status_ServerBusy + " (" + seconds + " s)");
+            };
+            Preferences.UserIconUriChanged += (s, e) => ToolTip.UserIcon = Preferences.UserIcon;
             Preferences.WakeEngine += (s, e) => StartEngine();
             FileWatcher.ScanQueueUpdated += (s, count) => StartEngine();
             FileWatcher.FilesRemoved += (s, count) => StartEngine();
@@ -136,6 +148,12 @@ namespace PeltaRio
         private void Print(string line)
         {
             _out.WriteLine(line);
+        }
+
+        private void Status(string message)
+        {
+            ToolTip.CurrentStatus = message;
+            Print("Status: " + message);
         }
 
         private string ReadLine()
@@ -537,6 +555,8 @@ namespace PeltaRio
                     Print(Preferences.UsageMessage);
                     Print(Preferences.LanguageMessage);
                     Print(ToolTip.UserFullName);
+                    if (ToolTip.UserIcon.Scheme != "pack")
+                        Print(ToolTip.UserIcon.ToString());
                     return;
                 case "upload":
                     await RunEngineAsync();
@@ -619,17 +639,29 @@ namespace PeltaRio
                 }
                 await PhotoSets.SyncAlbums();
 
-                // Files a pass left waiting are ready again; each file is tried once a pass.
+                // Files a pass left waiting are ready again; each file is tried once a pass, after
+                // the wait the service last asked for. A full account ends the uploads.
                 await Repository.ResetPendingStatus();
                 var tried = new HashSet<long>();
+                _accountFull = false;
                 UploadrFile file;
                 while ((file = await Repository.GetNextToUploadAsync()) != null)
                 {
                     if (!tried.Add(file.FileId))
                         continue;
+                    if (_backoffSeconds > 0)
+                    {
+                        await Task.Delay(_backoffSeconds * 1000);
+                        _backoffSeconds = 0;
+                    }
                     await Preferences.BeginFileUpload(file);
                     await Upload.UploadAsync(file);
                     await Preferences.EndFileUpload(file);
+                    if (_accountFull)
+                    {
+                        Print("The account is full: the files left wait for a later pass.");
+                        break;
+                    }
                 }
 
                 // Tickets still processing on the server are asked for again a second later.
@@ -643,8 +675,7 @@ namespace PeltaRio
                 }
 
                 await Preferences.UploadSessionCompleted();
-                if (Preferences.FilesRemaining == 0)
-                    ToolTip.CurrentStatus = Resources.ToolTip_Status_SyncComplete;
+                ToolTip.CurrentStatus = Preferences.FilesRemaining == 0 ? Resources.ToolTip_Status_SyncComplete : Resources.Common_Done;
                 Print(string.Format("{0}: {1}, {2}: {3}", Resources.Common_Done, Preferences.FilesCompleted, Resources.Tray_Notify_Remaining, Preferences.FilesRemaining));
             }
             finally

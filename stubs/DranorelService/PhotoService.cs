@@ -89,11 +89,12 @@ namespace DranorelService
         }
 
         /// <summary>
-        /// HMAC-SHA1 over method, address and the sorted parameters, as the client signs them.
+        /// HMAC-SHA1 over method, address and the parameters in the order given, as the client signs
+        /// them.
         /// </summary>
         private static string Signature(string method, string url, IEnumerable<KeyValuePair<string, string>> parameters, string key)
         {
-            var normalized = string.Join("&", parameters.OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value));
+            var normalized = string.Join("&", parameters.Select(p => p.Key + "=" + p.Value));
             var text = method + "&" + Escape(url) + "&" + Escape(normalized);
             using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(key)))
                 return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)));
@@ -119,8 +120,18 @@ namespace DranorelService
         {
             var query = RawQuery(context);
             var signature = query.Where(p => p.Key == "oauth_signature").Select(p => Uri.UnescapeDataString(p.Value)).FirstOrDefault();
-            var expected = Signature("GET", Address(context), query.Where(p => p.Key != "oauth_signature"), _consumerSecret + "&" + tokenSecret);
+            var expected = Signature("GET", Address(context), query.Where(p => p.Key != "oauth_signature").OrderBy(p => p.Key), _consumerSecret + "&" + tokenSecret);
             return signature == expected;
+        }
+
+        /// <summary>
+        /// A REST form is signed by the client over the address's path and its fields in the order
+        /// sent, values escaped; the signature comes escaped too.
+        /// </summary>
+        private bool SignedForm(HttpContext context, IFormCollection form, string tokenSecret)
+        {
+            var fields = form.Where(f => f.Key != "oauth_signature").Select(f => new KeyValuePair<string, string>(f.Key, Escape(f.Value)));
+            return form["oauth_signature"] == Escape(Signature("POST", context.Request.Path, fields, _consumerSecret + "&" + tokenSecret));
         }
 
         private static Task Text(HttpContext context, string call, string text, int status = 200)
@@ -212,28 +223,36 @@ namespace DranorelService
             var values = new Dictionary<string, string>();
             foreach (var pair in context.Request.Query)
                 values[pair.Key] = pair.Value;
-            if (context.Request.HasFormContentType)
-                foreach (var pair in await context.Request.ReadFormAsync())
+            var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
+            if (form != null)
+                foreach (var pair in form)
                     values[pair.Key] = pair.Value;
 
+            Token token;
+            lock (_gate)
+                _accessTokens.TryGetValue(values.GetValueOrDefault("oauth_token") ?? "", out token);
+            var signed = token != null && (form == null ? SignedQuery(context, token.Secret) : SignedForm(context, form, token.Secret));
             var json = values.TryGetValue("format", out var format) && format == "json";
             string answer;
             lock (_gate)
-                answer = Answer(values, json);
+                answer = Answer(values, json, signed, context.Request.Scheme + "://" + context.Request.Host);
             context.Response.ContentType = json ? "application/json" : "text/xml";
             await context.Response.WriteAsync(answer);
         }
 
         /// <summary>
-        /// The answer to one REST call; JSON when asked for, XML otherwise.
+        /// The answer to one REST call; JSON when asked for, XML otherwise. Addresses the answer
+        /// gives are on host.
         /// </summary>
-        private string Answer(Dictionary<string, string> values, bool json)
+        private string Answer(Dictionary<string, string> values, bool json, bool signed, string host)
         {
             string Value(string key) => values.TryGetValue(key, out var value) ? value : null;
             var method = Value("method");
             var call = "rest " + method;
             if (!_accessTokens.ContainsKey(Value("oauth_token") ?? ""))
                 return Fail(call, json, 98, "Invalid auth token");
+            if (!signed)
+                return Fail(call, json, 96, "Invalid signature");
 
             switch (method)
             {
@@ -245,8 +264,8 @@ namespace DranorelService
                             id = _nsid,
                             nsid = _nsid,
                             ispro = _pro ? 1 : 0,
-                            iconurls = new { },
-                            coverphoto_url = new { },
+                            iconurls = new { medium = host + "/buddyicons/" + _nsid + ".jpg" },
+                            coverphoto_url = new { l = host + "/coverphoto/" + _nsid + ".jpg" },
                             storage = new { used = new { _content = _photos.Sum(p => p.Size).ToString() }, total = new { _content = _quota } },
                             username = new { _content = _userName },
                             realname = new { _content = _fullName },
@@ -361,7 +380,7 @@ namespace DranorelService
                 _accessTokens.TryGetValue(form["oauth_token"].ToString(), out token);
 
             var parameters = form.Where(f => f.Key != "oauth_signature")
-                .Select(f => new KeyValuePair<string, string>(f.Key, Escape(f.Value)));
+                .Select(f => new KeyValuePair<string, string>(f.Key, Escape(f.Value))).OrderBy(p => p.Key);
             if (token == null || file == null
                 || form["oauth_signature"] != Signature("POST", Address(context), parameters, _consumerSecret + "&" + token.Secret))
             {
@@ -383,12 +402,15 @@ namespace DranorelService
 
         /// <summary>
         /// Keeps the photo, puts it in the albums named and gives its ticket; a photo already held
-        /// is refused as a duplicate when the client asks for the check.
+        /// is refused as a duplicate when the client asks for the check, and one past the quota
+        /// as over the upload limit.
         /// </summary>
         private string Store(StoredPhoto photo, bool dedupCheck, string setIds, string call)
         {
             if (dedupCheck && photo.RawDataSample != null && _photos.Any(p => p.RawDataSample == photo.RawDataSample))
                 return Fail(call, false, 9, "Duplicate photo");
+            if (_photos.Sum(p => p.Size) + photo.Size > _quota)
+                return Fail(call, false, 7, "Upload limit reached");
 
             photo.Id = long.Parse(NewId());
             photo.DatePromote = photo.Id;

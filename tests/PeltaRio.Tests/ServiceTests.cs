@@ -16,11 +16,11 @@ namespace PeltaRio.Tests
     {
         /// <summary>
         /// Signs the app in through the stand-in: request token, the authorize redirect, the
-        /// callback address and the access token.
+        /// callback address and the access token; settings start a stand-in of their own.
         /// </summary>
-        public static async Task<bool> SignIn(App app)
+        public static async Task<bool> SignIn(App app, string settings = "")
         {
-            TestService.Start();
+            TestService.Start(settings);
             if (!await app.OAuth.GetRequestTokenAsync())
                 return false;
             using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
@@ -52,6 +52,19 @@ namespace PeltaRio.Tests
 
             Assert.False(await SignIn(app));
             Assert.Contains(await app.Logger.GetLogEntriesAsync(LogEntry.LogLevel.Error), e => e.Message == "Non success code in GetRequestTokenAsync");
+        }
+
+        [Fact]
+        public async Task WronglySignedCallIsRefused()
+        {
+            var app = await TestApp.NewAsync();
+            Assert.True(await SignIn(app));
+            app.Settings.OA_TS = "not the token secret";
+
+            var info = await app.People.GetUserInfoAsync();
+
+            Assert.Equal("fail", info.stat);
+            Assert.Null(info.person);
         }
 
         /// <summary>
@@ -111,6 +124,23 @@ namespace PeltaRio.Tests
             Assert.Equal(Common.FileStates.Uploaded, file.Status);
             var album = (await app.PhotoSets.GetAllAlbums()).Single(a => a.title._content == name + " (1)");
             Assert.Contains((await app.PhotoSets.GetPhotoListForSetAsync(album.id, 1)).photoset.photo, p => p.id == file.DranorelPhotoId.ToString());
+        }
+
+        [Fact]
+        public async Task UploadPastTheQuotaEndsThePass()
+        {
+            var output = new StringWriter();
+            var app = await TestApp.NewAsync(output);
+            Assert.True(await SignIn(app, "--Quota 10000"));
+            var photos = new[] { await ScannedFolder(app, "FullA", 91), await ScannedFolder(app, "FullB", 92), await ScannedFolder(app, "FullC", 93) };
+            await TestApp.InitPreferences(app);
+
+            await app.RunEngineAsync();
+
+            // One refusal stops the pass: the photos it did not try stay ready.
+            Assert.Single(output.ToString().Split('\n'), line => line.StartsWith("The account is full"));
+            Assert.Contains(photos, photo => StoredFile(app, photo).Result.Status == Common.FileStates.Ready);
+            Assert.Equal(Resources.Common_Done, app.ToolTip.CurrentStatus);
         }
 
         [Fact]

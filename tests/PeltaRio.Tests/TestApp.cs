@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -110,25 +111,30 @@ namespace PeltaRio.Tests
     }
 
     /// <summary>
-    /// The stand-in photo service, started once on a free 127.0.0.1 port by the tests that need
-    /// it; DRANOREL_SERVICE_URL then points there.
+    /// The stand-in photo service, started once for each set of its settings on a free 127.0.0.1
+    /// port by the tests that need it; DRANOREL_SERVICE_URL then points there.
     /// </summary>
     public static class TestService
     {
-        private static string _url;
+        private static readonly Dictionary<string, string> _urls = new Dictionary<string, string>();
 
-        public static string Start()
+        public static string Start(string settings = "")
         {
-            if (_url != null)
-                return _url;
+            if (!_urls.TryGetValue(settings, out var url))
+                _urls[settings] = url = Launch(settings);
+            Environment.SetEnvironmentVariable("DRANOREL_SERVICE_URL", url);
+            return url;
+        }
 
+        private static string Launch(string settings)
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            _url = "http://127.0.0.1:" + port;
+            var url = "http://127.0.0.1:" + port;
 
-            var service = Process.Start(new ProcessStartInfo("dotnet", "DranorelService.dll --urls " + _url)
+            var service = Process.Start(new ProcessStartInfo("dotnet", "DranorelService.dll --urls " + url + " " + settings)
             {
                 WorkingDirectory = AppContext.BaseDirectory,
                 RedirectStandardOutput = true,
@@ -141,13 +147,12 @@ namespace PeltaRio.Tests
             {
                 var up = TestApp.Eventually(async () =>
                 {
-                    try { return (await client.GetAsync(_url + "/services/rest")).IsSuccessStatusCode; }
+                    try { return (await client.GetAsync(url + "/services/rest")).IsSuccessStatusCode; }
                     catch (System.Net.Http.HttpRequestException) { return false; }
                 }).Result;
                 Assert.True(up, "the stand-in service did not start");
             }
-            Environment.SetEnvironmentVariable("DRANOREL_SERVICE_URL", _url);
-            return _url;
+            return url;
         }
     }
 }

@@ -235,21 +235,21 @@ namespace DranorelService
             var json = values.TryGetValue("format", out var format) && format == "json";
             string answer;
             lock (_gate)
-                answer = Answer(values, json, signed, context.Request.Scheme + "://" + context.Request.Host);
+                answer = Answer(values, json, token, signed, context.Request.Scheme + "://" + context.Request.Host);
             context.Response.ContentType = json ? "application/json" : "text/xml";
             await context.Response.WriteAsync(answer);
         }
 
         /// <summary>
-        /// The answer to one REST call; JSON when asked for, XML otherwise. Addresses the answer
-        /// gives are on host.
+        /// The answer to one REST call with the access token it named, or null; JSON when asked
+        /// for, XML otherwise. Addresses the answer gives are on host.
         /// </summary>
-        private string Answer(Dictionary<string, string> values, bool json, bool signed, string host)
+        private string Answer(Dictionary<string, string> values, bool json, Token token, bool signed, string host)
         {
             string Value(string key) => values.TryGetValue(key, out var value) ? value : null;
             var method = Value("method");
             var call = "rest " + method;
-            if (!_accessTokens.ContainsKey(Value("oauth_token") ?? ""))
+            if (token == null)
                 return Fail(call, json, 98, "Invalid auth token");
             if (!signed)
                 return Fail(call, json, 96, "Invalid signature");

@@ -191,14 +191,21 @@ namespace PeltaRio.MiscModule
                                     var tval = new byte[vlength + 1];
                                     for (int i = 0; i < vlength + 1; i++)
                                         tval[i] = 0;
-                                    file.Seek(tiffOffset + offset, SeekOrigin.Begin);
-                                    file.Read(tval, 0, vlength);
+                                    // Text of four bytes or fewer stands in the entry itself.
+                                    if (vlength <= 4)
+                                        Array.Copy(idf, 8, tval, 0, vlength);
+                                    else
+                                    {
+                                        file.Seek(tiffOffset + offset, SeekOrigin.Begin);
+                                        file.Read(tval, 0, vlength);
+                                    }
 
                                     value = Encoding.ASCII.GetString(tval, 0, vlength - 1);
                                 }
                                 if (format == 0x0003)
                                 {
-                                    value = offset.ToString();
+                                    // One or two values stand in the first bytes of the field.
+                                    value = (components <= 2 ? ConvertUInt16(idf, 8) : offset).ToString();
                                 }
 
                                 if (format == 0x0004)

@@ -57,6 +57,10 @@ namespace PeltaRio.ServicesModule
 
 		public async Task AddEntryAsync(LogEntry.LogLevel level, string message, string details = "")
 		{
+			// Entries more detailed than the level set are left out; warnings and statistics keep
+			// levels of their own.
+			if (level > this._level && level <= LogEntry.LogLevel.Diagnostics)
+				return;
 			var entry = new LogEntry
 			{
 				Message = message,

@@ -107,7 +107,7 @@ namespace PeltaRio.FileModule
                 }
                 else
                 {
-                    using (var fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read))
+                    using (var fileStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         if (StringPathHelpers.IsJPEG(fileInfo.Extension))
                         {
@@ -119,7 +119,7 @@ namespace PeltaRio.FileModule
                                 // EXIF DateTimeOriginal is stored as text like "2015:06:01
                                 // 14:30:00"; if parsing fails DateTaken stays null and falls back
                                 // to the file's last write time.
-                                if (DateTime.TryParseExact(exifInfo[0x9003], "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture, DateTimeStyles.NoCurrentDateDefault, out DateTime dtPhotoTaken))
+                                if (DateTime.TryParseExact(exifInfo[0x9003], "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out DateTime dtPhotoTaken))
                                 {
                                     thisFile.DateTaken = dtPhotoTaken;
                                 }
@@ -174,8 +174,9 @@ namespace PeltaRio.FileModule
             {
                 // A cancellation requested for this top-level folder stops the walk at the next
                 // folder; Scan later removes the folder and clears the request.
-                if (_cancelledScans.Contains(treeFolder.TopLevelFolderId.Value))
-                    return;
+                lock (_cancelledScans)
+                    if (_cancelledScans.Contains(treeFolder.TopLevelFolderId.Value))
+                        return;
 
                 if (_isCancelled)
                     return;
@@ -194,7 +195,17 @@ namespace PeltaRio.FileModule
                 // Check the hash of the folder
                 bool folderHasChanged = true;
 
-                FileInfo[] folderFilesX = currentDirInfo.GetFiles();
+                FileInfo[] folderFilesX;
+                try
+                {
+                    folderFilesX = currentDirInfo.GetFiles();
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // A folder that may not be listed is skipped; the scan goes on with the others.
+                    treeFolder.IsScanning = false;
+                    return;
+                }
                 var folderFiles = folderFilesX.Where(fil => !fil.Attributes.HasFlag(FileAttributes.Hidden) && !fil.Name.StartsWith("."))
                                         .ToList();
 
@@ -351,7 +362,10 @@ namespace PeltaRio.FileModule
 
                         // A cancelled top-level folder is removed from the repository entirely and
                         // its found count is reset, so a partial scan leaves no records behind.
-                        if (_cancelledScans.Contains(treeFolder.TopLevelFolderId.Value))
+                        bool cancelled;
+                        lock (_cancelledScans)
+                            cancelled = _cancelledScans.Contains(treeFolder.TopLevelFolderId.Value);
+                        if (cancelled)
                         {
                             notificationAction.FoundCount = 0;
                             await _repo.RemoveTopLevelFolderAsync(treeFolder.TopLevelFolderId.Value, true);

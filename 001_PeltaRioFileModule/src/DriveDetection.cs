@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using PeltaRio.Core;
 using PeltaRio.Core.Files;
 using PeltaRio.Core.Models;
@@ -70,13 +71,27 @@ namespace PeltaRio.FileModule
             
         }
 
-        public void Start() { }
-        public void Stop() { }
+        /// <summary>
+        /// Starts again the watchers that Stop stopped.
+        /// </summary>
+        public void Start()
+        {
+            _addWatcher?.Start();
+            _removeWatcher?.Start();
+        }
+
+        public void Stop()
+        {
+            _addWatcher?.Stop();
+            _removeWatcher?.Stop();
+        }
 
         public void Pause() { }
         public void Resume() { }
 
 
+        // Both handlers run one at a time, so one event's snapshot is not lost to the other's.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void removeWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
             if (_drives == null)
@@ -112,13 +127,12 @@ namespace PeltaRio.FileModule
                         });
                     }
                 }
+                // The snapshot is replaced only by a fresh load that worked.
+                _drives = newDrives;
             }
-            // The snapshot is replaced even when the fresh load failed, so the next event compares
-            // against an empty or partial list.
-            _drives = newDrives;
-            
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void watcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
             // The snapshot is rebuilt here only if it is null; when this load fails the event is
@@ -155,8 +169,8 @@ namespace PeltaRio.FileModule
                         });
                     }
                 }
+                _drives = newDrives;
             }
-            _drives = newDrives;
         }
     }
 }

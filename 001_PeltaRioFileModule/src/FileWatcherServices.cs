@@ -186,6 +186,7 @@ namespace PeltaRio.FileModule
         public void Dispose()
         {
             Stop();
+            _debounceTimer.Dispose();
             _fileWatchers = null;
             _removedFileWatchers = null;
         }
@@ -293,8 +294,8 @@ namespace PeltaRio.FileModule
         }
 
         /// <summary>
-        /// async void, so unhandled exceptions other than the caught ones are not observed by any
-        /// caller.
+        /// async void, so nothing awaits it; every failure is caught here and logged, except
+        /// access and path-length errors, which are dropped.
         /// </summary>
         private async void fileWatcher_Renamed(object sender, RenamedEventArgs e)
         {
@@ -315,7 +316,7 @@ namespace PeltaRio.FileModule
             catch (PathTooLongException)
             {
             }
-            catch (IndexOutOfRangeException ex)
+            catch (Exception ex)
             {
                 _logger.AddException("fileWatcher_renamed", ex, e.Name);
             }
@@ -330,10 +331,10 @@ namespace PeltaRio.FileModule
                 if (newfile.Contains(Path.DirectorySeparatorChar))
                     newfile = newfile.Substring(newfile.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
-                // The in-memory scan tree is updated before the stored folder record, using the
-                // same old path, new path and last segment.
-                _scanTree.RenameFolder(e.OldFullPath, e.FullPath, newfile, null);
+                // The stored folder record is updated before the in-memory scan tree, using the
+                // same old path, new path and last segment, so a failed store leaves both as they were.
                 await _repository.RenameFolderAsync(e.OldFullPath, e.FullPath, newfile);
+                _scanTree.RenameFolder(e.OldFullPath, e.FullPath, newfile, null);
             }
             catch (UnauthorizedAccessException)
             {
@@ -341,7 +342,7 @@ namespace PeltaRio.FileModule
             catch (PathTooLongException)
             {
             }
-            catch (IndexOutOfRangeException ex)
+            catch (Exception ex)
             {
                 _logger.AddException("fileWatcher_renamed", ex, e.Name);
             }

@@ -117,7 +117,7 @@ namespace PeltaRio.FileModule
                 if (stream == null)
                 {
                     FileInfo info = new FileInfo(file.FullPath);
-                    using (FileStream fileStream = info.Open(FileMode.Open))
+                    using (FileStream fileStream = info.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         file.SampleHash = GetMD5FromSampleInternal(fileStream,0,0, appendFileSize);
                     }
@@ -127,8 +127,9 @@ namespace PeltaRio.FileModule
                     stream.Seek(0, SeekOrigin.Begin);
                     file.SampleHash = GetMD5FromSampleInternal(stream,0,0, appendFileSize);
                 }
-                // A missing hash here means the file was shorter than GetMinFileSize.
-                if (!file.SampleHash.HasValue)
+                // A missing hash here means the file was shorter than GetMinFileSize; only a
+                // debugger stops on it.
+                if (!file.SampleHash.HasValue && System.Diagnostics.Debugger.IsAttached)
                 {
                     System.Diagnostics.Debugger.Break();
                 }
@@ -155,7 +156,7 @@ namespace PeltaRio.FileModule
                 var openedStream = null == stream;
                 if (openedStream)
                 {
-                    using (FileStream fileStream = info.Open(FileMode.Open))
+                    using (FileStream fileStream = info.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         JPEGInfo jpegInfo = _jpegServices.FindJpegHeader(fileStream);
                         if (jpegInfo.IsValid)
@@ -218,7 +219,8 @@ namespace PeltaRio.FileModule
 
         public Guid CalculateChecksum(string value)
         {
-            return new Guid(_md5.ComputeHash(Encoding.UTF8.GetBytes(value)));
+            lock (_md5)
+                return new Guid(_md5.ComputeHash(Encoding.UTF8.GetBytes(value)));
         }
     }
 }

@@ -578,12 +578,12 @@ namespace PeltaRio.FileModule
             if (lastDir == null)
                 throw new Exception("pathUnderRoot is null");
 
-            // Leading and trailing separators are trimmed so that Split does not produce empty
-            // folder names at either end.
+            // Leading and trailing separators are trimmed, and empty names dropped, so the root's
+            // own path gives no folder names and the root itself is returned.
             string p1 = lastDir.TrimStart(new char[] { Path.DirectorySeparatorChar });
             lastDir = p1.TrimEnd(new char[] { Path.DirectorySeparatorChar });
 
-            string[] parts = lastDir.Split(new char[] { Path.DirectorySeparatorChar });
+            string[] parts = lastDir.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
             if (parts == null)
                 throw new Exception("parts is null");
 
@@ -785,9 +785,10 @@ namespace PeltaRio.FileModule
                     // A folder path above this one was renamed
                     var replaceWith = newFullPath.TrimEnd(new char[] { Path.DirectorySeparatorChar });
                     var pathToReplace = oldFullPath.TrimEnd(new char[] { Path.DirectorySeparatorChar });
-                    // The replacement is plain substring replacement on the whole path, so it
-                    // applies to any occurrence of the old path text, not only at the start.
-                    folder.FullPath = folder.FullPath.Replace(pathToReplace, replaceWith);
+                    // Only a path below the old one, whatever its case, has its start replaced;
+                    // a sibling whose name merely begins with the same text keeps its path.
+                    if (folder.FullPath.ContainsPath(pathToReplace))
+                        folder.FullPath = replaceWith + folder.FullPath.Substring(pathToReplace.Length);
                 }
 
                 // Descendants are walked after the node itself, so their paths are rewritten under

@@ -72,6 +72,8 @@ namespace PeltaRio.Tests
             var topLevel = await app.Repository.AddTopLevelFolderAsync("Scanned", drive, path);
             var node = await app.ScanTree.AddTopLevelParent("Scanned", path, topLevel.TopLevelFolderId);
 
+            // A photo another program holds open for reading is still read.
+            using (File.Open(jpeg, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var scan = app.NotificationManager.Begin(ScanType.InitialScan, 0))
             {
                 await app.FileServices.Scan(node, scan);
@@ -98,10 +100,20 @@ namespace PeltaRio.Tests
             var other = new UploadrFile { FullPath = TestApp.Jpeg(path, "c.jpg", 22) };
             var hasher = new PeltaRio.FileModule.Hasher(new PeltaRio.MiscModule.JPEGServices(), app.Logger);
 
-            hasher.CalculateChecksumJPEG(original);
+            var png = new UploadrFile { FullPath = TestApp.Png(path, "d.png", 23) };
+
+            // Files another program holds open for reading are still hashed.
+            using (File.Open(original.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (File.Open(png.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                hasher.CalculateChecksumJPEG(original);
+                hasher.CalculateChecksum(png);
+            }
             hasher.CalculateChecksumJPEG(edited);
             hasher.CalculateChecksumJPEG(other);
 
+            Assert.Equal(Common.FileStates.Ready, original.Status);
+            Assert.Equal(Common.FileStates.Ready, png.Status);
             Assert.Equal(original.SampleHash, edited.SampleHash);
             Assert.NotEqual(original.SampleHash, other.SampleHash);
         }
@@ -113,6 +125,8 @@ namespace PeltaRio.Tests
             // The passes the watcher starts only take in the changes; this app is not signed in.
             app.Settings.PausedUntil = DateTime.MaxValue;
             var path = TestApp.NewFolder("Watched");
+            Directory.CreateDirectory(Path.Combine(path, "Trip"));
+            Directory.CreateDirectory(Path.Combine(path, "Trip2"));
             var drive = DriveSerialNumber.Instance.GetSerialNumber(path);
             var topLevel = await app.Repository.AddTopLevelFolderAsync("Watched", drive, path);
             await TestApp.InitPreferences(app);
@@ -124,6 +138,11 @@ namespace PeltaRio.Tests
 
             File.Delete(photo);
             Assert.True(await TestApp.Eventually(async () => (await app.Repository.GetFilesAsync(drive, path)).All(f => f.FullPath != photo)));
+
+            // A renamed folder takes its new path; a sibling whose name begins the same keeps its own.
+            Directory.Move(Path.Combine(path, "Trip"), Path.Combine(path, "Holiday"));
+            Assert.True(await TestApp.Eventually(() => Task.FromResult(app.ScanTree.FindNode(Path.Combine(path, "Holiday")) != null)));
+            Assert.NotNull(app.ScanTree.FindNode(Path.Combine(path, "Trip2")));
             app.FileWatcher.Stop();
         }
     }

@@ -41,7 +41,7 @@ namespace PeltaRio.ServicesModule
                 {"oauth_timestamp", this.TimeStampNow},
                 {"oauth_consumer_key", Settings.K},
                 {"oauth_signature_method", "HMAC-SHA1"},
-                {"oauth_version", 1.0},
+                {"oauth_version", "1.0"},
                 {"oauth_callback", CALLBACK_URL.UpperCaseUrlEncode()}
             };
         }
@@ -59,7 +59,7 @@ namespace PeltaRio.ServicesModule
                 {OAUTH_VERIFIER, Settings.OAuthVerifier},
                 {"oauth_consumer_key", Settings.K},
                 {"oauth_signature_method", "HMAC-SHA1"},
-                {"oauth_version", 1.0},
+                {"oauth_version", "1.0"},
                 {OAUTH_TOKEN, Settings.OA_T}
             };
         }
@@ -100,7 +100,7 @@ namespace PeltaRio.ServicesModule
                 var tok = dict[OAUTH_PROBLEM];
                 if (tok == "signature_invalid")
                 {
-                    var sigcheck = s.Substring(42);
+                    var sigcheck = s.Substring(Math.Min(42, s.Length));
                 }
 
                 await _logger.AddEntryAsync(LogEntry.LogLevel.Error, "OAUTH Problem in GetRequestTokenAsync", s);
@@ -187,7 +187,7 @@ namespace PeltaRio.ServicesModule
                 var tok = dict[OAUTH_PROBLEM];
                 if (tok == "signature_invalid")
                 {
-                    var sigcheck = s.Substring(42);
+                    var sigcheck = s.Substring(Math.Min(42, s.Length));
                 }
 
                 await _logger.AddEntryAsync(LogEntry.LogLevel.Error, "OAUTH Problem in GetAccessTokenAsync", s);

@@ -485,7 +485,7 @@ namespace PeltaRio.ServicesModule
             parameters.Add("oauth_consumer_key", Settings.K);
             parameters.Add("oauth_timestamp", TimeStampNow.ToString());
             parameters.Add("oauth_signature_method", "HMAC-SHA1");
-            parameters.Add("oauth_version", 1.0.ToString());
+            parameters.Add("oauth_version", "1.0");
             parameters.Add("oauth_nonce", nonce.ToString());
 
             string signature = this.OAuthCalculateSignature("POST", uploadUri.AbsoluteUri, parameters, Settings.OA_TS);
@@ -845,9 +845,10 @@ namespace PeltaRio.ServicesModule
                     }
                 }
 
-                // The log entry runs after any response that did not throw, including a non-ok
-                // stat; FileCompleted only after an accepted upload, a refused one raised FileFailed.
-                await _logger.AddEntryAsync(LogLevel.Info, "File Uploaded", "ID: " + file.FileId + " Path: " + file.Name);
+                // The log entry and FileCompleted follow only an accepted upload; a refused one
+                // raised FileFailed.
+                if (dranorelUploadTickets != null)
+                    await _logger.AddEntryAsync(LogLevel.Info, "File Uploaded", "ID: " + file.FileId + " Path: " + file.Name);
 
                 if (FileCompleted != null && dranorelUploadTickets != null)
                 {

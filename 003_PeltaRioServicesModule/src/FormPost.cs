@@ -84,9 +84,9 @@ namespace PeltaRio.ServicesModule
             }
             // Drops the trailing '&'. On an empty form Remove(-1, 1) throws.
             sb.Remove(sb.Length - 1, 1);
-            // Only the URI's path is used. The joined fields are escaped again, so their
-            // separators become %26 and %3D.
-            sbsString = _method + "&" + EscapeOAuthString(_uri.AbsolutePath) + "&" + EscapeOAuthString(sb.ToString());
+            // The URI's scheme, host and path are used, without its query. The joined fields are
+            // escaped again, so their separators become %26 and %3D.
+            sbsString = _method + "&" + EscapeOAuthString(_uri.GetLeftPart(UriPartial.Path)) + "&" + EscapeOAuthString(sb.ToString());
 
             using (var mac = new HMACSHA1(keyBytes))
             {

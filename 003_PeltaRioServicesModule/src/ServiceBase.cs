@@ -94,7 +94,7 @@ namespace PeltaRio.ServicesModule
                     {"oauth_timestamp", TimeStampNow},
                     {"oauth_consumer_key", Settings.K},
                     {"oauth_signature_method", "HMAC-SHA1"},
-                    {"oauth_version", 1.0},
+                    {"oauth_version", "1.0"},
                     {"oauth_token", Settings.OA_T}
                 };
                 foreach (var arg in args)

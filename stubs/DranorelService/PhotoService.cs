@@ -125,13 +125,13 @@ namespace DranorelService
         }
 
         /// <summary>
-        /// A REST form is signed by the client over the address's path and its fields in the order
-        /// sent, values escaped; the signature comes escaped too.
+        /// A REST form is signed by the client over the address and its fields in the order sent,
+        /// values escaped; the signature comes escaped too.
         /// </summary>
         private bool SignedForm(HttpContext context, IFormCollection form, string tokenSecret)
         {
             var fields = form.Where(f => f.Key != "oauth_signature").Select(f => new KeyValuePair<string, string>(f.Key, Escape(f.Value)));
-            return form["oauth_signature"] == Escape(Signature("POST", context.Request.Path, fields, _consumerSecret + "&" + tokenSecret));
+            return form["oauth_signature"] == Escape(Signature("POST", Address(context), fields, _consumerSecret + "&" + tokenSecret));
         }
 
         private static Task Text(HttpContext context, string call, string text, int status = 200)

@@ -49,12 +49,12 @@ namespace PeltaRio.StorageModule
                 // already Queued. A repeat call while the path is waiting adds nothing.
                 localCn.Execute(@"insert into ScanQueue(Path, IsDirectory, IsDeleted, Status, CreateDate, ModDate) 
     select ?, ?, ?, ?, ?, ?
-WHERE NOT EXISTS (SELECT 1 FROM ScanQueue WHERE Path= ? collate nocase and Status = ?);", path, isDirectory,
-                    isDeleted, scanQueue.Status, scanQueue.CreateDate, scanQueue.ModDate, path, scanQueue.Status);
-                // Reads the ScanQueue counter from sqlite_sequence, the highest id SQLite has
-                // assigned in that table, while the lock is still held.
+WHERE NOT EXISTS (SELECT 1 FROM ScanQueue WHERE Path= ? collate nocase and Status = ?);", path, scanQueue.IsDirectory,
+                    scanQueue.IsDeleted, scanQueue.Status, scanQueue.CreateDate, scanQueue.ModDate, path, scanQueue.Status);
+                // Reads the id of the Queued row for this path, the one just added or the one
+                // already waiting, while the lock is still held.
                 scanQueue.ScanQueueId =
-                    localCn.ExecuteScalar<int>("select seq from sqlite_sequence where name = 'ScanQueue'");
+                    localCn.ExecuteScalar<int>("select ScanQueueId from ScanQueue where Path = ? collate nocase and Status = ?", path, scanQueue.Status);
             }
             return scanQueue;
         }

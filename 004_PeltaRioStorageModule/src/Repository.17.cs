@@ -71,9 +71,9 @@ namespace PeltaRio.StorageModule
         public async Task EndAddFileTransaction()
         {
             List<UploadrFile> files;
-            // The list is swapped under the connection lock, so files queued during the batch
-            // write land in the fresh list.
-            using (var db = GetLocalConnection().Lock())
+            // The list is swapped under the lock its writers take, so files queued during the
+            // batch write land in the fresh list.
+            lock (AddFileCacheLocker)
             {
                 files = _addFileCache;
                 _addFileCache = new List<UploadrFile>();

@@ -42,7 +42,10 @@ namespace PeltaRio.StorageModule
       file.CreateDate = DateTime.Now;
       file.ModDate = DateTime.Now;
 
-      _addFileCache.Add(file);
+      lock (AddFileCacheLocker)
+      {
+        _addFileCache.Add(file);
+      }
       // The count is read outside the lock, so concurrent callers can both pass the check. The
       // swap below hands each list to only one caller, so no entry is committed twice.
       if (_addFileCache.Count > 50)

@@ -28,12 +28,12 @@ namespace PeltaRio.StorageModule
                              Status = ?
                          where TopLevelFolderId = ?";
 
-            // The cache is cleared before the update runs, so a read made during the update
-            // reloads from the database instead of using stale rows.
-            _topLevelFolderCache = null;
             await
                 db.ExecuteAsync(sqlStatement, folder.TotalChildDirectoryCount, folder.TotalFileCount, folder.LastScanCompleted, folder.Status,
                                 folder.TopLevelFolderId);
+            // The cache is cleared after the update has run, so a read made during the update
+            // cannot leave the old rows cached.
+            _topLevelFolderCache = null;
         }
 
         public async Task RemoveTopLevelFolderRelatedItemsAsync(TopLevelFolder folder)
@@ -104,7 +104,7 @@ where DriveSerialNumber = ?
 
             // Remove previously added Children (folder was included, subfolder was excluded)
             await db.ExecuteAsync(@"delete from IgnoredFolder 
-                                     where path = ? and DriveSerialNumber = ? collate nocase", folder.FullPath, folder.DriveSerialNumber);
+                                     where (path = ? or path like ?) and DriveSerialNumber = ? collate nocase", folder.FullPath, StringPathHelpers.LikeablePath(folder.FullPath), folder.DriveSerialNumber);
 
             // Now update all the Files to Ready to re-enable upload
             await
@@ -122,16 +122,18 @@ where DriveSerialNumber = ?
         public async Task RemoveIgnoredFolderAsync(IgnoredFolder folder)
         {
             var db = await GetConnection();
-            // Only the row is deleted. Files keep their current status and the ignored-folder
-            // cache is not cleared here.
+            // Only the row is deleted and the ignored-folder cache cleared. Files keep their
+            // current status.
             await
                 db.ExecuteAsync(@"delete from IgnoredFolder where IgnoredFolderId = ?", folder.IgnoredFolderId);
+            _ignoredFolderCache = null;
         }
 
         public async Task RemoveAllIgnoredFoldersAsync()
         {
             var db = await GetConnection();
             await db.ExecuteAsync("delete from IgnoredFolder");
+            _ignoredFolderCache = null;
         }
 
         public async Task<TopLevelFolder> AddTopLevelFolderAsync(string name, string driveSerialNumber, string path)

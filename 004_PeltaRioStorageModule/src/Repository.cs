@@ -26,6 +26,7 @@ namespace PeltaRio.StorageModule
         /// access from all of them.
         /// </summary>
         private static SQLiteConnectionWithLock _connection = null;
+        private static readonly object ConnectionLocker = new object();
         private IEncryption _encrytion;
 
         private List<IgnoredFolder> _ignoredFolderCache;
@@ -106,9 +107,10 @@ namespace PeltaRio.StorageModule
 
         public static SQLiteConnectionWithLock GetLocalConnection()
         {
-            // The connection is created on first use and reused afterwards.
-            if(_connection == null)
-                CreateConnection();
+            // The connection is created on first use, by one caller only, and reused afterwards.
+            lock (ConnectionLocker)
+                if(_connection == null)
+                    CreateConnection();
 
             return _connection;
         }
@@ -416,121 +418,132 @@ namespace PeltaRio.StorageModule
 
                     // ToList iterates over a copy, so the caller's list can change during the loop
                     // without breaking the enumeration.
-                    foreach (var file in files.ToList())
+                    try
                     {
-                        // FolderId
-                        if (file.FolderId.HasValue)
+                        foreach (var file in files.ToList())
                         {
-                            location.Platform.SQLiteApi.BindInt64(stmt, 1, file.FolderId.Value);
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 1);
-                        }
-                        // DranorelPhotoId
-                        if (file.DranorelPhotoId.HasValue)
-                        {
-                            location.Platform.SQLiteApi.BindInt64(stmt, 2, file.DranorelPhotoId.Value);
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 2);
-                        }
-                        // Hash
-                        if (file.FullHash != null)
-                        {
-                            location.Platform.SQLiteApi.BindText16(stmt, 3, file.FullHash.ToString(), -1, transparentPtr);
-                            location.Platform.SQLiteApi.BindInt64(stmt, 4, file.FullLow64.Value);
-                            location.Platform.SQLiteApi.BindInt64(stmt, 5, file.FullHigh64.Value);                            
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 3);
-                            location.Platform.SQLiteApi.BindNull(stmt, 4);
-                            location.Platform.SQLiteApi.BindNull(stmt, 5);
-                        }
-                        // SampleHash
-                        if (file.SampleHash != null)
-                        {
-                            location.Platform.SQLiteApi.BindText16(stmt, 6, file.SampleHash.ToString(), -1, transparentPtr);
-                            location.Platform.SQLiteApi.BindInt64(stmt, 7, file.SampleLow64.Value);
-                            location.Platform.SQLiteApi.BindInt64(stmt, 8, file.SampleHigh64.Value);
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 6);
-                            location.Platform.SQLiteApi.BindNull(stmt, 7);
-                            location.Platform.SQLiteApi.BindNull(stmt, 8);
-                        }
-                        // Status
-                        location.Platform.SQLiteApi.BindText16(stmt, 9, file.Status, -1, transparentPtr);
+                            // FolderId
+                            if (file.FolderId.HasValue)
+                            {
+                                location.Platform.SQLiteApi.BindInt64(stmt, 1, file.FolderId.Value);
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 1);
+                            }
+                            // DranorelPhotoId
+                            if (file.DranorelPhotoId.HasValue)
+                            {
+                                location.Platform.SQLiteApi.BindInt64(stmt, 2, file.DranorelPhotoId.Value);
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 2);
+                            }
+                            // Hash
+                            if (file.FullHash != null)
+                            {
+                                location.Platform.SQLiteApi.BindText16(stmt, 3, file.FullHash.ToString(), -1, transparentPtr);
+                                location.Platform.SQLiteApi.BindInt64(stmt, 4, file.FullLow64.Value);
+                                location.Platform.SQLiteApi.BindInt64(stmt, 5, file.FullHigh64.Value);                            
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 3);
+                                location.Platform.SQLiteApi.BindNull(stmt, 4);
+                                location.Platform.SQLiteApi.BindNull(stmt, 5);
+                            }
+                            // SampleHash
+                            if (file.SampleHash != null)
+                            {
+                                location.Platform.SQLiteApi.BindText16(stmt, 6, file.SampleHash.ToString(), -1, transparentPtr);
+                                location.Platform.SQLiteApi.BindInt64(stmt, 7, file.SampleLow64.Value);
+                                location.Platform.SQLiteApi.BindInt64(stmt, 8, file.SampleHigh64.Value);
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 6);
+                                location.Platform.SQLiteApi.BindNull(stmt, 7);
+                                location.Platform.SQLiteApi.BindNull(stmt, 8);
+                            }
+                            // Status
+                            location.Platform.SQLiteApi.BindText16(stmt, 9, file.Status, -1, transparentPtr);
 
-                        // Date DateTime
-                        location.Platform.SQLiteApi.BindText16(stmt, 10, file.CreateDate.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
-                        location.Platform.SQLiteApi.BindText16(stmt, 11, file.ModDate.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
+                            // Date DateTime
+                            location.Platform.SQLiteApi.BindText16(stmt, 10, file.CreateDate.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
+                            location.Platform.SQLiteApi.BindText16(stmt, 11, file.ModDate.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
                         
-                        // DriveSerialNumber
-                        if (!String.IsNullOrEmpty(file.FullPath))
-                        {
-                            location.Platform.SQLiteApi.BindText16(stmt, 12, file.DriveSerialNumber, -1, transparentPtr);                            
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 12);
-                        }
-                        // FullPath
-                        if (!String.IsNullOrEmpty(file.FullPath))
-                        {
-                            location.Platform.SQLiteApi.BindText16(stmt, 13, file.FullPath, -1, transparentPtr);
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 13);
-                        }
-                        // File Name
-                        if (!String.IsNullOrEmpty(file.Name))
-                        {
-                            location.Platform.SQLiteApi.BindText16(stmt, 14, file.Name, -1, transparentPtr);
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 14);
-                        }
-                        // Date Taken
-                        if (file.DateTaken.HasValue)
-                        {
-                            location.Platform.SQLiteApi.BindText16(stmt, 15, file.DateTaken.Value.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
-                        }
-                        else
-                        {
-                            location.Platform.SQLiteApi.BindNull(stmt, 15);
-                        }
-						// LastScanDate
-						if (file.LastScanDate.HasValue)
-						{
-							location.Platform.SQLiteApi.BindText16(stmt, 16, file.LastScanDate.Value.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
-						}
-						else
-						{
-							location.Platform.SQLiteApi.BindNull(stmt, 16);
-						}
-						// FromServer
-						location.Platform.SQLiteApi.BindInt64(stmt, 17, file.FromServer);
-						// RetryCount
-						location.Platform.SQLiteApi.BindInt64(stmt, 18, file.RetryCount);
+                            // DriveSerialNumber
+                            if (!String.IsNullOrEmpty(file.DriveSerialNumber))
+                            {
+                                location.Platform.SQLiteApi.BindText16(stmt, 12, file.DriveSerialNumber, -1, transparentPtr);                            
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 12);
+                            }
+                            // FullPath
+                            if (!String.IsNullOrEmpty(file.FullPath))
+                            {
+                                location.Platform.SQLiteApi.BindText16(stmt, 13, file.FullPath, -1, transparentPtr);
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 13);
+                            }
+                            // File Name
+                            if (!String.IsNullOrEmpty(file.Name))
+                            {
+                                location.Platform.SQLiteApi.BindText16(stmt, 14, file.Name, -1, transparentPtr);
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 14);
+                            }
+                            // Date Taken
+                            if (file.DateTaken.HasValue)
+                            {
+                                location.Platform.SQLiteApi.BindText16(stmt, 15, file.DateTaken.Value.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
+                            }
+                            else
+                            {
+                                location.Platform.SQLiteApi.BindNull(stmt, 15);
+                            }
+							// LastScanDate
+							if (file.LastScanDate.HasValue)
+							{
+								location.Platform.SQLiteApi.BindText16(stmt, 16, file.LastScanDate.Value.ToString("yyyy-MM-dd HH:mm:ss"), -1, transparentPtr);
+							}
+							else
+							{
+								location.Platform.SQLiteApi.BindNull(stmt, 16);
+							}
+							// FromServer
+							location.Platform.SQLiteApi.BindInt64(stmt, 17, file.FromServer);
+							// RetryCount
+							location.Platform.SQLiteApi.BindInt64(stmt, 18, file.RetryCount);
 
-						// Step's result code is not checked, so a row rejected by a constraint is
-						// still counted.
-						location.Platform.SQLiteApi.Step(stmt);
-                        location.Platform.SQLiteApi.Reset(stmt);
-                        count++;
+							// Step's result code is not checked, so a row rejected by a constraint is
+							// still counted.
+							location.Platform.SQLiteApi.Step(stmt);
+                            location.Platform.SQLiteApi.Reset(stmt);
+                            count++;
+                        }
+                    }
+                    catch
+                    {
+                        // A failed row ends the batch: the statement is finalized and nothing of
+                        // the batch is kept, so the connection is left ready for the next one.
+                        location.Platform.SQLiteApi.Finalize(stmt);
+                        location.Rollback();
+                        throw;
                     }
                     location.Platform.SQLiteApi.Finalize(stmt);
                     location.Commit();
 
                     tcs.SetResult(count);
                 }
-            });
+            }).ContinueWith(run => tcs.TrySetException(run.Exception.InnerExceptions), TaskContinuationOptions.OnlyOnFaulted);
 
             return tcs.Task;
         }

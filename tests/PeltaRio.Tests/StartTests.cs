@@ -101,6 +101,13 @@ namespace PeltaRio.Tests
             Assert.False(await app.Repository.IsDirectoryIgnored(DriveSerialNumber.Instance.GetSerialNumber(sub), sub));
             Assert.NotEqual(Common.FileStates.Ignored, await Status(app, inner));
 
+            // Including a folder again includes the subfolders ignored under it, as it does their photos.
+            await app.SignedInCommand("ignore " + sub);
+            await app.SignedInCommand("ignore " + path);
+            await app.SignedInCommand("include " + path);
+            Assert.False(await app.Repository.IsDirectoryIgnored(DriveSerialNumber.Instance.GetSerialNumber(sub), sub));
+            Assert.Equal(Common.FileStates.Ready, await Status(app, inner));
+
             await app.SignedInCommand("remove " + sub);
             Assert.Contains("Only a top level folder can be removed", output.ToString());
             await app.SignedInCommand("remove " + path);

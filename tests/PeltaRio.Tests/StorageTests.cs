@@ -44,16 +44,23 @@ namespace PeltaRio.Tests
         public async Task ScanQueueHandsOutEachQueuedPathOnce()
         {
             var path = TestApp.NewFolder("Queued");
-            await _repo.AddScanQueueAsync(path, true);
-            await _repo.AddScanQueueAsync(path, true);
+            var queued = await _repo.AddScanQueueAsync(path, true);
+            await _repo.AddScanQueueAsync(path + "2", true);
+            // A path already waiting hands back its own row.
+            Assert.Equal(queued.ScanQueueId, (await _repo.AddScanQueueAsync(path, true)).ScanQueueId);
 
             var item = await _repo.GetNextFromScanQueueAsync();
             Assert.Equal(path, item.Path);
+            Assert.Equal(queued.ScanQueueId, item.ScanQueueId);
             Assert.True(item.IsDirectory.IsTrue());
             Assert.True(item.IsDeleted.IsFalse());
 
             item.Status = Common.ScanQueueStates.Processed;
             await _repo.UpdateScanQueue(item);
+            var second = await _repo.GetNextFromScanQueueAsync();
+            Assert.Equal(path + "2", second.Path);
+            second.Status = Common.ScanQueueStates.Processed;
+            await _repo.UpdateScanQueue(second);
             Assert.Null(await _repo.GetNextFromScanQueueAsync());
             Assert.Contains(await _repo.GetScanQueueCountsAsync(), c => c.FileStatus == Common.ScanQueueStates.Processed);
         }

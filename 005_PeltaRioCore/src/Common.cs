@@ -168,7 +168,7 @@ namespace PeltaRio.Core
                 return false;
             }
 
-            if (fullPath.StartsWith("$"))
+            if (dir.Name.StartsWith("$"))
             {
                 return false;
             }

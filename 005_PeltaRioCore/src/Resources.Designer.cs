@@ -1097,7 +1097,7 @@ namespace PeltaRio.Core {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pause for 1 Hour.
+        ///   Looks up a localized string similar to Pause for 8 Hours.
         /// </summary>
         public static string Tray_NotifyMenu_PrefsPauseEightHours {
             get {
@@ -1124,7 +1124,7 @@ namespace PeltaRio.Core {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Pause for 8 Hours.
+        ///   Looks up a localized string similar to Pause for 1 Hour.
         /// </summary>
         public static string Tray_NotifyMenu_PrefsPauseOneHour {
             get {

@@ -429,10 +429,9 @@ namespace PeltaRio.Core.Models
 				ThisPictureCount = 0;
 				foreach (var file in files)
 				{
-					// Increments the field directly, so ThisPictureCount raises no change notice
-					// for each file.
+					// Increments the property, so each photo counted raises a change notice.
 					if (!file.Attributes.HasFlag(System.IO.FileAttributes.Hidden) && Common.IsPicture(file.Extension))
-						_thisPictureCount++;
+						ThisPictureCount++;
 				}
 
 				if (recursive)
@@ -461,16 +460,24 @@ namespace PeltaRio.Core.Models
 		}
 
 		/// <summary>
-		/// Unlike the photo count this catches nothing, so a missing or unreadable folder throws to
-		/// the caller.
+		/// A folder the user may not read keeps its counts, as the photo count does; a missing
+		/// folder throws to the caller.
 		/// </summary>
 		int RefreshFolderCounts(bool recursive)
 		{
 			var dirInfo = new DirectoryInfo(FullPath);
-			ThisFolderCount = dirInfo.GetDirectories().Where(dir =>
+			try
 			{
-				return !dir.Attributes.HasFlag(FileAttributes.Hidden);
-			}).Count();
+				ThisFolderCount = dirInfo.GetDirectories().Where(dir =>
+				{
+					return !dir.Attributes.HasFlag(FileAttributes.Hidden);
+				}).Count();
+			}
+			catch (UnauthorizedAccessException)
+			{
+				// not allowed to see this one!
+				return ChildFolderCount;
+			}
 
 			if (recursive)
 			{

@@ -37,15 +37,18 @@ namespace PeltaRio.Core.Services
         public string GetSerialNumber(string folderPath)
         {
             // Since we are repeatedly going through all the drives just get the serial number of the drive.
+            DiskCollection diskCollection;
             lock (_diskCollectionCreationLock)
             {
                 // The collection is built and loaded at most once per cache lifetime, under the
-                // lock, so concurrent callers never load it twice.
+                // lock, so concurrent callers never load it twice. It is read through the local
+                // copy taken here, which InvalidateCache cannot clear.
                 if (_diskCollection == null)
                 {
                     _diskCollection = new DiskCollection();
                     _diskCollection.Load();
                 }
+                diskCollection = _diskCollection;
             }
 
             //Since its per drive, just take the volume letter
@@ -59,10 +62,10 @@ namespace PeltaRio.Core.Services
 
             // An unknown drive returns the drive text itself, so callers get a non-null key even
             // without a serial.
-            if (!_diskCollection.ContainsKey(drive))
+            if (!diskCollection.ContainsKey(drive))
                 return drive;
 
-            return _diskCollection[drive].Volumeserialnumber;
+            return diskCollection[drive].Volumeserialnumber;
         }
     }
 }

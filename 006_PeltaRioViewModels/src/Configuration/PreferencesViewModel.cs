@@ -144,10 +144,9 @@ namespace PeltaRio.ViewModels.Configuration
 				// infinity or NaN rather than an exception, since this is double division.
 				_percentUsed = used / total * 100.0;
 
-				// Bytes to gigabytes by dividing by 1024 three times, e.g. 5368709120 bytes gives
-				// 5.00. The quota on the free branch below is divided by 1000000000 instead, so
-				// the two figures use different units.
-				usage = used / 1024 / 1024 / 1024;
+				// Bytes to gigabytes of 1000000000 bytes, e.g. 5000000000 bytes gives 5.00, the
+				// same unit as the quota on the free branch below.
+				usage = used / 1000000000;
 
 				if (personInfo.person.ispro != 0)
 				{

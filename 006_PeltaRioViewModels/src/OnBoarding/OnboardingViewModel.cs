@@ -547,13 +547,13 @@ namespace PeltaRio.ViewModels.OnBoarding
 
 
         /// <summary>
-        /// Counts whatever _scanTree enumerates, not only the entries marked Include.
+        /// Counts the picked folders, the entries marked Include, as the save does.
         /// </summary>
         public int PickedFolderCount
         {
             get
             {
-                return _scanTree.Count();
+                return _scanTree.Count(folder => folder.Include);
             }
         }
 

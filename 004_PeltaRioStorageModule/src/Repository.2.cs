@@ -171,7 +171,6 @@ namespace PeltaRio.StorageModule
         public async Task RemoveAllIgnoredFolders()
         {
             await RemoveAllIgnoredFoldersAsync();
-            _ignoredFolderCache = null;
         }
         #endregion
         #endregion

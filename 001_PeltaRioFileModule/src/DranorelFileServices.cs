@@ -119,7 +119,7 @@ namespace PeltaRio.FileModule
                                 // EXIF DateTimeOriginal is stored as text like "2015:06:01
                                 // 14:30:00"; if parsing fails DateTaken stays null and falls back
                                 // to the file's last write time.
-                                if (DateTime.TryParseExact(exifInfo[0x9003], "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out DateTime dtPhotoTaken))
+                                if (DateTime.TryParseExact(exifInfo[0x9003], "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault, out DateTime dtPhotoTaken))
                                 {
                                     thisFile.DateTaken = dtPhotoTaken;
                                 }
@@ -195,10 +195,10 @@ namespace PeltaRio.FileModule
                 // Check the hash of the folder
                 bool folderHasChanged = true;
 
-                FileInfo[] folderFilesX;
+                FileInfo[] allFolderFiles;
                 try
                 {
-                    folderFilesX = currentDirInfo.GetFiles();
+                    allFolderFiles = currentDirInfo.GetFiles();
                 }
                 catch (UnauthorizedAccessException)
                 {
@@ -206,7 +206,7 @@ namespace PeltaRio.FileModule
                     treeFolder.IsScanning = false;
                     return;
                 }
-                var folderFiles = folderFilesX.Where(fil => !fil.Attributes.HasFlag(FileAttributes.Hidden) && !fil.Name.StartsWith("."))
+                var folderFiles = allFolderFiles.Where(fil => !fil.Attributes.HasFlag(FileAttributes.Hidden) && !fil.Name.StartsWith("."))
                                         .ToList();
 
             var folderPictures = folderFiles.Where(fil => PeltaRio.Core.Common.IsPicture(fil.Extension)).ToList();

@@ -111,7 +111,7 @@ namespace PeltaRio.FileModule
             }
             else
             {
-                // find dinrive not in the new list
+                // find drives not in the new list
                 foreach (var drive in _drives.Values)
                 {
                     // A drive is reported as removed when its name is absent from the fresh

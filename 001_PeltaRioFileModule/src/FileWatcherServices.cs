@@ -25,7 +25,7 @@ namespace PeltaRio.FileModule
         /// Folders already queued in the current debounce window. The list is replaced when the
         /// timer fires, so duplicates are only suppressed within one burst.
         /// </summary>
-        private List<string> _uniqueAddedPathes = new List<string>();
+        private List<string> _uniqueAddedPaths = new List<string>();
 
         private readonly object _locker = new object();
         private readonly object _fileAccessLocker = new object();
@@ -77,7 +77,7 @@ namespace PeltaRio.FileModule
                 int count = 0;
                 lock (_locker)
                 {
-                    _uniqueAddedPathes = new List<string>();
+                    _uniqueAddedPaths = new List<string>();
                     count = _filesAddedCount;
                     _filesAddedCount = 0;
                 }
@@ -140,12 +140,12 @@ namespace PeltaRio.FileModule
                         // Skips the folder when StringPathHelpers.ContainsPath matches it against
                         // a path already queued in this window. This way a burst of pictures
                         // copied into one folder queues it once.
-                        if (_uniqueAddedPathes.Where(existingPath => StringPathHelpers.ContainsPath(path, existingPath)).Any())
+                        if (_uniqueAddedPaths.Where(existingPath => StringPathHelpers.ContainsPath(path, existingPath)).Any())
                             return;
 
                         // Added inside the lock so that two concurrent events for the same folder
                         // cannot both pass the check above.
-                        _uniqueAddedPathes.Add(path);
+                        _uniqueAddedPaths.Add(path);
                     }
 
                     await _repository.AddScanQueueAsync(path, true);
@@ -243,7 +243,7 @@ namespace PeltaRio.FileModule
                             folderWatcher.NotifyFilter = NotifyFilters.DirectoryName;
 
                             folderWatcher.Created += Watcher_FolderCreated;
-                            folderWatcher.Renamed += folderWatcher_Changed;
+                            folderWatcher.Renamed += folderWatcher_Renamed;
 
                             this._folderWatchers.Add(path.Path, folderWatcher);
                         }
@@ -322,7 +322,7 @@ namespace PeltaRio.FileModule
             }
         }
 
-        private async void folderWatcher_Changed(object sender, RenamedEventArgs e)
+        private async void folderWatcher_Renamed(object sender, RenamedEventArgs e)
         {
             try
             {

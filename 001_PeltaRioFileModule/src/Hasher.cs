@@ -72,17 +72,17 @@ namespace PeltaRio.FileModule
 
             int dataLength = (sampleSize * 4) + (appendStreamSize ? 8 : 0);
             byte[] array = new byte[dataLength];
-            byte[] fourQuarterSamples = new byte[sampleSize];
+            byte[] sample = new byte[sampleSize];
             for (int i = 0; i < 4; i++)
             {
                 // Samples start at 1/5, 2/5, 3/5 and 4/5 of the range, shifted by its offset. For
                 // a 5000-byte range at offset 0 they start at 1000, 2000, 3000 and 4000.
-                long num = Convert.ToInt64(streamOffset + Math.Floor(streamSize * (i + 1) / 5.0));
+                long sampleOffset = Convert.ToInt64(streamOffset + Math.Floor(streamSize * (i + 1) / 5.0));
                 // This absolute seek sets the position, so the seek to 0 above does not decide
                 // where each sample is read from.
-                stream.Seek(num, SeekOrigin.Begin);
+                stream.Seek(sampleOffset, SeekOrigin.Begin);
 
-                if (stream.Read(fourQuarterSamples, 0, sampleSize) != sampleSize)
+                if (stream.Read(sample, 0, sampleSize) != sampleSize)
                 {
                     throw new Exception("Could not read sample.");
                 }
@@ -90,7 +90,7 @@ namespace PeltaRio.FileModule
                 int arrayShift = i * sampleSize;
                 for (int j = 0; j < sampleSize; j++)
                 {
-                    array[j + arrayShift] = fourQuarterSamples[j];
+                    array[j + arrayShift] = sample[j];
                 }
             }
             if (appendStreamSize) 
@@ -104,8 +104,7 @@ namespace PeltaRio.FileModule
                 using (MemoryStream memoryStream = new MemoryStream(array))
                 {
                     byte[] checksum = _md5.ComputeHash(memoryStream);
-                    Guid gu = GuidFromHash(checksum);
-                    return new Guid?(gu);
+                    return GuidFromHash(checksum);
                 }
             }
         }

@@ -40,7 +40,6 @@ namespace PeltaRio.FileModule
 
         private void RefreshDriveInformation()
         {
-            DateTime now = DateTime.Now;
             _diskCollection = new DiskCollection();
 
             if (!_diskCollection.Load())
@@ -201,7 +200,7 @@ namespace PeltaRio.FileModule
                         if (ignoredFolders != null)
                             treeFolderInfo.Include = !ignoredFolders.ToArray().Where(fldr =>
                                 fldr.Path.EqualsPath(folderPath)).Any();
-                        // Filter out ignored ignored folders
+                        // Filter out ignored folders
                         if (!treeFolderInfo.Include)
                         {
                             treeFolderInfo.HideAllChildren();
@@ -574,27 +573,26 @@ namespace PeltaRio.FileModule
 
             // directoryName must start with root.FullPath, otherwise Substring throws. Only the
             // remainder below the root is split into folder names.
-            string lastDir = directoryName.Substring(root.FullPath.Length, directoryName.Length - root.FullPath.Length);
-            if (lastDir == null)
+            string pathUnderRoot = directoryName.Substring(root.FullPath.Length, directoryName.Length - root.FullPath.Length);
+            if (pathUnderRoot == null)
                 throw new Exception("pathUnderRoot is null");
 
             // Leading and trailing separators are trimmed, and empty names dropped, so the root's
             // own path gives no folder names and the root itself is returned.
-            string p1 = lastDir.TrimStart(new char[] { Path.DirectorySeparatorChar });
-            lastDir = p1.TrimEnd(new char[] { Path.DirectorySeparatorChar });
+            pathUnderRoot = pathUnderRoot.TrimStart(new char[] { Path.DirectorySeparatorChar }).TrimEnd(new char[] { Path.DirectorySeparatorChar });
 
-            string[] parts = lastDir.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = pathUnderRoot.Split(new char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
             if (parts == null)
                 throw new Exception("parts is null");
 
-            var xp = root;
+            var node = root;
             for(int t=0; t<parts.Count(); t++) 
             {
                 string childsFolderName = parts[t];
                 TreeFolder child = null;
 
-                if (xp.Children != null)
-                    child = xp.Children.ToArray().Where(chld => chld.FolderName.EqualsDirectoryName(childsFolderName)).FirstOrDefault();
+                if (node.Children != null)
+                    child = node.Children.ToArray().Where(chld => chld.FolderName.EqualsDirectoryName(childsFolderName)).FirstOrDefault();
 
                 if (child == null)
                 {
@@ -603,12 +601,12 @@ namespace PeltaRio.FileModule
                         child = new TreeFolder(_fileServices)
                         {
                             DriveSerialNumber = root.DriveSerialNumber,
-                            Parent = xp,
+                            Parent = node,
                             Include = true,
                             Status = TreeFolder.NodeStatus.None,
                             TopLevelFolderId = root.TopLevelFolderId,
                             FolderName = parts[t],
-                            FullPath = xp.FullPath + Path.DirectorySeparatorChar + parts[t],
+                            FullPath = node.FullPath + Path.DirectorySeparatorChar + parts[t],
                             ScanTree = this
                         };
                     }
@@ -620,15 +618,15 @@ namespace PeltaRio.FileModule
                     // A new node is announced through the event and is not added to Children here.
                     // Under an excluded parent the node is still returned and walked through, but
                     // no event is raised.
-                    if (xp.Include)
+                    if (node.Include)
                     {
-                        if (xp.Children == null)
-                            xp.Children = new ObservableCollection<TreeFolder>();
+                        if (node.Children == null)
+                            node.Children = new ObservableCollection<TreeFolder>();
 
                         if (ScanTreeUpdatedEvent != null)
                             ScanTreeUpdatedEvent.Invoke(this, new ScanTreeUpdatedEventArgs()
                             {
-                                Parent = xp,
+                                Parent = node,
                                 Child = child,
                                 Action = ScanTreeUpdatedEventArgs.Actions.AddChild
                             });
@@ -638,10 +636,10 @@ namespace PeltaRio.FileModule
 
                 // Each step continues from the node just found or created, so every missing level
                 // is created from the top down.
-                xp = child;
+                node = child;
             }
 
-            return xp;
+            return node;
 
         }
 
@@ -656,7 +654,7 @@ namespace PeltaRio.FileModule
             {
                 ignoredFolders.Add(new IgnoredFolder()
                 {
-                    TopLevelFolderId = (long)topLevelFolder.TopLevelFolderId,
+                    TopLevelFolderId = topLevelFolder.TopLevelFolderId,
                     Path = folder.FullPath,
                     DriveSerialNumber = folder.DriveSerialNumber,
                 });
@@ -710,7 +708,7 @@ namespace PeltaRio.FileModule
 
         public void RemoveOnMainThread(TreeFolder treeFolder)
         {
-            ScanTreeUpdatedEvent.Invoke(this, new ScanTreeUpdatedEventArgs() { Child = treeFolder, Action = ScanTreeUpdatedEventArgs.Actions.DeleteNode, Parent = treeFolder.Parent }); ;
+            ScanTreeUpdatedEvent.Invoke(this, new ScanTreeUpdatedEventArgs() { Child = treeFolder, Action = ScanTreeUpdatedEventArgs.Actions.DeleteNode, Parent = treeFolder.Parent });
         }
 
         public async Task<TreeFolder> ShowHiddenDrive(string driveSerialNumber, string driveName)
@@ -762,7 +760,7 @@ namespace PeltaRio.FileModule
             List<TreeFolder> hideCandidates = this.ToArray().Where(tlf => tlf.DriveSerialNumber == driveSerialNumber).ToList();
             foreach (TreeFolder hideCandidate in hideCandidates)
             {
-                ScanTreeUpdatedEvent.Invoke(this, new ScanTreeUpdatedEventArgs() { Child = hideCandidate, Action = ScanTreeUpdatedEventArgs.Actions.DeleteNode, Parent = null }); ;
+                ScanTreeUpdatedEvent.Invoke(this, new ScanTreeUpdatedEventArgs() { Child = hideCandidate, Action = ScanTreeUpdatedEventArgs.Actions.DeleteNode, Parent = null });
             }
 
         }

@@ -32,7 +32,7 @@ namespace PeltaRio.MiscModule
 
         #endregion
 
-        #region Public Methodes
+        #region Public Methods
 
         /// <summary>
         ///     Decrypts the specified cipher text.
@@ -58,13 +58,13 @@ namespace PeltaRio.MiscModule
                     {
                         using (var memoryStream = new MemoryStream(cipherTextBytes))
                         {
-                            using (var cryptoStreamEncrypt = new CryptoStream(memoryStream, symmetricKey, CryptoStreamMode.Read))
+                            using (var cryptoStreamDecrypt = new CryptoStream(memoryStream, symmetricKey, CryptoStreamMode.Read))
                             {
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
                                 // A single Read may return only part of the text, so read until the stream ends.
                                 var plainTextSize = 0;
                                 int read;
-                                while ((read = cryptoStreamEncrypt.Read(plainTextBytes, plainTextSize, plainTextBytes.Length - plainTextSize)) > 0)
+                                while ((read = cryptoStreamDecrypt.Read(plainTextBytes, plainTextSize, plainTextBytes.Length - plainTextSize)) > 0)
                                     plainTextSize += read;
                                 return Encoding.UTF8.GetString(plainTextBytes, 0, plainTextSize);
                             }

@@ -22,7 +22,7 @@ namespace PeltaRio.MiscModule
 
         #endregion
 
-        #region Private Methodes
+        #region Private Methods
 
         private ushort ConvertUInt16(byte[] buffer, byte offset = 0)
         {
@@ -63,10 +63,10 @@ namespace PeltaRio.MiscModule
             {
                 if (buffer[1] != 0xE1 && !(buffer[1] >= RST0 && buffer[1] <= RST7))
                 {
-                    byte[] tchk = new byte[2];
-                    if (file.Read(tchk, 0, 2) != 2)
+                    byte[] lengthBytes = new byte[2];
+                    if (file.Read(lengthBytes, 0, 2) != 2)
                         return result;
-                    int length = (tchk[0] << 8) | tchk[1];
+                    int length = (lengthBytes[0] << 8) | lengthBytes[1];
                     if (length < 2)
                         break;
                     file.Seek(length - 2, SeekOrigin.Current);
@@ -123,8 +123,8 @@ namespace PeltaRio.MiscModule
 
                     if (file.Read(buffer, 0, 2) != 2)
                         return result;
-                    ushort vhk = ConvertUInt16(buffer, 0);
-                    if (vhk != 0x002a)
+                    ushort tiffMarker = ConvertUInt16(buffer, 0);
+                    if (tiffMarker != 0x002a)
                         break;
 
                     if (file.Read(buffer, 0, 4) != 4)
@@ -134,17 +134,17 @@ namespace PeltaRio.MiscModule
                     if (offsetToIfd < 8 || offsetToIfd > (length - 2))
                         break;
 
-                    var offToExif = 0;
+                    var offsetToExif = 0;
                     for (var tries = 0; tries < 2; tries++)
                     {
-                        if ((tries == 0) && (offsetToIfd != 0) && (offsetToIfd >= 8) && (offToExif < (length - 2)))
+                        if ((tries == 0) && (offsetToIfd != 0) && (offsetToIfd >= 8) && (offsetToExif < (length - 2)))
                         {
                             file.Seek(tiffOffset + offsetToIfd, SeekOrigin.Begin);
                         }
-                        else if ((tries == 1) && (offsetToIfd != 0) && (offToExif != 0) && (offToExif > offsetToIfd) &&
-                                 (offToExif < (length - 2)))
+                        else if ((tries == 1) && (offsetToIfd != 0) && (offsetToExif != 0) && (offsetToExif > offsetToIfd) &&
+                                 (offsetToExif < (length - 2)))
                         {
-                            file.Seek(tiffOffset + offToExif, SeekOrigin.Begin);
+                            file.Seek(tiffOffset + offsetToExif, SeekOrigin.Begin);
                         }
                         else
                             continue;
@@ -155,26 +155,26 @@ namespace PeltaRio.MiscModule
                         if (entries == 0 || ((10 + (entries*12)) > length))
                             break;
 
-                        for (int i_temp = 0; i_temp < entries; i_temp++)
+                        for (int entryIndex = 0; entryIndex < entries; entryIndex++)
                         {
-                            byte[] idf = new byte[12];
-                            if (file.Read(idf, 0, 12) != 12)
+                            byte[] ifdEntry = new byte[12];
+                            if (file.Read(ifdEntry, 0, 12) != 12)
                                 return null;
                             // Entries follow the byte order of the TIFF header.
-                            var tag = ConvertUInt16(idf, 0);
-                            var format = ConvertUInt16(idf, 2);
-                            var components = (int)ConvertUInt32(idf, 4);
-                            var offset = (int)ConvertUInt32(idf, 8);
+                            var tag = ConvertUInt16(ifdEntry, 0);
+                            var format = ConvertUInt16(ifdEntry, 2);
+                            var components = (int)ConvertUInt32(ifdEntry, 4);
+                            var offset = (int)ConvertUInt32(ifdEntry, 8);
 
                             if (components == 0)
                                 continue;
 
-                            var cp = file.Position;
+                            var position = file.Position;
 
-                            if (cp <= 0)
+                            if (position <= 0)
                                 break;
                             if (tag == 0x8769)
-                                offToExif = offset;
+                                offsetToExif = offset;
 
                             if (tagsToRead == null || tagsToRead.Contains(tag))
                             {
@@ -188,24 +188,24 @@ namespace PeltaRio.MiscModule
                                 if (format == 0x0002)
                                 {
                                     var vlength = components;
-                                    var tval = new byte[vlength + 1];
+                                    var text = new byte[vlength + 1];
                                     for (int i = 0; i < vlength + 1; i++)
-                                        tval[i] = 0;
+                                        text[i] = 0;
                                     // Text of four bytes or fewer stands in the entry itself.
                                     if (vlength <= 4)
-                                        Array.Copy(idf, 8, tval, 0, vlength);
+                                        Array.Copy(ifdEntry, 8, text, 0, vlength);
                                     else
                                     {
                                         file.Seek(tiffOffset + offset, SeekOrigin.Begin);
-                                        file.Read(tval, 0, vlength);
+                                        file.Read(text, 0, vlength);
                                     }
 
-                                    value = Encoding.ASCII.GetString(tval, 0, vlength - 1);
+                                    value = Encoding.ASCII.GetString(text, 0, vlength - 1);
                                 }
                                 if (format == 0x0003)
                                 {
                                     // One or two values stand in the first bytes of the field.
-                                    value = (components <= 2 ? ConvertUInt16(idf, 8) : offset).ToString();
+                                    value = (components <= 2 ? ConvertUInt16(ifdEntry, 8) : offset).ToString();
                                 }
 
                                 if (format == 0x0004)
@@ -216,7 +216,7 @@ namespace PeltaRio.MiscModule
                                 if (!string.IsNullOrEmpty(value))
                                     result.Add(tag, value);
 
-                                file.Seek(cp, SeekOrigin.Begin);
+                                file.Seek(position, SeekOrigin.Begin);
                             }
                         }
                     }

@@ -34,12 +34,12 @@ namespace PeltaRio.MiscModule
             {
                 if (!(buffer[1] >= 0xD0 && buffer[1] <= 0xD7))
                 {
-                    var qwerty = new byte[2];
-                    if (stream.Read(qwerty, 0, 2) != 2)
+                    var lengthBytes = new byte[2];
+                    if (stream.Read(lengthBytes, 0, 2) != 2)
                     {
                         return new Core.Services.JPEGInfo {IsValid = false, ParseException = Core.Services.JPEGInfo.ParseExceptions.EndOfStream};
                     }
-                    int length = (qwerty[0] << 8) | qwerty[1];
+                    int length = (lengthBytes[0] << 8) | lengthBytes[1];
 
                     if (length < 2)
                     {

@@ -44,7 +44,7 @@ namespace PeltaRio.ServicesModule
 		public async Task AddExceptionAsync(string area, Exception ex, string details = "")
 		{
 			// The stamp is local time, and the report converts it to UTC when writing.
-			var eex = new ExceptionEntry
+			var exceptionEntry = new ExceptionEntry
 			{
 				Area = area,
 				DateStamp = DateTime.Now,
@@ -52,7 +52,7 @@ namespace PeltaRio.ServicesModule
 				StackTrace = ex.StackTrace,
 				Details = details
 			};
-			await this._repo.AddExceptionAsync(eex);
+			await this._repo.AddExceptionAsync(exceptionEntry);
 		}
 
 		public async Task AddEntryAsync(LogEntry.LogLevel level, string message, string details = "")

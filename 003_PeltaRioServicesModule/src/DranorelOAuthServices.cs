@@ -9,7 +9,7 @@ using System.Web;
 
 namespace PeltaRio.ServicesModule
 {
-    public class DranorelOAuthServices : ServiceBase, PeltaRio.Core.Services.IDranorelOAuthServices
+    public class DranorelOAuthServices : ServiceBase, IDranorelOAuthServices
     {
         private static string TOKEN_URL => ServiceUrl("https://www.dranorel.com/services/oauth/request_token");
         private static string ACCESS_TOKEN_URL => ServiceUrl("https://www.dranorel.com/services/oauth/access_token");
@@ -70,10 +70,9 @@ namespace PeltaRio.ServicesModule
             // The signing key is the consumer secret followed by "&" with an empty token secret,
             // because no token secret exists before the request token is issued.
             var uri = string.Format("{0}?{1}&oauth_signature={2}", TOKEN_URL, p, p.GenerateB64EncodedSignature("GET", TOKEN_URL, Settings.SS + "&").UpperCaseUrlEncode());
-            var uri2 = new Uri(uri);
 
-            var c = new HttpClient();
-            HttpResponseMessage response = await c.GetAsync(uri);
+            var client = new HttpClient();
+            HttpResponseMessage response = await client.GetAsync(uri);
             if (!response.IsSuccessStatusCode)
             {
                 await _logger.AddEntryAsync(LogEntry.LogLevel.Error, "Non success code in GetRequestTokenAsync", "uri: " + TOKEN_URL + " statusCode: " + response.StatusCode + " response: " + response.ToString());
@@ -97,12 +96,6 @@ namespace PeltaRio.ServicesModule
 
             if (dict.ContainsKey(OAUTH_PROBLEM))
             {
-                var tok = dict[OAUTH_PROBLEM];
-                if (tok == "signature_invalid")
-                {
-                    var sigcheck = s.Substring(Math.Min(42, s.Length));
-                }
-
                 await _logger.AddEntryAsync(LogEntry.LogLevel.Error, "OAUTH Problem in GetRequestTokenAsync", s);
                 return false;
             }
@@ -148,14 +141,13 @@ namespace PeltaRio.ServicesModule
 
         public async Task<bool> GetAccessTokenAsync()
         {
-            HttpClient h = new HttpClient();
+            HttpClient client = new HttpClient();
             var p = GenerateAccessTokenQueryString();
             // Here the signing key is the consumer secret, then "&", then the request token secret
             // stored by GetRequestTokenAsync, so that method must have succeeded first.
             var uri = string.Format("{0}?{1}&oauth_signature={2}", ACCESS_TOKEN_URL, p, p.GenerateB64EncodedSignature("GET", ACCESS_TOKEN_URL, this.Settings.SS + "&" + this.Settings.OA_TS).UpperCaseUrlEncode());
-            var uri2 = new Uri(uri);
 
-            var response = await h.GetAsync(uri);
+            var response = await client.GetAsync(uri);
             if (!response.IsSuccessStatusCode)
             {
                 await _logger.AddEntryAsync(LogEntry.LogLevel.Error, "Non success code in GetAccessTokenAsync", "uri: " + ACCESS_TOKEN_URL + " statusCode: " + response.StatusCode + " response: " + response.ToString());
@@ -184,12 +176,6 @@ namespace PeltaRio.ServicesModule
 
             if (dict.ContainsKey(OAUTH_PROBLEM))
             {
-                var tok = dict[OAUTH_PROBLEM];
-                if (tok == "signature_invalid")
-                {
-                    var sigcheck = s.Substring(Math.Min(42, s.Length));
-                }
-
                 await _logger.AddEntryAsync(LogEntry.LogLevel.Error, "OAUTH Problem in GetAccessTokenAsync", s);
                 return false;
             }

@@ -154,12 +154,12 @@ namespace PeltaRio.ServicesModule
         /// '&amp;'. The parameter string is escaped once per value and then again as a whole, so
         /// '=' and '&amp;' inside it reach the hash as %3D and %26.
         /// </summary>
-        public string OAuthCalculateSignature(string method, string url, Dictionary<string, string> parameters, string tS)
+        public string OAuthCalculateSignature(string method, string url, Dictionary<string, string> parameters, string tokenSecret)
         {
             string normalized = "";
-            string key = Settings.SS + "&" + tS;
+            string key = Settings.SS + "&" + tokenSecret;
 
-            byte[] keyByes = Encoding.UTF8.GetBytes(key);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(key);
 
             // SortedList orders the keys by the current culture's string comparer and throws on a
             // duplicate key. An empty dictionary makes the Remove below fail, because the builder
@@ -186,7 +186,7 @@ namespace PeltaRio.ServicesModule
             normalized = method + "&" + DranorelUploadService.EscapeOAuthString(url) + "&" + DranorelUploadService.EscapeOAuthString(paraToSign.ToString());
 
             // The HMAC instance is not disposed here.
-            var algo = new HMACSHA1(keyByes);
+            var algo = new HMACSHA1(keyBytes);
             byte[] normalizedBytes = Encoding.UTF8.GetBytes(normalized);
             byte[] hashNormalized = algo.ComputeHash(normalizedBytes);
 
@@ -354,7 +354,7 @@ namespace PeltaRio.ServicesModule
             Assembly executingAssembly = Assembly.GetExecutingAssembly();
             FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(executingAssembly.Location);
 
-            UploadExtras obj = new UploadExtras()
+            UploadExtras extras = new UploadExtras()
             {
                 file_name = Path.GetFileNameWithoutExtension(fileInfo.Name)
                 ,
@@ -381,15 +381,15 @@ namespace PeltaRio.ServicesModule
 
             if (file.DateTaken == null)
             {
-                obj.file_date_taken = Convert.ToInt64((file.CreateDate - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+                extras.file_date_taken = Convert.ToInt64((file.CreateDate - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
             }
             else
             {
-                obj.file_date_taken = Convert.ToInt64((file.DateTaken.Value - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+                extras.file_date_taken = Convert.ToInt64((file.DateTaken.Value - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
             }
 
-            obj.file_date_created = Convert.ToInt64((fileInfo.CreationTime - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
-            obj.file_date_modified = Convert.ToInt64((fileInfo.LastWriteTime - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+            extras.file_date_created = Convert.ToInt64((fileInfo.CreationTime - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
+            extras.file_date_modified = Convert.ToInt64((fileInfo.LastWriteTime - new DateTime(1970, 1, 1)).TotalSeconds).ToString();
 
             string filePathRelative = fileInfo.FullName;
 
@@ -411,17 +411,16 @@ namespace PeltaRio.ServicesModule
                 }
             }
 
-            obj.file_path_relative = filePathRelative;
+            extras.file_path_relative = filePathRelative;
 
             //now serialize:
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                DataContractJsonSerializer s = new DataContractJsonSerializer(typeof(UploadExtras));
-                s.WriteObject(memoryStream, obj);
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(UploadExtras));
+                serializer.WriteObject(memoryStream, extras);
                 memoryStream.Seek(0, SeekOrigin.Begin);
                 StreamReader reader = new StreamReader(memoryStream);
-                string jsonUploadData = reader.ReadToEnd();
-                return jsonUploadData;
+                return reader.ReadToEnd();
             }
         }
 
@@ -483,10 +482,10 @@ namespace PeltaRio.ServicesModule
             parameters.Add("bulk", "1");
             parameters.Add("oauth_token", Settings.OA_T);
             parameters.Add("oauth_consumer_key", Settings.K);
-            parameters.Add("oauth_timestamp", TimeStampNow.ToString());
+            parameters.Add("oauth_timestamp", TimeStampNow);
             parameters.Add("oauth_signature_method", "HMAC-SHA1");
             parameters.Add("oauth_version", "1.0");
-            parameters.Add("oauth_nonce", nonce.ToString());
+            parameters.Add("oauth_nonce", nonce);
 
             string signature = this.OAuthCalculateSignature("POST", uploadUri.AbsoluteUri, parameters, Settings.OA_TS);
 
@@ -558,10 +557,10 @@ namespace PeltaRio.ServicesModule
                 FileBegin.Invoke(this, UploadProgressEventArgs.Create(file, 0));
             }
 
-            var periodFQ = DateTime.Now;
+            var now = DateTime.Now;
             // The boundary is built from a 12-hour clock with no AM/PM marker, so it is not unique
             // across half-day repeats. It only needs to be absent from the body.
-            string boundary = "DRANOREL_UPLODR_" + periodFQ.ToString("yyyyMMddhhmmss", DateTimeFormatInfo.InvariantInfo);
+            string boundary = "DRANOREL_UPLODR_" + now.ToString("yyyyMMddhhmmss", DateTimeFormatInfo.InvariantInfo);
 
             //**** First of all check if previously uploaded
             if (await _repository.CheckIfPreviouslyUploaded(file))
@@ -767,16 +766,16 @@ namespace PeltaRio.ServicesModule
                             IEnumerable<XElement> eleTickets = doc.Descendants().Where(ele => ele.Name == "ticketid");
                             string ticketId = eleTickets.Select(ele => ele.Value).FirstOrDefault();
 
-                            foreach (var DranorelTicket in dranorelUploadTickets)
+                            foreach (var dranorelTicket in dranorelUploadTickets)
                             {
-                                DranorelTicket.Ticket = ticketId;
-                                DranorelTicket.Status = "Uploaded";
+                                dranorelTicket.Ticket = ticketId;
+                                dranorelTicket.Status = "Uploaded";
                             }
 
-                            foreach (var ticket in matchingFiles)
+                            foreach (var matchingFile in matchingFiles)
                             {
-                                ticket.RetryCount = 0;
-                                ticket.Status = "Processing on Server";
+                                matchingFile.RetryCount = 0;
+                                matchingFile.Status = "Processing on Server";
                             }
                         }
                         else
@@ -879,9 +878,9 @@ namespace PeltaRio.ServicesModule
                     await _repository.UpdateDranorelTicketAsync(ticket);
                 }
                 
-                foreach (var ticket in matchingFiles)
+                foreach (var matchingFile in matchingFiles)
                 {
-                    await _repository.UpdateFileAsync(ticket);
+                    await _repository.UpdateFileAsync(matchingFile);
                 }
             }
             else
@@ -900,30 +899,30 @@ namespace PeltaRio.ServicesModule
         /// </summary>
         private static int TimeoutForDataOfLengthInMB (double sizeInMB)
         {
-            // size in MB seconds
-            double sss = 5;
+            // minutes for the size in MB
+            double minutes = 5;
             if (sizeInMB < 5)
             {
-                sss = 5; // 5 minutes for 5 MB
+                minutes = 5; // 5 minutes for 5 MB
             } else if (sizeInMB <= 512) 
             {
-                sss = ((-0.0006 * (sizeInMB * sizeInMB)) + (0.7722 * sizeInMB)) + 14; // meh this model is wrong.. It makes the most sense up to 512 megabytes
+                minutes = ((-0.0006 * (sizeInMB * sizeInMB)) + (0.7722 * sizeInMB)) + 14; // meh this model is wrong.. It makes the most sense up to 512 megabytes
             } else
             {
-                sss = 360 * (sizeInMB / 512); // assume 1GB per 6 hours
+                minutes = 360 * (sizeInMB / 512); // assume 1GB per 6 hours
             }
 
-            sss = sss * 1.5; // never hurts to plan for a worse case.
+            minutes = minutes * 1.5; // never hurts to plan for a worse case.
 
             double maxTime = 10080; // MAX is one week.
-            if (sss > maxTime)
+            if (minutes > maxTime)
             {
-                sss = maxTime;
+                minutes = maxTime;
             }
 
             // Above about 23.8 days the value would overflow int, but the one-week cap of
             // 604,800,000 ms stays within range.
-            return (int)Math.Ceiling(sss * 60.0 * 1000.0); //return milliseconds
+            return (int)Math.Ceiling(minutes * 60.0 * 1000.0); //return milliseconds
         }
 
         /// <summary>
@@ -951,7 +950,7 @@ namespace PeltaRio.ServicesModule
             if (sb.Length == 0) return 0;
             
             var result = await CallRestServiceAsync<TicketStatus>("dranorel.photos.upload.checkTickets"
-                , new KeyValuePair<string, string>("tickets", System.Web.HttpUtility.UrlEncode(sb.ToString())));
+                , new KeyValuePair<string, string>("tickets", HttpUtility.UrlEncode(sb.ToString())));
 
             if (result == null)
             {
@@ -964,22 +963,22 @@ namespace PeltaRio.ServicesModule
             {
                 // Every local ticket row with this id is updated, because one upload covers all
                 // the duplicate files.
-                var ticket = tickets.Where(tck => tck.Ticket == ticketFromService.id).ToArray();
+                var ticketsForId = tickets.Where(tck => tck.Ticket == ticketFromService.id).ToArray();
 
                 if (ticketFromService.complete == 1)
                 {
                     //uploaded
                     //update the tickets
                     
-                    foreach (var tick in ticket)
+                    foreach (var ticket in ticketsForId)
                     {
-                        tick.Status = "Completed";
-                        await _repository.UpdateDranorelTicketAsync(tick);
+                        ticket.Status = "Completed";
+                        await _repository.UpdateDranorelTicketAsync(ticket);
                     }
 
-                    foreach (var tick in ticket)
+                    foreach (var ticket in ticketsForId)
                     {
-                        var matchingFile = await _repository.GetFileAsync(tick.FileId);
+                        var matchingFile = await _repository.GetFileAsync(ticket.FileId);
 
                         if (matchingFile != null)
                         {
@@ -1007,15 +1006,15 @@ namespace PeltaRio.ServicesModule
                         //failed
                         //update the tickets
 
-                        foreach (var tick in ticket)
+                        foreach (var ticket in ticketsForId)
                         {
-                            tick.Status = "Completed";
-                            await _repository.UpdateDranorelTicketAsync(tick);
+                            ticket.Status = "Completed";
+                            await _repository.UpdateDranorelTicketAsync(ticket);
                         }
 
-                        foreach (var tick in ticket)
+                        foreach (var ticket in ticketsForId)
                         {
-                            var matchingFile = await _repository.GetFileAsync(tick.FileId);
+                            var matchingFile = await _repository.GetFileAsync(ticket.FileId);
 
                             if (matchingFile != null)
                             {

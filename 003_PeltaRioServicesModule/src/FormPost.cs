@@ -27,7 +27,7 @@ namespace PeltaRio.ServicesModule
         private static string EscapeDataString(string value)
         {
             var limit = 2000;
-            var sb = new StringBuilder((int)((double)value.Length * 1.5));
+            var sb = new StringBuilder((int)(value.Length * 1.5));
             var loops = value.Length/limit;
 
             for (var i = 0; i <= loops; i++)

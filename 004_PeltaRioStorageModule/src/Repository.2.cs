@@ -69,7 +69,7 @@ namespace PeltaRio.StorageModule
             return;
         }
         
-        public async Task ClearChecksumsFromClickr()
+        public async Task ClearChecksumsFromDranorel()
         {
             // Removes the checksums pulled from the server, the files stored with FromServer set.
             var conn = await GetConnection();

@@ -39,13 +39,12 @@ namespace PeltaRio.ServicesModule.Photo
             _logger = logger;
         }
 
-        private async Task<GetChecksumsResponse> getCheckSums(int page, int pageSize, ulong datePromoteStart)
+        private async Task<GetChecksumsResponse> GetChecksumsAsync(int page, int pageSize, ulong datePromoteStart)
         {
-            var checksums = await CallRestServiceAsync<GetChecksumsResponse>("dranorel.photos.dedup.getChecksums",
+            return await CallRestServiceAsync<GetChecksumsResponse>("dranorel.photos.dedup.getChecksums",
                 new KeyValuePair<string, string>("page", page.ToString()),
                 new KeyValuePair<string, string>("per_page", pageSize.ToString()),
                 new KeyValuePair<string, string>("date_promote_start", datePromoteStart.ToString()));
-            return checksums;
         }
 
         public async Task<bool> PrepUserAsync()
@@ -62,7 +61,7 @@ namespace PeltaRio.ServicesModule.Photo
         {
             if (clearAndResync)
             {
-                await _repo.ClearChecksumsFromClickr();
+                await _repo.ClearChecksumsFromDranorel();
             }
 
             ulong from = 0;
@@ -79,7 +78,7 @@ namespace PeltaRio.ServicesModule.Photo
             {
                 // pageNumber moves on before the call, so the page being processed is pageNumber -
                 // 1.
-                var checksums = await getCheckSums(pageNumber++, DUP_PAGE_SIZE, from);
+                var checksums = await GetChecksumsAsync(pageNumber++, DUP_PAGE_SIZE, from);
                 // A null response ends paging, but the scan cache is still refreshed and true is
                 // returned.
                 if (checksums == null)
@@ -135,11 +134,11 @@ namespace PeltaRio.ServicesModule.Photo
                     if (HashDownloaded != null) HashDownloaded(this, counter);
                     
                 }
-                catch (Exception exDuplicate)
+                catch (Exception ex)
                 {
                     // Any failure, such as a hash that new Guid cannot parse, stops the sync with
                     // false and skips RefreshScanCache.
-                    _logger.AddException("UpdateChecksumsAsync", exDuplicate,
+                    _logger.AddException("UpdateChecksumsAsync", ex,
                         $"Processed Page {pageNumber - 1} out of {totalPages} Pages.");
                     return false;
                 }

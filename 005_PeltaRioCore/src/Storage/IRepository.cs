@@ -339,7 +339,7 @@ namespace PeltaRio.Core.Storage
         /// Clears the stored checksums of uploaded photos so they can be rebuilt on the next
         /// resync.
         /// </summary>
-        Task ClearChecksumsFromClickr();
+        Task ClearChecksumsFromDranorel();
 
         /// <summary>
         /// Reads a single setting by key, giving back defaultValue when the key has no stored

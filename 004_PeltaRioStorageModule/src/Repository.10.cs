@@ -96,7 +96,7 @@ namespace PeltaRio.StorageModule
                 // Reads the table's AUTOINCREMENT counter from sqlite_sequence rather than the
                 // inserted row, so the lock must be held from the insert until here or another
                 // insert could advance the counter first.
-                upload.DranorelTicketId = (long)connection.ExecuteScalar<int>("select seq from sqlite_sequence where name = 'DranorelUploadTicket'");
+                upload.DranorelTicketId = connection.ExecuteScalar<int>("select seq from sqlite_sequence where name = 'DranorelUploadTicket'");
             }
      
             return upload;
@@ -113,10 +113,10 @@ namespace PeltaRio.StorageModule
             return await conn.QueryAsync<DranorelUploadTicket>(sql);
         }
 
-        public async Task UpdateDranorelUploadTicket(DranorelUploadTicket flicrkUpload)
+        public async Task UpdateDranorelUploadTicket(DranorelUploadTicket ticket)
         {
             // ModDate is stamped on the passed object, so the caller sees the new value too.
-            flicrkUpload.ModDate = DateTime.Now;
+            ticket.ModDate = DateTime.Now;
             string sql = @"update DranorelUploadTicket
                              set Status = ?,
                                  ModDate = ?,
@@ -126,7 +126,7 @@ namespace PeltaRio.StorageModule
 
             var conn = await GetConnection();
 
-            await conn.ExecuteAsync(sql, flicrkUpload.Status, flicrkUpload.ModDate,  flicrkUpload.Attempts, flicrkUpload.Ticket, flicrkUpload.DranorelTicketId);
+            await conn.ExecuteAsync(sql, ticket.Status, ticket.ModDate,  ticket.Attempts, ticket.Ticket, ticket.DranorelTicketId);
         }
 
         public async Task LogException(ExceptionEntry exceptionEntry)

@@ -45,12 +45,12 @@ namespace PeltaRio.StorageModule
                 returnObject.K = Common.C_K;
                 returnObject.SS = Common.C_S;
 
-                returnObject.FullName = _encrytion.Decrypt(await GetSettingAsync("USER_FullName", string.Empty));
-                returnObject.OA_T = _encrytion.Decrypt(await GetSettingAsync("USER_OAuthToken", string.Empty));
-                returnObject.OA_TS = _encrytion.Decrypt(await GetSettingAsync("USER_OAuthTokenSecret", string.Empty));
-                returnObject.OAuthVerifier = _encrytion.Decrypt(await GetSettingAsync("USER_OAuthVerifier", string.Empty));
-                returnObject.UserName = _encrytion.Decrypt(await GetSettingAsync("USER_UserName", string.Empty));
-                returnObject.UserNSID = _encrytion.Decrypt(await GetSettingAsync("USER_UserNSID", string.Empty));
+                returnObject.FullName = _encryption.Decrypt(await GetSettingAsync("USER_FullName", string.Empty));
+                returnObject.OA_T = _encryption.Decrypt(await GetSettingAsync("USER_OAuthToken", string.Empty));
+                returnObject.OA_TS = _encryption.Decrypt(await GetSettingAsync("USER_OAuthTokenSecret", string.Empty));
+                returnObject.OAuthVerifier = _encryption.Decrypt(await GetSettingAsync("USER_OAuthVerifier", string.Empty));
+                returnObject.UserName = _encryption.Decrypt(await GetSettingAsync("USER_UserName", string.Empty));
+                returnObject.UserNSID = _encryption.Decrypt(await GetSettingAsync("USER_UserNSID", string.Empty));
                 returnObject.IsDranorelUserPrepped = Convert.ToBoolean(await GetSettingAsync("USER_ACCOUNT_PREPPED", "false"));
                 returnObject.DontRunAtStartup = Convert.ToBoolean(await GetSettingAsync("DONT_RUN_AT_STARTUP", "false"));
                 // A missing SYSTEM_STATE defaults to "0" and is cast to SystemStates without a

@@ -18,17 +18,17 @@ namespace PeltaRio.StorageModule
         /// </summary>
         public async Task PutSettingsAsync(ISettings settings)
         {
-            await this.PutSettingAsync("USER_FullName", _encrytion.Encrypt(settings.FullName));
+            await this.PutSettingAsync("USER_FullName", _encryption.Encrypt(settings.FullName));
             await
                 this.PutSettingAsync("USER_OAuthToken",
-                    _encrytion.Encrypt(settings.OA_T));
+                    _encryption.Encrypt(settings.OA_T));
             await
                 this.PutSettingAsync("USER_OAuthTokenSecret",
-                    _encrytion.Encrypt(settings.OA_TS));
-            await this.PutSettingAsync("USER_OAuthVerifier", _encrytion.Encrypt(settings.OAuthVerifier));
-            await this.PutSettingAsync("USER_UserName", _encrytion.Encrypt(settings.UserName));
-            await this.PutSettingAsync("USER_UserNSID", _encrytion.Encrypt(settings.UserNSID));
-            await this.PutSettingAsync("USER_FullName", _encrytion.Encrypt(settings.FullName));
+                    _encryption.Encrypt(settings.OA_TS));
+            await this.PutSettingAsync("USER_OAuthVerifier", _encryption.Encrypt(settings.OAuthVerifier));
+            await this.PutSettingAsync("USER_UserName", _encryption.Encrypt(settings.UserName));
+            await this.PutSettingAsync("USER_UserNSID", _encryption.Encrypt(settings.UserNSID));
+            await this.PutSettingAsync("USER_FullName", _encryption.Encrypt(settings.FullName));
             // The enum is stored as its integer value, so renumbering SystemState members changes
             // how saved rows read back.
             await this.PutSettingAsync("SYSTEM_STATE", ((int) settings.SystemState).ToString());

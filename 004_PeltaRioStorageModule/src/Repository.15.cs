@@ -81,22 +81,22 @@ namespace PeltaRio.StorageModule
 
             // The column aliases must match the FileStatusCounts property names for SQLite.Net to
             // map them.
-            var sq = @"select count(*) FileCount, status FileStatus
+            var sql = @"select count(*) FileCount, status FileStatus
  from Files
 group by status";
 
-            return await conn.QueryAsync<FileStatusCounts>(sq);
+            return await conn.QueryAsync<FileStatusCounts>(sql);
         }
 
         public async Task<List<FileStatusCounts>> GetQueueCounts()
         {
             var conn = await GetConnection();
 
-            var sq = @"select count(*) FileCount, status FileStatus
+            var sql = @"select count(*) FileCount, status FileStatus
  from DranorelUploadTicket
 group by status";
 
-            return await conn.QueryAsync<FileStatusCounts>(sq);
+            return await conn.QueryAsync<FileStatusCounts>(sql);
         }
 
         public async Task<List<UploadrFile>> GetFilesByStatus(string status)

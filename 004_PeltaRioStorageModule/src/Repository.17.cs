@@ -38,9 +38,9 @@ namespace PeltaRio.StorageModule
             // and newPath, so each level rewrites the same prefix.
             var children = await GetChildUploadrFoldersAsync(fldr.FolderId);
 
-            foreach (var ob in children)
+            foreach (var child in children)
             {
-                await this.RenameUploadrFolder(db, ob, oldPath, newPath, newName);
+                await this.RenameUploadrFolder(db, child, oldPath, newPath, newName);
             }
         }
 
@@ -48,12 +48,12 @@ namespace PeltaRio.StorageModule
         {
             var db = await GetConnection();
 
-            var Folder = await GetFolderByPathAsync(oldPath);
-            if (Folder != null)
+            var folder = await GetFolderByPathAsync(oldPath);
+            if (folder != null)
             {
                 // newPath gets a trailing backslash here, and the rename trims it again before
                 // comparing and replacing.
-                await RenameUploadrFolder(db, Folder, oldPath, newPath.EnsureBS(), newName);
+                await RenameUploadrFolder(db, folder, oldPath, newPath.EnsureBS(), newName);
             }
         }
 

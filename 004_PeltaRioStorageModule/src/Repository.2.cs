@@ -235,9 +235,9 @@ namespace PeltaRio.StorageModule
             return await GetInProgressDranorelUploads();
         }
 
-        public async Task UpdateDranorelTicketAsync(DranorelUploadTicket flicrkUpload)
+        public async Task UpdateDranorelTicketAsync(DranorelUploadTicket ticket)
         {
-            await UpdateDranorelUploadTicket(flicrkUpload);
+            await UpdateDranorelUploadTicket(ticket);
         }
         #endregion
         #endregion

@@ -27,7 +27,7 @@ namespace PeltaRio.StorageModule
         /// </summary>
         private static SQLiteConnectionWithLock _connection = null;
         private static readonly object ConnectionLocker = new object();
-        private IEncryption _encrytion;
+        private IEncryption _encryption;
 
         private List<IgnoredFolder> _ignoredFolderCache;
         private List<TopLevelFolder> _topLevelFolderCache;
@@ -40,9 +40,9 @@ namespace PeltaRio.StorageModule
         private SQLiteAsyncConnection _asyncConnection;
         private object TX_LOCKER = new object();
 
-        public Repository(IEncryption encrytion)
+        public Repository(IEncryption encryption)
         {
-            this._encrytion = encrytion;
+            this._encryption = encryption;
         }
 
         public static void CreateConnection()

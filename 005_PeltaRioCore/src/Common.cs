@@ -86,32 +86,30 @@ namespace PeltaRio.Core
 
         }
 
-        private static string _C_K;
+        private static string _consumerKey;
 
         /// <summary>
         /// The key is cached in a static field after the first read; the secret below is rebuilt on
         /// every read.
         /// </summary>
-        public static string C_K
+        public static string ConsumerKey
         {
             get
             {
-                if (_C_K == null)
+                if (_consumerKey == null)
                 {
-                    string c_k = "YOUR_API_KEY";
-                    _C_K = c_k;
+                    _consumerKey = "YOUR_API_KEY";
                 }
-                return _C_K;
+                return _consumerKey;
 
             }
         }
 
-        public static string C_S
+        public static string ConsumerSecret
         {
             get
             {
-                string c_s = "YOUR_API_SECRET";
-                return c_s;
+                return "YOUR_API_SECRET";
             }
         }
 

@@ -39,7 +39,7 @@ namespace PeltaRio.ServicesModule
             {
                 {"oauth_nonce", this.nonce},
                 {"oauth_timestamp", this.TimeStampNow},
-                {"oauth_consumer_key", Settings.K},
+                {"oauth_consumer_key", Settings.ConsumerKey},
                 {"oauth_signature_method", "HMAC-SHA1"},
                 {"oauth_version", "1.0"},
                 {"oauth_callback", CALLBACK_URL.UpperCaseUrlEncode()}
@@ -57,10 +57,10 @@ namespace PeltaRio.ServicesModule
                 {"oauth_nonce", this.nonce},
                 {"oauth_timestamp", this.TimeStampNow},
                 {OAUTH_VERIFIER, Settings.OAuthVerifier},
-                {"oauth_consumer_key", Settings.K},
+                {"oauth_consumer_key", Settings.ConsumerKey},
                 {"oauth_signature_method", "HMAC-SHA1"},
                 {"oauth_version", "1.0"},
-                {OAUTH_TOKEN, Settings.OA_T}
+                {OAUTH_TOKEN, Settings.OAuthToken}
             };
         }
 
@@ -69,7 +69,7 @@ namespace PeltaRio.ServicesModule
             var p = GenerateTokenRequestQueryString();
             // The signing key is the consumer secret followed by "&" with an empty token secret,
             // because no token secret exists before the request token is issued.
-            var uri = string.Format("{0}?{1}&oauth_signature={2}", TOKEN_URL, p, p.GenerateB64EncodedSignature("GET", TOKEN_URL, Settings.SS + "&").UpperCaseUrlEncode());
+            var uri = string.Format("{0}?{1}&oauth_signature={2}", TOKEN_URL, p, p.GenerateB64EncodedSignature("GET", TOKEN_URL, Settings.ConsumerSecret + "&").UpperCaseUrlEncode());
 
             var client = new HttpClient();
             HttpResponseMessage response = await client.GetAsync(uri);
@@ -88,8 +88,8 @@ namespace PeltaRio.ServicesModule
             {
                 // The request token and its secret are kept in Settings so GenerateAuthURI and
                 // GetAccessTokenAsync can use them later.
-                this.Settings.OA_T = dict[OAUTH_TOKEN];
-                this.Settings.OA_TS = dict[OAUTH_TOKEN_SECRET];
+                this.Settings.OAuthToken = dict[OAUTH_TOKEN];
+                this.Settings.OAuthTokenSecret = dict[OAUTH_TOKEN_SECRET];
                 await _logger.AddEntryAsync(LogEntry.LogLevel.Information, "Successfully obtained Request Token");
                 return true;
             }
@@ -145,7 +145,7 @@ namespace PeltaRio.ServicesModule
             var p = GenerateAccessTokenQueryString();
             // Here the signing key is the consumer secret, then "&", then the request token secret
             // stored by GetRequestTokenAsync, so that method must have succeeded first.
-            var uri = string.Format("{0}?{1}&oauth_signature={2}", ACCESS_TOKEN_URL, p, p.GenerateB64EncodedSignature("GET", ACCESS_TOKEN_URL, this.Settings.SS + "&" + this.Settings.OA_TS).UpperCaseUrlEncode());
+            var uri = string.Format("{0}?{1}&oauth_signature={2}", ACCESS_TOKEN_URL, p, p.GenerateB64EncodedSignature("GET", ACCESS_TOKEN_URL, this.Settings.ConsumerSecret + "&" + this.Settings.OAuthTokenSecret).UpperCaseUrlEncode());
 
             var response = await client.GetAsync(uri);
             if (!response.IsSuccessStatusCode)
@@ -164,8 +164,8 @@ namespace PeltaRio.ServicesModule
                 Settings.UserNSID = Uri.UnescapeDataString(dict[ACCESS_USER_NSID]);
                 // The access token and secret replace the request token pair, so any later signing
                 // uses the access credentials.
-                this.Settings.OA_T = HttpUtility.HtmlDecode(dict[DranorelOAuthServices.OAUTH_TOKEN]);
-                this.Settings.OA_TS = HttpUtility.HtmlDecode(dict[DranorelOAuthServices.OAUTH_TOKEN_SECRET]);
+                this.Settings.OAuthToken = HttpUtility.HtmlDecode(dict[DranorelOAuthServices.OAUTH_TOKEN]);
+                this.Settings.OAuthTokenSecret = HttpUtility.HtmlDecode(dict[DranorelOAuthServices.OAUTH_TOKEN_SECRET]);
                 // The authenticated state is set before the settings are saved, so the stored
                 // settings already record the signed-in user.
                 this.Settings.SystemState = SystemStates.Authenticated;
@@ -188,12 +188,12 @@ namespace PeltaRio.ServicesModule
         {
             // The perms=delete value asks the user for the broadest access level on the grant
             // page.
-            return new Uri(string.Format("{0}?oauth_token={1}&perms=delete", AUTH_URL, this.Settings.OA_T));
+            return new Uri(string.Format("{0}?oauth_token={1}&perms=delete", AUTH_URL, this.Settings.OAuthToken));
         }
 
         public Uri GenerateCreateNewURI()
         {
-            return new Uri(string.Format("{0}?oauth_token={1}&perms=delete", AUTH_URL, this.Settings.OA_T)); 
+            return new Uri(string.Format("{0}?oauth_token={1}&perms=delete", AUTH_URL, this.Settings.OAuthToken)); 
         }
 
         public DranorelOAuthServices(IRepository repo, ILogger logger, ISettings settings) : base (settings, logger)

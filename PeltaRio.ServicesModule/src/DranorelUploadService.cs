@@ -157,7 +157,7 @@ namespace PeltaRio.ServicesModule
         public string OAuthCalculateSignature(string method, string url, Dictionary<string, string> parameters, string tokenSecret)
         {
             string normalized = "";
-            string key = Settings.SS + "&" + tokenSecret;
+            string key = Settings.ConsumerSecret + "&" + tokenSecret;
 
             byte[] keyBytes = Encoding.UTF8.GetBytes(key);
 
@@ -480,14 +480,14 @@ namespace PeltaRio.ServicesModule
             parameters.Add("dedup_check", "1");
             parameters.Add("set_ids", setIds);
             parameters.Add("bulk", "1");
-            parameters.Add("oauth_token", Settings.OA_T);
-            parameters.Add("oauth_consumer_key", Settings.K);
+            parameters.Add("oauth_token", Settings.OAuthToken);
+            parameters.Add("oauth_consumer_key", Settings.ConsumerKey);
             parameters.Add("oauth_timestamp", TimeStampNow);
             parameters.Add("oauth_signature_method", "HMAC-SHA1");
             parameters.Add("oauth_version", "1.0");
             parameters.Add("oauth_nonce", nonce);
 
-            string signature = this.OAuthCalculateSignature("POST", uploadUri.AbsoluteUri, parameters, Settings.OA_TS);
+            string signature = this.OAuthCalculateSignature("POST", uploadUri.AbsoluteUri, parameters, Settings.OAuthTokenSecret);
 
             parameters.Add("oauth_signature", signature);
 

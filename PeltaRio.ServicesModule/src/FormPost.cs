@@ -72,7 +72,7 @@ namespace PeltaRio.ServicesModule
         public void AddOAuthCalculateSignature()
         {
             string sbsString = "";
-            string key = _settings.SS + "&" + _settings.OA_TS;
+            string key = _settings.ConsumerSecret + "&" + _settings.OAuthTokenSecret;
             var keyBytes = Encoding.UTF8.GetBytes(key);
             var sb = new StringBuilder();
             foreach (var kvp in this)

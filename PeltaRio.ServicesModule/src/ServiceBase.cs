@@ -92,15 +92,15 @@ namespace PeltaRio.ServicesModule
                     {"nojsoncallback", "1"},
                     {"oauth_nonce", nonce},
                     {"oauth_timestamp", TimeStampNow},
-                    {"oauth_consumer_key", Settings.K},
+                    {"oauth_consumer_key", Settings.ConsumerKey},
                     {"oauth_signature_method", "HMAC-SHA1"},
                     {"oauth_version", "1.0"},
-                    {"oauth_token", Settings.OA_T}
+                    {"oauth_token", Settings.OAuthToken}
                 };
                 foreach (var arg in args)
                     p.Add(arg.Key, arg.Value);
 
-                var uri = string.Format("{0}?{1}&oauth_signature={2}", url, p, p.GenerateB64EncodedSignature("GET", url, Settings.SS + "&" + Settings.OA_TS).UpperCaseUrlEncode());
+                var uri = string.Format("{0}?{1}&oauth_signature={2}", url, p, p.GenerateB64EncodedSignature("GET", url, Settings.ConsumerSecret + "&" + Settings.OAuthTokenSecret).UpperCaseUrlEncode());
                 using (var client = new HttpClient())
                 {
                     var json = await client.GetStringAsync(uri);
@@ -128,10 +128,10 @@ namespace PeltaRio.ServicesModule
                     {"method", method},
                     {"oauth_nonce", nonce},
                     {"oauth_timestamp", TimeStampNow},
-                    {"oauth_consumer_key", Settings.K},
+                    {"oauth_consumer_key", Settings.ConsumerKey},
                     {"oauth_signature_method", "HMAC-SHA1"},
                     {"oauth_version", "1.0"},
-                    {"oauth_token", Settings.OA_T}
+                    {"oauth_token", Settings.OAuthToken}
                 };
                 foreach (var arg in args)
                     form.Add(arg.Key, arg.Value);

@@ -21,10 +21,10 @@ namespace PeltaRio.StorageModule
             await this.PutSettingAsync("USER_FullName", _encryption.Encrypt(settings.FullName));
             await
                 this.PutSettingAsync("USER_OAuthToken",
-                    _encryption.Encrypt(settings.OA_T));
+                    _encryption.Encrypt(settings.OAuthToken));
             await
                 this.PutSettingAsync("USER_OAuthTokenSecret",
-                    _encryption.Encrypt(settings.OA_TS));
+                    _encryption.Encrypt(settings.OAuthTokenSecret));
             await this.PutSettingAsync("USER_OAuthVerifier", _encryption.Encrypt(settings.OAuthVerifier));
             await this.PutSettingAsync("USER_UserName", _encryption.Encrypt(settings.UserName));
             await this.PutSettingAsync("USER_UserNSID", _encryption.Encrypt(settings.UserNSID));

@@ -42,12 +42,12 @@ namespace PeltaRio.StorageModule
             {
                 var returnObject = new Settings();
 
-                returnObject.K = Common.C_K;
-                returnObject.SS = Common.C_S;
+                returnObject.ConsumerKey = Common.ConsumerKey;
+                returnObject.ConsumerSecret = Common.ConsumerSecret;
 
                 returnObject.FullName = _encryption.Decrypt(await GetSettingAsync("USER_FullName", string.Empty));
-                returnObject.OA_T = _encryption.Decrypt(await GetSettingAsync("USER_OAuthToken", string.Empty));
-                returnObject.OA_TS = _encryption.Decrypt(await GetSettingAsync("USER_OAuthTokenSecret", string.Empty));
+                returnObject.OAuthToken = _encryption.Decrypt(await GetSettingAsync("USER_OAuthToken", string.Empty));
+                returnObject.OAuthTokenSecret = _encryption.Decrypt(await GetSettingAsync("USER_OAuthTokenSecret", string.Empty));
                 returnObject.OAuthVerifier = _encryption.Decrypt(await GetSettingAsync("USER_OAuthVerifier", string.Empty));
                 returnObject.UserName = _encryption.Decrypt(await GetSettingAsync("USER_UserName", string.Empty));
                 returnObject.UserNSID = _encryption.Decrypt(await GetSettingAsync("USER_UserNSID", string.Empty));
@@ -83,8 +83,8 @@ namespace PeltaRio.StorageModule
         public async Task ClearSettingsAsync(ISettings settings)
         {
             settings.SystemState = SystemStates.Initialising;
-            settings.OA_T = string.Empty;
-            settings.OA_TS = string.Empty;
+            settings.OAuthToken = string.Empty;
+            settings.OAuthTokenSecret = string.Empty;
             settings.OAuthVerifier = string.Empty;
             settings.FullName = string.Empty;
             settings.IsDranorelUserPrepped = false;

@@ -5,14 +5,14 @@ namespace PeltaRio.StorageModule
 {
     public class Settings : ISettings
     {
-        public string K { get; set; }
-        public string SS { get; set; }
+        public string ConsumerKey { get; set; }
+        public string ConsumerSecret { get; set; }
 
         public string FullName { get; set; }
 
-        public string OA_T { get; set; }
+        public string OAuthToken { get; set; }
 
-        public string OA_TS { get; set; }
+        public string OAuthTokenSecret { get; set; }
 
         public string OAuthVerifier { get; set; }
 

@@ -62,7 +62,7 @@ namespace DranorelService
 
         public PhotoService(IConfiguration settings)
         {
-            _consumerSecret = settings["ConsumerSecret"] ?? Common.C_S;
+            _consumerSecret = settings["ConsumerSecret"] ?? Common.ConsumerSecret;
             _userName = settings["UserName"] ?? "peltario";
             _fullName = settings["FullName"] ?? "PeltaRio User";
             _nsid = settings["Nsid"] ?? "12345678@N00";

@@ -40,7 +40,7 @@ namespace PeltaRio.Tests
             var stored = await app.Repository.GetSettingsAsync();
             Assert.Equal("peltario", stored.UserName);
             Assert.Equal("PeltaRio User", stored.FullNameOrUserName);
-            Assert.Equal(app.Settings.OA_T, stored.OA_T);
+            Assert.Equal(app.Settings.OAuthToken, stored.OAuthToken);
             Assert.Equal(SystemStates.Authenticated, stored.SystemState);
         }
 
@@ -48,7 +48,7 @@ namespace PeltaRio.Tests
         public async Task RefusedSignatureFailsSignIn()
         {
             var app = await TestApp.NewAsync();
-            ((Settings)app.Settings).SS = "not the consumer secret";
+            ((Settings)app.Settings).ConsumerSecret = "not the consumer secret";
 
             Assert.False(await SignIn(app));
             Assert.Contains(await app.Logger.GetLogEntriesAsync(LogEntry.LogLevel.Error), e => e.Message == "Non success code in GetRequestTokenAsync");
@@ -59,7 +59,7 @@ namespace PeltaRio.Tests
         {
             var app = await TestApp.NewAsync();
             Assert.True(await SignIn(app));
-            app.Settings.OA_TS = "not the token secret";
+            app.Settings.OAuthTokenSecret = "not the token secret";
 
             var info = await app.People.GetUserInfoAsync();
 

@@ -17,7 +17,7 @@ namespace PeltaRio.Tests
         public async Task SettingsAreSavedAndReadBackWhole()
         {
             var settings = await _repo.GetSettingsAsync();
-            settings.OA_T = "72157720800000000-0123456789abcdef0123456789abcdef0123456789abc";
+            settings.OAuthToken = "72157720800000000-0123456789abcdef0123456789abcdef0123456789abc";
             settings.FullName = "Test User";
             settings.SystemState = SystemStates.OnboardingCompleted;
             var pausedUntil = new DateTime(2030, 5, 6, 7, 8, 9, DateTimeKind.Local);
@@ -28,8 +28,8 @@ namespace PeltaRio.Tests
 
             var read = await _repo.GetSettingsAsync();
 
-            Assert.Equal(63, read.OA_T.Length);
-            Assert.Equal(settings.OA_T, read.OA_T);
+            Assert.Equal(63, read.OAuthToken.Length);
+            Assert.Equal(settings.OAuthToken, read.OAuthToken);
             Assert.Equal("Test User", read.FullNameOrUserName);
             Assert.Equal(SystemStates.OnboardingCompleted, read.SystemState);
             Assert.Equal(pausedUntil, read.PausedUntil);

@@ -25,11 +25,11 @@ namespace PeltaRio.Core.Storage
     /// </summary>
     public interface ISettings
     {
-        string K { get; }
-        string SS { get; }
+        string ConsumerKey { get; }
+        string ConsumerSecret { get; }
         string FullName { get; set; }
-        string OA_T { get; set; }
-        string OA_TS { get; set; }
+        string OAuthToken { get; set; }
+        string OAuthTokenSecret { get; set; }
         string OAuthVerifier { get; set; }
         string UserNSID { get; set; }
         string UserName { get; set; }

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace PeltaRio.FileModule
 {
-    public class DranorelFileServices : IFlickerFileServices, IDisposable
+    public class DranorelFileServices : IDranorelFileServices, IDisposable
     {
         private List<string> _pictureFileTypes;
         private DiskCollection _diskCollection;

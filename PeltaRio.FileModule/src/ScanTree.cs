@@ -11,7 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ILogger = PeltaRio.Core.Services.ILogger;
 using IScanTree = PeltaRio.Core.Files.IScanTree;
-using IFlickerFileServices = PeltaRio.Core.Files.IFlickerFileServices;
+using IDranorelFileServices = PeltaRio.Core.Files.IDranorelFileServices;
 
 namespace PeltaRio.FileModule
 {
@@ -25,12 +25,12 @@ namespace PeltaRio.FileModule
         public event EventHandler<ScanTreeUpdatedEventArgs> ScanTreeUpdatedEvent;
 
         private IRepository _repo;
-        private IFlickerFileServices _fileServices;
+        private IDranorelFileServices _fileServices;
         private ILogger _logger;
         private static string _dropboxPath;
         private string _lastUploadingDir;
 
-        public ScanTree(IRepository repo, IFlickerFileServices fileServices, ILogger logger)
+        public ScanTree(IRepository repo, IDranorelFileServices fileServices, ILogger logger)
         {
             _repo = repo;
             _logger = logger;

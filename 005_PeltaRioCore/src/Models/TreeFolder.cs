@@ -28,7 +28,7 @@ namespace PeltaRio.Core.Models
 		bool _hasError;
 		bool _hasScanned;
 		string _folderName = string.Empty;
-		private IFlickerFileServices _fileServices;
+		private IDranorelFileServices _fileServices;
 		bool _include;
 		bool _includeEnabled = true;
 		public IEnumerable<UploadrFile> _childFiles = null;
@@ -45,7 +45,7 @@ namespace PeltaRio.Core.Models
 		/// The file services are handed on to every child created in RefreshChildren, so one
 		/// instance serves the whole tree.
 		/// </summary>
-		public TreeFolder(IFlickerFileServices fileServices)
+		public TreeFolder(IDranorelFileServices fileServices)
 		{
 			_fileServices = fileServices;
 		}

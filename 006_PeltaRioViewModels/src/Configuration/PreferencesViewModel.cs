@@ -28,7 +28,7 @@ namespace PeltaRio.ViewModels.Configuration
 
 		private IPeopleService _peopleService;
 
-		private IFlickerFileServices _fileServices;
+		private IDranorelFileServices _fileServices;
 
 		private ILogger _logger;
 
@@ -96,7 +96,7 @@ namespace PeltaRio.ViewModels.Configuration
 
 		#region Methods
 
-		public async Task Init(IScanTree scanTree, IFlickerFileServices fileServices, IFileWatcherServices fileWatcher, IPeopleService peopleService, ILogger logger, IRepository repository, ISettings settings, INotificationManager notificationManager, string appVersion)
+		public async Task Init(IScanTree scanTree, IDranorelFileServices fileServices, IFileWatcherServices fileWatcher, IPeopleService peopleService, ILogger logger, IRepository repository, ISettings settings, INotificationManager notificationManager, string appVersion)
 		{
 			_scanTree = scanTree;
 

@@ -24,7 +24,7 @@ namespace PeltaRio.ViewModels.OnBoarding
         private string _welcomeMessage = Resources.Onboarding_IntersitialAd1;
         private Uri _welcomeImageUri = new Uri("pack://application:,,,/UserInterface;Component/Images/Onboarding/cloud.png");
         private string _waitCursorColor = "#FFFFFF";
-        private IFlickerFileServices _fileServices;
+        private IDranorelFileServices _fileServices;
         private ILogger _logger;
         private IRepository _repository;
         private ISettings _settings;
@@ -47,7 +47,7 @@ namespace PeltaRio.ViewModels.OnBoarding
         /// later at first use.
         /// </summary>
         public void Init(
-            IFlickerFileServices fileServices,
+            IDranorelFileServices fileServices,
             IPeopleService peopleService,
             IScanTree scanTree,
             IDranorelOAuthServices oauthService,

@@ -7,7 +7,7 @@ namespace PeltaRio.Core.Files
     /// <summary>
     /// Interface that handles all the different activities that are used on files.
     /// </summary>
-    public interface IFlickerFileServices
+    public interface IDranorelFileServices
     {
         /// <summary>
         /// Gets and sets the ScanTree associated with the instance of the class.

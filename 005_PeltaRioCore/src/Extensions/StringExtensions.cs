@@ -10,18 +10,18 @@ namespace PeltaRio.Core.Extensions
         /// </summary>
         public static string UpperCaseUrlEncode(this string encoded)
         {
-            char[] temp = Uri.EscapeDataString(encoded).ToCharArray();
+            char[] chars = Uri.EscapeDataString(encoded).ToCharArray();
             // Stopping two characters early keeps i + 2 in bounds; a well-formed escape never has
             // '%' in the last two slots.
-            for (int i = 0; i < temp.Length - 2; i++)
+            for (int i = 0; i < chars.Length - 2; i++)
             {
-                if (temp[i] == '%')
+                if (chars[i] == '%')
                 {
-                    temp[i + 1] = char.ToUpper(temp[i + 1]);
-                    temp[i + 2] = char.ToUpper(temp[i + 2]);
+                    chars[i + 1] = char.ToUpper(chars[i + 1]);
+                    chars[i + 2] = char.ToUpper(chars[i + 2]);
                 }
             }
-            return new string(temp);
+            return new string(chars);
         }
     }
 }

@@ -7,43 +7,7 @@ namespace PeltaRio.ViewModels
 {
     public class ViewModelBase : INotifyPropertyChanged
     {
-        private PropertyChangedEventHandler mcPropertyHandlers;
-
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            add
-            {
-                PropertyChangedEventHandler      expected;
-                PropertyChangedEventHandler      current = this.mcPropertyHandlers;
-
-                do
-                {
-                    expected = current;
-                    PropertyChangedEventHandler      combined = (PropertyChangedEventHandler) Delegate.Combine(expected, value);
-                    // The swap succeeds only if no other thread replaced the list since it was
-                    // read. Otherwise the loop retries with the newer list, so concurrent
-                    // subscriptions are never lost.
-                    current = System.Threading.Interlocked.CompareExchange(ref this.mcPropertyHandlers, combined, expected);
-                }
-                while (current != expected);
-            }
-            remove
-            {
-                PropertyChangedEventHandler      current = this.mcPropertyHandlers;
-                PropertyChangedEventHandler      expected;
-
-                do
-                {
-                    expected = current;
-                    PropertyChangedEventHandler      reduced = (PropertyChangedEventHandler) Delegate.Remove(expected, value);
-                    // Removal uses the same retry rule. Removing a handler that was never added
-                    // leaves the list unchanged and still ends the loop.
-                    PropertyChangedEventHandler      previous = System.Threading.Interlocked.CompareExchange(ref this.mcPropertyHandlers, reduced, expected);
-                    current = previous;
-                }
-                while (current != expected);
-            }
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
 
         protected bool Set<T>(ref T storage, T value, string columnName = null, 
             [CallerMemberName]string propertyName = null)
@@ -61,17 +25,17 @@ namespace PeltaRio.ViewModels
         {
             // Reads the list once, so an unsubscribe on another thread cannot null it between the
             // check and the call.
-            PropertyChangedEventHandler      handlers = this.mcPropertyHandlers;
+            PropertyChangedEventHandler handlers = this.PropertyChanged;
 
             if (handlers == null)
                 return;
             else
-                handlers((object)this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+                handlers(this, new PropertyChangedEventArgs(propertyName));
         }
 
         protected void RaisePropertyChanged<T>(Expression<Func<T>> property)
         {
-            PropertyChangedEventHandler      handlers = this.mcPropertyHandlers;
+            PropertyChangedEventHandler handlers = this.PropertyChanged;
 
             if (handlers == null)
                 return;
@@ -81,7 +45,7 @@ namespace PeltaRio.ViewModels
                 // A body that is not a plain member access, such as a conversion or method call,
                 // falls back to the lambda's own name.
                 string name = member != null ? member.Member.Name : property.Name;
-                handlers((object)this, new System.ComponentModel.PropertyChangedEventArgs(name));
+                handlers(this, new PropertyChangedEventArgs(name));
             }
         }
     }

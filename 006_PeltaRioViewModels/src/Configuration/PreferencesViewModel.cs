@@ -305,7 +305,7 @@ namespace PeltaRio.ViewModels.Configuration
 
 				// Descendants are collected before the new top-level folder changes the tree, so
 				// they can be handed to AddTopLevelParent.
-				List<TreeFolder> distanctChildren = _scanTree.FindDistantChildren(path);
+				List<TreeFolder> distantChildren = _scanTree.FindDistantChildren(path);
 
 				var newTreeFolder = _scanTree.FindNode(path);
 
@@ -319,14 +319,14 @@ namespace PeltaRio.ViewModels.Configuration
 
 					_scanTree.Add(newTreeFolder);
 
-					newTreeFolder.ResetTopLevelId((long)newTreeFolder.TopLevelFolderId, (long)topLevelFolder.TopLevelFolderId);
+					newTreeFolder.ResetTopLevelId((long)newTreeFolder.TopLevelFolderId, topLevelFolder.TopLevelFolderId);
 					
           // Do this so that all paths within DB reflect new top level folder
           await _repository.RetargetChildFolders(path, newTreeFolder, newTreeFolder.Parent);
  				}
 				else
 				{
-					TreeFolder newTopLevelTreeFolder = await _scanTree.AddTopLevelParent(folderName, path, (long)topLevelFolder.TopLevelFolderId, distanctChildren);
+					TreeFolder newTopLevelTreeFolder = await _scanTree.AddTopLevelParent(folderName, path, topLevelFolder.TopLevelFolderId, distantChildren);
 
 					await _fileServices.Scan(newTopLevelTreeFolder, scan);
 				}

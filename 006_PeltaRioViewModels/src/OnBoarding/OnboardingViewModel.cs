@@ -39,7 +39,7 @@ namespace PeltaRio.ViewModels.OnBoarding
         private string _manageFoldersVisible = "hidden";
 
         public event EventHandler ShouldLogin;
-        private IPeopleService _peopleSerivce;
+        private IPeopleService _peopleService;
         private INotificationManager _notificationManager;
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace PeltaRio.ViewModels.OnBoarding
             _settings = settings;
             _oauthServices = oauthService;
             _scanTree = scanTree;
-            _peopleSerivce = peopleService;
+            _peopleService = peopleService;
             _notificationManager = notificationManager;
 
         }
@@ -98,26 +98,26 @@ namespace PeltaRio.ViewModels.OnBoarding
         /// </summary>
         public async void LoginCompleted()
         {
-            var t1 = DateTime.Now;
-            if (_peopleSerivce == null) throw new Exception("_peopleSerivce is null");
+            var started = DateTime.Now;
+            if (_peopleService == null) throw new Exception("_peopleService is null");
 
             // A null response, or a null person, leaves the default welcome message and image in
             // place. The panels still slide.
-            PersonGetInfoResponse pluInfo = await _peopleSerivce.GetUserInfoAsync();
+            PersonGetInfoResponse userInfo = await _peopleService.GetUserInfoAsync();
 
             if (Logger == null) throw new Exception("Logger is null");
             // The level is Error even though this only records how long the call took.
-            await Logger.AddEntryAsync(Core.Models.LogEntry.LogLevel.Error, "Loaded usage info", "Duration " + (DateTime.Now - t1).TotalSeconds);
+            await Logger.AddEntryAsync(Core.Models.LogEntry.LogLevel.Error, "Loaded usage info", "Duration " + (DateTime.Now - started).TotalSeconds);
 
-            if (pluInfo != null)
+            if (userInfo != null)
             {
 
-                if (pluInfo.person != null)
+                if (userInfo.person != null)
                 {
 
                     // Any nonzero ispro counts as a pro account and gets the unlimited message.
                     // Both branches use the same image.
-                    if (pluInfo.person.ispro != 0)
+                    if (userInfo.person.ispro != 0)
                     {
                         var messagePro = Resources.Onboarding_IntersitalAd1_Unlimited;
                         if(messagePro == null) throw new Exception("messagePro is null");
@@ -144,9 +144,9 @@ namespace PeltaRio.ViewModels.OnBoarding
 
             // Each link in the chain is checked, so a partial response simply skips the username
             // report.
-            if (pluInfo != null && pluInfo.person != null && pluInfo.person.username != null && pluInfo.person.username._content != null)
+            if (userInfo != null && userInfo.person != null && userInfo.person.username != null && userInfo.person.username._content != null)
             {
-                ReportingTriggers.SetUsername(pluInfo.person.username._content);
+                ReportingTriggers.SetUsername(userInfo.person.username._content);
             }
             ReportingTriggers.WelcomeLoginComplete();
             ReportingTriggers.WelcomeIntroDisplayed();
@@ -243,11 +243,11 @@ namespace PeltaRio.ViewModels.OnBoarding
         /// </summary>
         public async void PopulateFolderSelector()
         {
-            var t1 = DateTime.Now;
+            var started = DateTime.Now;
 
             _scanTree.InitializeForOnboarding();
             FolderPickerList = _scanTree;
-            await Logger.AddEntryAsync(Core.Models.LogEntry.LogLevel.Error, "InitializeForOnboarding", "Duration: " + (DateTime.Now - t1).TotalSeconds);
+            await Logger.AddEntryAsync(Core.Models.LogEntry.LogLevel.Error, "InitializeForOnboarding", "Duration: " + (DateTime.Now - started).TotalSeconds);
 
         }
 

@@ -58,13 +58,11 @@ namespace PeltaRio.StorageModule
             if (!Directory.Exists(folderPath))
                 throw new Exception(Resources.Error_ErrorMsg_DB001);
 
-            var cn = dbPath;
-
             try
             {
                 // Passing false for storeDateTimeAsTicks makes the library store DateTime values
                 // as text rather than ticks.
-                _connection = new SQLiteConnectionWithLock(new SQLitePlatformWin32(), new SQLiteConnectionString(cn, false));
+                _connection = new SQLiteConnectionWithLock(new SQLitePlatformWin32(), new SQLiteConnectionString(dbPath, false));
                 if(_connection == null)
                     throw new Exception("Did not create instance of SQL connection");
             }

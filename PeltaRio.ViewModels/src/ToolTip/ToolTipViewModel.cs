@@ -28,7 +28,7 @@ namespace PeltaRio.ViewModels.ToolTip
 
             // Fills every slot with the relative placeholder so the bindings never receive null
             // after Init.
-            for (var i = 0; i < 10; i++)
+            for (var i = 0; i < _uris.Length; i++)
                 _uris[i] = new Uri(DEFAULT_PIX_URI, UriKind.Relative);
         }
 
@@ -127,7 +127,7 @@ namespace PeltaRio.ViewModels.ToolTip
         /// </summary>
         public void ClearPhotos()
         {
-            for (var i = 0; i < 10; i++)
+            for (var i = 0; i < _uris.Length; i++)
                 _uris[i] = new Uri(DEFAULT_PIX_URI, UriKind.Relative);
 
             RaisePhotosChanged();
